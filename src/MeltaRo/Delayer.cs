@@ -1,0 +1,10 @@
+using System.Timers;
+
+namespace MeltaRo;
+
+/// <summary>
+/// Provides methods to supply an <see cref="Action"/>.
+/// </summary>
+internal sealed class Delayer : System.Timers.Timer
+{
+}

@@ -1,0 +1,11 @@
+using MeltaRo;
+
+namespace SubTotal
+{
+    /// <summary>
+    /// Adds no members, so all behaviour comes from NoFilterArrayAdapter unchanged.
+    /// </summary>
+    internal sealed class CurrenciesAdapter : NoFilterArrayAdapter
+    {
+    }
+}

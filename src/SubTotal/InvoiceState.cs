@@ -1,0 +1,13 @@
+namespace SubTotal;
+
+/// <summary>
+/// Lifecycle states of an invoice.
+/// </summary>
+enum InvoiceState
+{
+	Draft,
+	Sent,
+	Uncollectible,
+	Paid,
+	Due
+}
