@@ -5,6 +5,6 @@ namespace MeltaRo;
 /// <summary>
 /// Provides methods to supply an <see cref="Action"/>.
 /// </summary>
-internal sealed class Delayer : System.Timers.Timer
+internal sealed partial class Delayer : System.Timers.Timer
 {
 }

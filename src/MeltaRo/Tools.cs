@@ -48,8 +48,6 @@ using Android.Content.PM;
 using AndroidX.Core.App;
 using Microsoft.AppCenter;
 using Microsoft.AppCenter.Crashes;
-using WebDav;
-using MeltaRo.Support;
 using Android.Icu.Text;
 
 namespace MeltaRo
@@ -63,6 +61,26 @@ namespace MeltaRo
 		public static List<string> ColorPickerPalette;
 
 		public static string ProVersionSettingsKey { get; set; }
+
+		static Tools()
+		{
+			CurrentCulture = CultureInfo.CurrentCulture;
+			HttpClient = new HttpClient(new Xamarin.Android.Net.AndroidMessageHandler());
+			UnixEpoch = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
+			Random = new Random();
+			ColorPickerPalette = ["#F44336", "#E91E63", "#9C27B0", "#673AB7", "#3F51B5", "#2196F3", "#03A9F4", "#00BCD4",
+				"#009688", "#4CAF50", "#8BC34A", "#CDDC39", "#FFEB3B", "#FFC107", "#FF9800", "#FF5722", "#795548", "#607D8B"];
+			InvalidFileNamechars = Path.GetInvalidFileNameChars().Union(['\\', ':', '*', '?', '"', '<', '>', '|']).ToArray();
+			DisplayDensity = Application.Context.Resources.DisplayMetrics.Density;
+		}
+
+		/// <summary>
+		/// Resource ids that the shared code uses.
+		/// </summary>
+		public static class ResIds
+		{
+			public static int ok => Resource.String.ok;
+		}
 
 		/// <summary>
 		/// Java's Calendar numbers Sunday as 1 and .NET's DayOfWeek numbers it as 0, so one is

@@ -43,7 +43,6 @@ using Android.Runtime;
 using MaterialShapeDrawable = Google.Android.Material.Shape.MaterialShapeDrawable;
 using Android.Views.InputMethods;
 using System.Diagnostics.CodeAnalysis;
-using WebDav;
 
 namespace MeltaRo;
 
@@ -218,10 +217,6 @@ static class UnifiedAuth
 	}
 }
 
-[System.Text.Json.Serialization.JsonSerializable(typeof(WebDavCredentials), GenerationMode = System.Text.Json.Serialization.JsonSourceGenerationMode.Metadata)]
-internal sealed partial class WebDavJsonContext : System.Text.Json.Serialization.JsonSerializerContext
-{
-}
 #nullable enable
 internal sealed class WebDavCredentials
 {
@@ -249,7 +244,7 @@ sealed class AuthResult
 	public string? Get(string key) => properties.TryGetValue(key, out var value) ? value : null;
 }
 
-sealed class Delayer : System.Timers.Timer
+sealed partial class Delayer : System.Timers.Timer
 {
 	public Delayer(long millis, Action action) : base(millis) {
 		AutoReset = false;

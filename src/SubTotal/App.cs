@@ -147,7 +147,7 @@ internal sealed class App : Application, Application.IActivityLifecycleCallbacks
         // the legacy layout. This stops the prompt from showing again once pro features are
         // already reset.
         if (Settings.SyncMode == SyncMode.Disabled
-            && DatabaseHelper.AllInvoiceTypes.All(x => x.Font == "Roboto" && x.Layout == InvoiceLayout.Legacy)) return;
+            && DatabaseHelper.AllInvoiceTypes.All(x => x.Font == "Roboto" && x.Layout == InvoiceType.LayoutType.DEFAULT)) return;
 
         Settings.SyncMode = SyncMode.Disabled;
         DatabaseHelper.ResetProFeatures();

@@ -334,7 +334,7 @@ static class Helper
 		{
 			Settings.CrossPlatformPromptShown = true;
 			// The flag is set even when sync is on, so this prompt is never offered later.
-			if (Settings.SyncMode == SyncMode.Off)
+			if (Settings.SyncMode == SyncMode.Disabled)
 				Tools.ShowDialog(Tools.GetString("LetMeSee"), Tools.GetString("NotNow"), Tools.GetString("DesktopAppPromptBody"), Tools.GetString("DesktopAppPromptHeader"),
 					CrossPlatformLinkClicked);
 		}
@@ -366,7 +366,7 @@ static class Helper
 	public static void ShowBackupPromptIfNeeded()
 	{
 		// Shown at most once every 30 days, and only while sync is off.
-		if (DateTimeOffset.UtcNow - Settings.LastBackupPromptShown < System.TimeSpan.FromDays(30) || Settings.SyncMode != SyncMode.Off) return;
+		if (DateTimeOffset.UtcNow - Settings.LastBackupPromptShown < System.TimeSpan.FromDays(30) || Settings.SyncMode != SyncMode.Disabled) return;
 		Settings.LastBackupPromptShown = DateTimeOffset.UtcNow;
 		Tools.ShowInfoDialog(Tools.GetString("BackupPromptMessage"), Tools.GetString("Attention"));
 	}

@@ -28,3 +28,12 @@ sealed class InvoiceAdjustment
     /// </summary>
     public bool ExistsInDatabase { get { return InvoiceAdjustmentId != 0; } }
 }
+
+/// <summary>
+/// Values of InvoiceAdjustment.Type.
+/// </summary>
+static class AdjustmentType
+{
+    public const int TAX = 0;
+    public const int DISCOUNT = 1;
+}

@@ -21,8 +21,8 @@ sealed class InvoiceType : ObservableBase, System.IComparable<InvoiceType> {
             // An exact tag match is tried first, then a match on the language part only, such as
             // "de" for "de-AT". FirstOrDefault returns a default tuple with a null tag when
             // nothing matches, and ?? relies on that.
-            var found_lng = Helper.SupportedLanguages.FirstOrDefault(x => x.lngtag == system_lng).lngtag ??
-                Helper.SupportedLanguages.FirstOrDefault(x => x.lngtag.Split('-')[0] == system_lng.Split('-')[0]).lngtag;
+            var found_lng = Helper.SupportedLanguages.FirstOrDefault(x => x.Code == system_lng).Code ??
+                Helper.SupportedLanguages.FirstOrDefault(x => x.Code.Split('-')[0] == system_lng.Split('-')[0]).Code;
             if (found_lng != null) {
                 lng = found_lng;
                 break;
@@ -80,6 +80,17 @@ sealed class InvoiceType : ObservableBase, System.IComparable<InvoiceType> {
     public int ShowLineTotal { get; set; } = 0;
     public int OrderIndex { get; set; }
     public int TaxMode { get; set; } //0: Net, 1: Gross
+
+    public static class LayoutType
+    {
+        public const int DEFAULT = 0;
+    }
+
+    public static class TaxModeType
+    {
+        public const int EXCLUSIVE = 0;
+        public const int INCLUSIVE = 1;
+    }
     public bool ExistsInDatabase => InvoiceTypeId != 0;
 
     /// <summary>
@@ -154,7 +165,7 @@ sealed class InvoiceType : ObservableBase, System.IComparable<InvoiceType> {
 
     public void ResetWithLanguage(int lngIndex) {
         // Throws if the index is outside the supported language list.
-        ResetWithLanguage(Helper.SupportedLanguages[lngIndex].lngtag);
+        ResetWithLanguage(Helper.SupportedLanguages[lngIndex].Code);
     }
     public void ResetWithLanguage(string lng) {
         Language = lng;

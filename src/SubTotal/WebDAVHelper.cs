@@ -5,7 +5,6 @@ using System.Text.Json;
 using System.Xml.Linq;
 using MeltaRo;
 using SQLite;
-using WebDav;
 
 namespace SubTotal;
 

@@ -1,4 +1,4 @@
-using WebDav;
+using MeltaRo;
 
 namespace SubTotal;
 

@@ -1,0 +1,160 @@
+using MeltaRo;
+
+namespace SubTotal;
+
+/// <summary>
+/// Typed access to the app's settings, stored in the default shared preferences through
+/// SettingsHelper.
+/// </summary>
+static class Settings
+{
+    /// <summary>
+    /// Stamps the installation date on the first start; later starts keep the stored date.
+    /// </summary>
+    public static void Init()
+    {
+        SettingsHelper.CheckSetting(InstallationDateHelper.Key, DateTimeOffset.UtcNow);
+    }
+
+    public static DateTimeOffset InstallationDate
+    {
+        get => SettingsHelper.GetSetting<DateTimeOffset>(InstallationDateHelper.Key);
+        set => SettingsHelper.SetSetting(InstallationDateHelper.Key, value);
+    }
+
+    public static bool IsProVersion
+    {
+        get => SettingsHelper.GetSetting<bool>(Tools.ProVersionSettingsKey);
+        set => SettingsHelper.SetSetting(Tools.ProVersionSettingsKey, value);
+    }
+
+    public static int StartupCount
+    {
+        get => SettingsHelper.GetSetting<int>("startupCount");
+        set => SettingsHelper.SetSetting("startupCount", value);
+    }
+
+    public static ListGrouping ListGrouping
+    {
+        get => (ListGrouping)SettingsHelper.GetSetting<int>("listGrouping");
+        set
+        {
+            SettingsHelper.SetSetting("listGrouping", (int)value);
+            ListManager.ReloadList();
+        }
+    }
+
+    /// <summary>
+    /// Index into A4, Letter, Legal.
+    /// </summary>
+    public static int PaperSize
+    {
+        get => SettingsHelper.GetSetting<int>("paperSize");
+        set => SettingsHelper.SetSetting("paperSize", value);
+    }
+
+    /// <summary>
+    /// 0 shows the currency symbol, 1 the ISO code.
+    /// </summary>
+    public static int CurrencyFormat
+    {
+        get => SettingsHelper.GetSetting<int>("currencyFormat");
+        set => SettingsHelper.SetSetting("currencyFormat", value);
+    }
+
+    /// <summary>
+    /// 1 prints page numbers on the PDFs, 0 doesn't.
+    /// </summary>
+    public static int PageNumbering
+    {
+        get => SettingsHelper.GetSetting<int>("pageNumbering");
+        set => SettingsHelper.SetSetting("pageNumbering", value);
+    }
+
+    public static SyncMode SyncMode
+    {
+        get => (SyncMode)SettingsHelper.GetSetting<int>("syncMode");
+        set => SettingsHelper.SetSetting("syncMode", (int)value);
+    }
+
+    public static string CloudUser
+    {
+        get => SettingsHelper.GetSetting<string>("cloudUser");
+        set => SettingsHelper.SetSetting("cloudUser", value);
+    }
+
+    public static int ActiveCompanyId
+    {
+        get => SettingsHelper.GetSetting<int>("activeCompanyId");
+        set => SettingsHelper.SetSetting("activeCompanyId", value);
+    }
+
+    public static int LastStartupPromptId
+    {
+        get => SettingsHelper.GetSetting<int>("lastStartupPromptId");
+        set => SettingsHelper.SetSetting("lastStartupPromptId", value);
+    }
+
+    public static DateTimeOffset LastBackupPromptShown
+    {
+        get => SettingsHelper.GetSetting<DateTimeOffset>("lastBackupPromptShown");
+        set => SettingsHelper.SetSetting("lastBackupPromptShown", value);
+    }
+
+    public static DateTimeOffset LastBackgroundTaskExecution
+    {
+        get => SettingsHelper.GetSetting<DateTimeOffset>("lastBackgroundTaskExecution");
+        set => SettingsHelper.SetSetting("lastBackgroundTaskExecution", value);
+    }
+
+    /// <summary>
+    /// Shares its key with Tools.OpenReviewView.
+    /// </summary>
+    public static bool RatingGiven
+    {
+        get => SettingsHelper.GetSetting<bool>("rating_given");
+        set => SettingsHelper.SetSetting("rating_given", value);
+    }
+
+    public static bool ReviewPromptShown
+    {
+        get => SettingsHelper.GetSetting<bool>("reviewPromptShown");
+        set => SettingsHelper.SetSetting("reviewPromptShown", value);
+    }
+
+    public static bool UnaskedReviewPromptShown
+    {
+        get => SettingsHelper.GetSetting<bool>("unaskedReviewPromptShown");
+        set => SettingsHelper.SetSetting("unaskedReviewPromptShown", value);
+    }
+
+    public static bool CrossPlatformPromptShown
+    {
+        get => SettingsHelper.GetSetting<bool>("crossPlatformPromptShown");
+        set => SettingsHelper.SetSetting("crossPlatformPromptShown", value);
+    }
+
+    public static bool CrossPromoLinkClicked
+    {
+        get => SettingsHelper.GetSetting<bool>("crossPromoLinkClicked");
+        set => SettingsHelper.SetSetting("crossPromoLinkClicked", value);
+    }
+
+    public static bool MoreAppsShown
+    {
+        get => SettingsHelper.GetSetting<bool>("moreAppsShown");
+        set => SettingsHelper.SetSetting("moreAppsShown", value);
+    }
+
+    // Local and remote modification times of the last sync, one pair per provider.
+    public static DateTimeOffset SyncedTimestamp_WebDav { get => SettingsHelper.GetSetting<DateTimeOffset>("syncedTimestamp_WebDav"); set => SettingsHelper.SetSetting("syncedTimestamp_WebDav", value); }
+    public static DateTimeOffset SyncedTimestampCloud_WebDav { get => SettingsHelper.GetSetting<DateTimeOffset>("syncedTimestampCloud_WebDav"); set => SettingsHelper.SetSetting("syncedTimestampCloud_WebDav", value); }
+    public static DateTimeOffset SyncedTimestamp_Dropbox { get => SettingsHelper.GetSetting<DateTimeOffset>("syncedTimestamp_Dropbox"); set => SettingsHelper.SetSetting("syncedTimestamp_Dropbox", value); }
+    public static DateTimeOffset SyncedTimestampCloud_Dropbox { get => SettingsHelper.GetSetting<DateTimeOffset>("syncedTimestampCloud_Dropbox"); set => SettingsHelper.SetSetting("syncedTimestampCloud_Dropbox", value); }
+    public static DateTimeOffset SyncedTimestamp_GoogleDrive { get => SettingsHelper.GetSetting<DateTimeOffset>("syncedTimestamp_GoogleDrive"); set => SettingsHelper.SetSetting("syncedTimestamp_GoogleDrive", value); }
+    public static DateTimeOffset SyncedTimestampCloud_GoogleDrive { get => SettingsHelper.GetSetting<DateTimeOffset>("syncedTimestampCloud_GoogleDrive"); set => SettingsHelper.SetSetting("syncedTimestampCloud_GoogleDrive", value); }
+    public static DateTimeOffset SyncedTimestamp_OneDrive { get => SettingsHelper.GetSetting<DateTimeOffset>("syncedTimestamp_OneDrive"); set => SettingsHelper.SetSetting("syncedTimestamp_OneDrive", value); }
+    public static DateTimeOffset SyncedTimestampCloud_OneDrive { get => SettingsHelper.GetSetting<DateTimeOffset>("syncedTimestampCloud_OneDrive"); set => SettingsHelper.SetSetting("syncedTimestampCloud_OneDrive", value); }
+    public static DateTimeOffset SyncedTimestamp_iCloud { get => SettingsHelper.GetSetting<DateTimeOffset>("syncedTimestamp_iCloud"); set => SettingsHelper.SetSetting("syncedTimestamp_iCloud", value); }
+    public static DateTimeOffset SyncedTimestampCloud_iCloud { get => SettingsHelper.GetSetting<DateTimeOffset>("syncedTimestampCloud_iCloud"); set => SettingsHelper.SetSetting("syncedTimestampCloud_iCloud", value); }
+}
