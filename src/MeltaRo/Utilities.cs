@@ -186,16 +186,19 @@ static class UnifiedAuth
 			"&topic=sync");
 	}
 
-	public static string LastWebDAVUrl = "";
-	public static string LastWebDAVUserName = "";
-	public static string LastWebDAVPassword = "";
-
+	/// <summary>
+	/// Remembers the credentials in <see cref="WebDAV"/>, which the credentials dialog fills in.
+	/// </summary>
 	public static void SetLastWebDAVCredentials(WebDavCredentials c) {
-		LastWebDAVUrl = c.URL;
-		LastWebDAVUserName = c.Username;
-		LastWebDAVPassword = c.Password;
+		WebDAV.LastWebDAVUrl = c.URL;
+		WebDAV.LastWebDAVUserName = c.Username;
+		WebDAV.LastWebDAVPassword = c.Password;
 	}
 
+	/// <summary>
+	/// Asks the user for the WebDAV server's URL, user name and password (WebDAVDialog). Null when
+	/// the user cancels, or when no activity is there to show the dialog.
+	/// </summary>
 	static public async Task<WebDavCredentials?> GetWebDAVCredentials(CancellationToken cancelToken) {
 		var tcs = new TaskCompletionSource<WebDavCredentials?>();
 		cancelToken.ThrowIfCancellationRequested();

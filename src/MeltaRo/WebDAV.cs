@@ -1,10 +1,9 @@
-using Android.App;
-using Android.Content;
-
 namespace MeltaRo;
 
 /// <summary>
-/// Class to manage WebDAV credentials and settings, including storing recently used cloud services and related credentials.
+/// The WebDAV credentials used last (URL, user name, password), kept while the app runs so the
+/// credentials dialog (WebDAVDialog) opens with them filled in, e.g. after a wrong password.
+/// UnifiedAuth.SetLastWebDAVCredentials sets them.
 /// </summary>
 public static class WebDAV
 {

@@ -63,17 +63,20 @@ namespace MeltaRo
 			};
 			TextInputEditText urlBox = new TextInputEditText(urlTextLayout.Context)
 			{
-				Text = UnifiedAuth.LastWebDAVUrl,
+				Id = Resource.Id.webdav_url,
+				Text = WebDAV.LastWebDAVUrl,
 				InputType = InputTypes.ClassText | InputTypes.TextVariationUri
 			};
 			TextInputEditText usernameBox = new TextInputEditText(usernameTextLayout.Context)
 			{
-				Text = UnifiedAuth.LastWebDAVUserName,
+				Id = Resource.Id.webdav_username,
+				Text = WebDAV.LastWebDAVUserName,
 				InputType = InputTypes.ClassText
 			};
 			TextInputEditText passwordBox = new TextInputEditText(passwordTextLayout.Context)
 			{
-				Text = UnifiedAuth.LastWebDAVPassword,
+				Id = Resource.Id.webdav_password,
+				Text = WebDAV.LastWebDAVPassword,
 				InputType = InputTypes.ClassText,
 				TransformationMethod = PasswordTransformationMethod.Instance
 			};

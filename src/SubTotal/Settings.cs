@@ -146,6 +146,16 @@ static class Settings
         set => SettingsHelper.SetSetting("moreAppsShown", value);
     }
 
+    /// <summary>
+    /// The NTP server ("host" or "host:port") that SyncManager.GetTimeDifference asks for network
+    /// time; empty turns the lookup off (the difference stays zero).
+    /// </summary>
+    public static string NtpServer
+    {
+        get => SettingsHelper.GetSetting<string>("ntpServer") ?? "pool.ntp.org";
+        set => SettingsHelper.SetSetting("ntpServer", value);
+    }
+
     // Local and remote modification times of the last sync, one pair per provider.
     public static DateTimeOffset SyncedTimestamp_WebDav { get => SettingsHelper.GetSetting<DateTimeOffset>("syncedTimestamp_WebDav"); set => SettingsHelper.SetSetting("syncedTimestamp_WebDav", value); }
     public static DateTimeOffset SyncedTimestampCloud_WebDav { get => SettingsHelper.GetSetting<DateTimeOffset>("syncedTimestampCloud_WebDav"); set => SettingsHelper.SetSetting("syncedTimestampCloud_WebDav", value); }

@@ -65,7 +65,35 @@ internal sealed class SyncException<T> : Exception where T : ICloudSyncError
 	}
 
 	/// <summary>
-	/// Gets the cloud specific error message, which is useful for presentation to the user.
+	/// Gets the cloud specific error message, which is useful for presentation to the user; an
+	/// error body that parsed to nothing falls back to the generic exception message.
 	/// </summary>
-	public override string Message => Error!.Message;
+	public override string Message => Error?.Message ?? base.Message;
+}
+
+/// <summary>
+/// Thrown by WebDAVHelper when the WebDAV server answers a request with a status other than 2xx.
+/// <see cref="Exception.HResult"/> holds that HTTP status code (e.g. 401), which the error dialog
+/// names.
+/// </summary>
+internal sealed class SyncWebDavException : Exception
+{
+	public SyncWebDavException(string message, int statusCode) : base(message)
+	{
+		HResult = statusCode;
+	}
+
+	/// <summary>
+	/// The HTTP status code the server answered with.
+	/// </summary>
+	public int StatusCode => HResult;
+}
+
+/// <summary>
+/// The user declined or closed a sign-in; the providers turn sync off instead of reporting an
+/// error.
+/// </summary>
+internal sealed class SyncUserCancelException : Exception
+{
+	public SyncUserCancelException() : base("The sign-in was cancelled.") { }
 }

@@ -90,7 +90,7 @@ static class WebDAVHelper
 			{
 				// If the local database is newer than the synced timestamp, check if the remote database has been modified too
 				// If the remote database has been modified since the last sync, switch to merge mode and first download, then upload the merged database
-				if (!merge && syncStat.RemoteFile is not null && (syncStat.RemoteModified.Value - Settings.SyncedTimestampCloud_WebDav).Duration() > TimeSpan.FromSeconds(2))
+				if (!merge && syncStat.RemoteFile is not null && syncStat.RemoteModified is { } remoteModified && (remoteModified - Settings.SyncedTimestampCloud_WebDav).Duration() > TimeSpan.FromSeconds(2))
 				{
 					// The forced Download action skips the upload branch on re-entry.
 					return await Sync(feedbackHost, SyncAction.Download, true, syncStat);
@@ -237,15 +237,15 @@ static class WebDAVHelper
 		// Get remote modified date
 		var remoteModifiedProp = remoteFile?.Properties?.FirstOrDefault(x => x.Name.LocalName == ModifiedDateCustomProperty && x.Name.NamespaceName == "ST:");
 		DateTimeOffset? remoteModified;
-		if (remoteModifiedProp is not null)
+		if (remoteModifiedProp is not null && DateTimeOffset.TryParseExact(remoteModifiedProp.Value, ModifiedDateTimeFormat, CultureInfo.InvariantCulture, DateTimeStyles.None, out var tmpModified))
 		{
 			// To get the last timestamp, we get it via the custom property
-			DateTimeOffset.TryParseExact(remoteModifiedProp.Value, ModifiedDateTimeFormat, CultureInfo.InvariantCulture, DateTimeStyles.None, out var tmpModified);
 			remoteModified = tmpModified;
 		}
 		else
 		{
-			// If that fails, we use the last modified date property from the remote file
+			// Without the custom property (or with one that does not parse), we use the last
+			// modified date property from the remote file
 			remoteModified = remoteFile?.LastModifiedDate;
 		}
 

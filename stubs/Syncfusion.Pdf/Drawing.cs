@@ -40,10 +40,6 @@ namespace Syncfusion.Drawing
 			Height = height;
 		}
 
-		public RectangleF( PointF location, SizeF size ) : this( location.X, location.Y, size.Width, size.Height )
-		{
-		}
-
 		public float X { get; set; }
 		public float Y { get; set; }
 		public float Width { get; set; }
@@ -51,10 +47,7 @@ namespace Syncfusion.Drawing
 
 		public float Left => X;
 		public float Top => Y;
-		public float Right => X + Width;
 		public float Bottom => Y + Height;
-		public PointF Location => new PointF( X, Y );
-		public SizeF Size => new SizeF( Width, Height );
 
 		public override string ToString() => $"{{X={X}, Y={Y}, Width={Width}, Height={Height}}}";
 	}

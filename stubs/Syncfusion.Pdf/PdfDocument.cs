@@ -16,7 +16,7 @@ namespace Syncfusion.Pdf
 			Pages = new PdfPageCollection( this );
 		}
 
-		public PdfPageSettings PageSettings { get; set; } = new PdfPageSettings();
+		public PdfPageSettings PageSettings { get; } = new PdfPageSettings();
 
 		public PdfPageCollection Pages { get; }
 
@@ -40,11 +40,9 @@ namespace Syncfusion.Pdf
 		public SizeF Size { get; set; } = PdfPageSize.A4;
 
 		/// <summary>Defaults to 40 points on each side.</summary>
-		public PdfMargins Margins { get; set; } = new PdfMargins();
+		public PdfMargins Margins { get; } = new PdfMargins();
 
 		public float Width => Size.Width;
-
-		public float Height => Size.Height;
 
 		public void SetMargins( float margin )
 		{
@@ -100,14 +98,14 @@ namespace Syncfusion.Pdf
 			Document = document;
 			Size = size;
 			Margins = margins;
-			Graphics = new PdfGraphics( GetClientSize(), this );
+			Graphics = new PdfGraphics( GetClientSize() );
 		}
 
 		internal PdfDocument Document { get; }
 
 		internal PdfMargins Margins { get; }
 
-		public SizeF Size { get; }
+		internal SizeF Size { get; }
 
 		public PdfGraphics Graphics { get; }
 
@@ -120,7 +118,7 @@ namespace Syncfusion.Pdf
 		public PdfTemplate CreateTemplate()
 		{
 			var template = new PdfTemplate( Size.Width, Size.Height );
-			template.Graphics.Add( new GroupOp( Graphics, Margins.Left, Margins.Top, null ) );
+			template.Graphics.Add( new GroupOp( Graphics.Ops, Margins.Left, Margins.Top, null ) );
 			return template;
 		}
 

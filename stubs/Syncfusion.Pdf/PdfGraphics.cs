@@ -12,17 +12,13 @@ namespace Syncfusion.Pdf.Graphics
 	{
 		private readonly List<GraphicsOp> ops = new List<GraphicsOp>();
 
-		internal PdfGraphics( SizeF size, PdfPage page )
+		internal PdfGraphics( SizeF size )
 		{
 			Size = size;
-			Page = page;
 		}
 
 		/// <summary>The size of the area drawn into (the client area of a page, the template's size).</summary>
-		public SizeF Size { get; }
-
-		/// <summary>The page this draws on, or null for a template.</summary>
-		internal PdfPage Page { get; }
+		internal SizeF Size { get; }
 
 		internal IReadOnlyList<GraphicsOp> Ops => ops;
 
@@ -39,6 +35,11 @@ namespace Syncfusion.Pdf.Graphics
 		/// direction open.
 		/// </summary>
 		public void DrawString( string s, PdfFont font, PdfBrush brush, RectangleF layoutRectangle, PdfStringFormat format )
+		{
+			StringOps( s, font, brush, layoutRectangle, format ).ForEach( Add );
+		}
+
+		internal static List<GraphicsOp> StringOps( string s, PdfFont font, PdfBrush brush, RectangleF layoutRectangle, PdfStringFormat format )
 		{
 			if( font == null )
 				throw new ArgumentNullException( nameof( font ) );
@@ -57,10 +58,7 @@ namespace Syncfusion.Pdf.Graphics
 
 			var lineOps = block.CreateOps( brush, layoutRectangle.X, layoutRectangle.Width, top, 0, block.Lines.Count );
 			bool clip = !format.NoClip && layoutRectangle.Width > 0 && layoutRectangle.Height > 0;
-			if( clip )
-				Add( new GroupOp( lineOps, 0, 0, layoutRectangle ) );
-			else
-				lineOps.ForEach( Add );
+			return clip ? new List<GraphicsOp> { new GroupOp( lineOps, 0, 0, layoutRectangle ) } : lineOps;
 		}
 
 		public void DrawLine( PdfPen pen, PointF point1, PointF point2 )
@@ -121,11 +119,11 @@ namespace Syncfusion.Pdf.Graphics
 		/// <summary>No colour: what is drawn with it does not show.</summary>
 		public static PdfColor Empty => default;
 
-		public byte R { get; }
-		public byte G { get; }
-		public byte B { get; }
+		internal byte R { get; }
+		internal byte G { get; }
+		internal byte B { get; }
 
-		public bool IsEmpty => !notEmpty;
+		internal bool IsEmpty => !notEmpty;
 
 		internal XColor ToXColor() => XColor.FromArgb( R, G, B );
 
@@ -144,7 +142,7 @@ namespace Syncfusion.Pdf.Graphics
 			Color = color;
 		}
 
-		public PdfColor Color { get; }
+		internal PdfColor Color { get; }
 
 		internal override XBrush ToXBrush() => Color.IsEmpty ? null : new XSolidBrush( Color.ToXColor() );
 	}
@@ -170,7 +168,7 @@ namespace Syncfusion.Pdf.Graphics
 		{
 		}
 
-		public PdfColor Color { get; set; }
+		internal PdfColor Color { get; set; }
 
 		public float Width { get; set; }
 
@@ -197,7 +195,7 @@ namespace Syncfusion.Pdf.Graphics
 	{
 		public PdfTemplate( float width, float height )
 		{
-			Graphics = new PdfGraphics( new SizeF( width, height ), null );
+			Graphics = new PdfGraphics( new SizeF( width, height ) );
 		}
 
 		public PdfGraphics Graphics { get; }
@@ -211,7 +209,7 @@ namespace Syncfusion.Pdf.Graphics
 
 		public void Draw( PdfGraphics graphics, PointF location )
 		{
-			graphics.Add( new GroupOp( Graphics, location.X, location.Y, GetBounds() ) );
+			graphics.Add( new GroupOp( Graphics.Ops, location.X, location.Y, GetBounds() ) );
 		}
 	}
 

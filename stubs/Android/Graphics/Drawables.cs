@@ -13,6 +13,12 @@ namespace Android.Graphics.Drawables
 		public virtual void Draw(Canvas canvas) { }
 	}
 
+	public class BitmapDrawable(Android.Content.Res.Resources res, Bitmap bitmap) : Drawable
+	{
+		public override int IntrinsicWidth => bitmap.Width;
+		public override int IntrinsicHeight => bitmap.Height;
+	}
+
 	public enum GradientType { LinearGradient, RadialGradient, SweepGradient }
 
 	public enum ShapeType { Rectangle, Oval, Line, Ring }

@@ -123,5 +123,12 @@ namespace Android.Graphics
 
 		public static Typeface Default { get; } = new("sans-serif");
 		public static Typeface DefaultBold { get; } = new("sans-serif bold");
+
+		/// <summary>A font file from the assets; a missing file throws.</summary>
+		public static Typeface CreateFromAsset(Android.Content.Res.AssetManager mgr, string path)
+		{
+			mgr.Open(path).Dispose();
+			return new(path);
+		}
 	}
 }

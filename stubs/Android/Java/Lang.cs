@@ -9,7 +9,10 @@ namespace Java.Lang
 		Class(Type type) => Type = type;
 
 		/// <summary>The .NET type behind this class.</summary>
-		public Type Type { get; }
+		internal Type Type { get; }
+
+		/// <summary>The class name: here the full name of the .NET type.</summary>
+		public string Name => Type.FullName;
 
 		public static Class FromType(Type type) => new(type);
 

@@ -1,4 +1,4 @@
-// Stand-in of the Android platform: android.text types (spannable text, input types, text-change event data), android.text.style spans and android.text.method singletons.
+// Stand-in of the Android platform: android.text types (spannable text, input types, text-change event data), android.text.style spans, android.text.method singletons and android.text.format.DateFormat.
 using System.Text;
 
 namespace Android.Text
@@ -80,5 +80,15 @@ namespace Android.Text.Method
 	{
 		PasswordTransformationMethod() { }
 		public static PasswordTransformationMethod Instance { get; } = new();
+	}
+}
+
+namespace Android.Text.Format
+{
+	public static class DateFormat
+	{
+		/// <summary>The device's clock setting: here, whether the current culture's short time has no AM/PM.</summary>
+		public static bool Is24HourFormat(Android.Content.Context context) =>
+			!System.Globalization.CultureInfo.CurrentCulture.DateTimeFormat.ShortTimePattern.Contains('t');
 	}
 }

@@ -1,0 +1,70 @@
+// Stand-in of the Android platform: android.app.job; the scheduler keeps the scheduled jobs for the device's `jobs` command to run.
+using Android.Content;
+
+namespace Android.App.Job
+{
+	public enum NetworkType { Any = 1 }
+
+	public class JobInfo : Java.Lang.Object
+	{
+		JobInfo(Builder builder)
+		{
+			Id = builder.JobId;
+			Service = builder.JobService;
+			IntervalMillis = builder.Interval;
+			IsPersisted = builder.Persisted;
+		}
+
+		public int Id { get; }
+		public ComponentName Service { get; }
+		public long IntervalMillis { get; }
+		public bool IsPersisted { get; }
+
+		public class Builder(int jobId, ComponentName jobService) : Java.Lang.Object
+		{
+			internal readonly int JobId = jobId;
+			internal readonly ComponentName JobService = jobService;
+			internal long Interval;
+			internal bool Persisted;
+
+			public Builder SetPeriodic(long intervalMillis) { Interval = intervalMillis; return this; }
+			public Builder SetRequiredNetworkType(NetworkType networkType) => this;
+			public Builder SetPersisted(bool isPersisted) { Persisted = isPersisted; return this; }
+			public JobInfo Build() => new(this);
+		}
+	}
+
+	/// <summary>Keeps the scheduled jobs; scheduling a job id again replaces the job.</summary>
+	public class JobScheduler : Java.Lang.Object
+	{
+		public const int ResultSuccess = 1;
+
+		readonly List<JobInfo> jobs = [];
+
+		internal JobScheduler() { }
+
+		public IList<JobInfo> AllPendingJobs { get { lock (jobs) return jobs.ToList(); } }
+
+		public int Schedule(JobInfo job)
+		{
+			lock (jobs) {
+				jobs.RemoveAll(j => j.Id == job.Id);
+				jobs.Add(job);
+			}
+			return ResultSuccess;
+		}
+	}
+
+	public class JobParameters : Java.Lang.Object
+	{
+		readonly TaskCompletionSource<bool> finished = new(TaskCreationOptions.RunContinuationsAsynchronously);
+
+		internal JobParameters(int jobId) => JobId = jobId;
+
+		public int JobId { get; }
+
+		/// <summary>Completes when the service calls JobFinished, with its wish to reschedule.</summary>
+		internal Task<bool> Finished => finished.Task;
+		internal void Finish(bool wantsReschedule) => finished.TrySetResult(wantsReschedule);
+	}
+}
