@@ -257,7 +257,7 @@ namespace MeltaRo
       /// </summary>
       public static void CheckVoidedIap(string sku, Action voidCallback)
       {
-         Forget(Task.Run(async () =>
+         Tools.Forget(Task.Run(async () =>
          {
             if (GumroadHelper.Product_Id != null && SettingsHelper.GetSetting<string>("licenseKey") != null)
             {

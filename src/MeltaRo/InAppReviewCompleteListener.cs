@@ -1,5 +1,6 @@
 using Android.App;
-using Android.Gms.Tasks;
+using Xamarin.Google.Android.Play.Core.Tasks;
+using Task = Xamarin.Google.Android.Play.Core.Tasks.Task;
 using Xamarin.Google.Android.Play.Core.Review;
 
 namespace MeltaRo;
@@ -17,5 +18,13 @@ internal sealed class InAppReviewCompleteListener(IReviewManager reviewManager, 
 	/// </summary>
 	private readonly IReviewManager reviewManager = reviewManager;
 	private readonly Activity activity = activity;
+
+	public void OnComplete(Task task)
+	{
+		if (task.IsSuccessful) reviewManager.LaunchReviewFlow(activity, (ReviewInfo)task.GetResult(Java.Lang.Class.FromType(typeof(ReviewInfo))));
+		// Marked as shown whether or not the request succeeded, so the in-app flow is tried only
+		// once.
+		Settings.UnaskedReviewPromptShown = true;
+	}
 
 }

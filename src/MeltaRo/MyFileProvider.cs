@@ -1,6 +1,8 @@
 using Android.App;
 using Android.Content;
 using Android.Net;
+using Uri = Android.Net.Uri;
+using File = Java.IO.File;
 
 using AndroidX.Core.Content;
 

@@ -12,4 +12,6 @@ internal class OnClickListener(Action? handler) : Java.Lang.Object, View.IOnClic
 	/// This may be null, so a click can happen with no action attached.
 	/// </summary>
 	private readonly Action? handler = handler;
+
+	public void OnClick(View v) => handler?.Invoke();
 }

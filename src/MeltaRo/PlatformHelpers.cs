@@ -39,7 +39,7 @@ static class AppInfo
 	public static string VersionString => Application.Context.PackageManager!.GetPackageInfo(Application.Context.PackageName!, 0)!.VersionName!;
 
 	public static void ShowSettingsUI(string packageName) =>
-		Application.Context.StartActivity(new Intent(Android.Provider.Settings.ActionApplicationDetailsSettings)
+		Application.Context.StartActivity(new Intent("android.settings.APPLICATION_DETAILS_SETTINGS")
 			.SetData(Android.Net.Uri.Parse("package:" + packageName))
 			.SetFlags(ActivityFlags.NewTask));
 }

@@ -33,6 +33,7 @@ using System.Collections;
 using Android.Text.Format;
 using Color = Android.Graphics.Color;
 using Uri = Android.Net.Uri;
+using Activity = Android.App.Activity;
 using Path = System.IO.Path;
 using AlertDialog = AndroidX.AppCompat.App.AlertDialog;
 using DialogFragment = AndroidX.Fragment.App.DialogFragment;
@@ -121,7 +122,7 @@ namespace MeltaRo
 			Analytics.TrackEvent(log, properties?.ToDictionary(k => k.Key, v => v.Value.ToString()));
 		}
 
-		public static void LogException(Exception exception, Dictionary<string, object> properties = null)
+		public static void LogException(this Exception exception, Dictionary<string, object> properties = null)
 		{
 			Crashes.TrackError(exception, properties?.ToDictionary(k => k.Key, v => v.Value.ToString()));
 		}
@@ -165,7 +166,7 @@ namespace MeltaRo
 			ShowDialog(okText, GetString("Cancel"), body, heading, callback, null, null, true);
 		}
 
-		public static void ShowInfoDialog(string body, string heading, Action callback = null)
+		public static void ShowInfoDialog(string body, string heading = null, Action callback = null)
 		{
 			ShowDialog(GetString("Ok"), null, body, heading, callback);
 		}
@@ -182,7 +183,7 @@ namespace MeltaRo
 		/// <summary>
 		/// Each invalid file-name character becomes an underscore.
 		/// </summary>
-		public static string CleanFileName(string fileName) => InvalidFileNamechars.Aggregate(fileName, (current, c) => current.Replace(c, '_'));
+		public static string CleanFileName(this string fileName) => InvalidFileNamechars.Aggregate(fileName, (current, c) => current.Replace(c, '_'));
 
 		public static string TrimStart(this string input, string prefixToRemove)
 		{
@@ -583,7 +584,7 @@ namespace MeltaRo
 		public static DateTime FromAndroidMillis(this long millis) => DateTime.SpecifyKind(UnixEpoch.AddMilliseconds(millis), DateTimeKind.Unspecified);
 
 		public static float DpToPx(float dp) => dp * DisplayDensity;
-		public static int DpToPxRounded(float dp) => (int)Math.Round(DpToPx(dp));
+		public static int DpToPxRounded(this float dp) => (int)Math.Round(DpToPx(dp));
 		public static void SetMargins(this ViewGroup.MarginLayoutParams mlp, int margin) => mlp.SetMargins(margin, margin, margin, margin);
 		public static void SetMargins(this ViewGroup.MarginLayoutParams mlp, int horizontal, int vertical) => mlp.SetMargins(horizontal, vertical, horizontal, vertical);
 
@@ -711,7 +712,7 @@ namespace MeltaRo
 
 		public static bool IsShowingDialog(this FragmentActivity activity) => activity.SupportFragmentManager.Fragments.Any(x => x is DialogFragment);
 
-		public static void HandleCollectionChange(NotifyCollectionChangedEventArgs e, RecyclerView recyclerview) {
+		public static void HandleCollectionChange(this NotifyCollectionChangedEventArgs e, RecyclerView recyclerview) {
 			var adapter = recyclerview.GetAdapter();
 			// Each collection change maps to the matching adapter notification so that
 			// RecyclerView animates only the affected rows.

@@ -1,3 +1,4 @@
+using Android.Content;
 using MeltaRo;
 
 namespace SubTotal
@@ -7,5 +8,11 @@ namespace SubTotal
     /// </summary>
     internal sealed class CompaniesAdapter : NoFilterArrayAdapter
     {
+        /// <summary>
+        /// The stored profiles, then one entry that adds a new profile.
+        /// </summary>
+        public CompaniesAdapter(Context context) : base(context, App.MyCompanies.Select(x => x.Name).Append(Tools.GetString("AddCompany")).ToList())
+        {
+        }
     }
 }

@@ -1,3 +1,4 @@
+using Android.Content;
 using MeltaRo;
 
 namespace SubTotal
@@ -7,5 +8,11 @@ namespace SubTotal
     /// </summary>
     internal sealed class CurrenciesAdapter : NoFilterArrayAdapter
     {
+        /// <summary>
+        /// All currencies in the order of Currency.All, so a position indexes that list.
+        /// </summary>
+        public CurrenciesAdapter(Context context) : base(context, Currency.All.Select(x => x.Name + " (" + x.Symbol + ")").ToList())
+        {
+        }
     }
 }

@@ -19,7 +19,6 @@ using Google.Android.Material.Dialog;
 using Java.Lang;
 using MeltaRo;
 using Xamarin.Google.Android.Play.Core.Review;
-using Xamarin.Google.Android.Play.Core.Tasks;
 using Application = Android.App.Application;
 using AView = Android.Views.View;
 using Color = Android.Graphics.Color;
@@ -115,7 +114,7 @@ static class Helper
 		}
 	}
 
-	public static void AddInvoiceTypeFlyout(IMenu subMenu, Invoice? invoice)
+	public static void AddInvoiceTypeFlyout(IMenu subMenu, Invoice? invoice = null)
 	{
 		foreach (var invoiceType in DatabaseHelper.AllInvoiceTypes)
 		{
@@ -215,7 +214,7 @@ static class Helper
 		return dt.AddDays(-1 * diff).Date;
 	}
 
-	public static decimal Round(decimal value)
+	public static decimal Round(this decimal value)
 	{
 		return System.Math.Round(value, 2, MidpointRounding.AwayFromZero);
 	}
@@ -524,16 +523,5 @@ static class Helper
 	public static void ShowToast(string message, string heading = "", bool isError = false)
 	{
 		Tools.ShowToast(message);
-	}
-}
-
-sealed class InAppReviewCompleteListener(IReviewManager manager, Activity activity) : Java.Lang.Object, IOnCompleteListener
-{
-	public void OnComplete(Xamarin.Google.Android.Play.Core.Tasks.Task task)
-	{
-		if (task.IsSuccessful) manager.LaunchReviewFlow(activity, (Xamarin.Google.Android.Play.Core.Review.ReviewInfo)task.GetResult(Class.FromType(typeof(Xamarin.Google.Android.Play.Core.Review.ReviewInfo))));
-		// Marked as shown whether or not the request succeeded, so the in-app flow is tried only
-		// once.
-		Settings.UnaskedReviewPromptShown = true;
 	}
 }

@@ -120,7 +120,7 @@ internal sealed class InvoiceTypeActivity : AppCompatActivity, IOnColorSelectedL
 
         // -1 means no id was passed. An id not found among the stored types also falls through to
         // a new template below.
-        var typeId = Intent.GetIntExtra(nameof(typeId), -1);
+        var typeId = Intent.GetIntExtra("typeId", -1);
         if (typeId != -1) invoiceType = DatabaseHelper.AllInvoiceTypes.FirstOrDefault(x => x.InvoiceTypeId == typeId);
 
         invoiceType ??= InvoiceType.CreateNew();

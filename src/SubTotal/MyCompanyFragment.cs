@@ -112,7 +112,7 @@ sealed class MyCompanyFragment : AndroidX.Fragment.App.Fragment, IOnColorSelecte
         colorPicker.Text = Tools.ToHex(ColorConverters.FromHex(Company.Color));
         colorPicker.Click += (s, e) =>
         {
-            var dialog = ColorDialog.NewInstance(Company.Color);
+            var dialog = ColorDialog.NewInstance(Company.Color, Resource.String.accent_color);
             dialog.SetOnColorSelectedListener(this);
             dialog.ShowAllowStateLoss(Activity.SupportFragmentManager, "color");
         };

@@ -578,7 +578,7 @@ namespace SubTotal
 				row.Cells[0].Value = totalLine.Title;
 				row.Cells[1].Value = totalLine.Value_Formatted;
 
-				if( totalLine.Type == InvoiceTotalLine.LineType.Total )
+				if( totalLine.Type == InvoiceTotalLineType.GrandTotal )
 				{
 					row.Style.Font = regularBoldFont;
 				}
@@ -827,7 +827,7 @@ namespace SubTotal
 				row.Cells[0].Style.Font = regularBoldFont;
 				row.Cells[0].Style.TextBrush = accentColorBrush;
 
-				if( totalLine.Type == InvoiceTotalLine.LineType.Total )
+				if( totalLine.Type == InvoiceTotalLineType.GrandTotal )
 				{
 					row.Cells[2].Style.Font = regularBoldFont;
 				}
@@ -1072,7 +1072,7 @@ namespace SubTotal
 				row.Cells[0].Value = totalLine.Title;
 				row.Cells[2].Value = totalLine.Value_Formatted;
 
-				if( totalLine.Type == InvoiceTotalLine.LineType.Total )
+				if( totalLine.Type == InvoiceTotalLineType.GrandTotal )
 				{
 					row.Style.Font = regularBoldFont;
 				}
@@ -1236,7 +1236,7 @@ namespace SubTotal
 				row.Cells[0].Value = totalLine.Title;
 				row.Cells[1].Value = totalLine.Value_Formatted;
 
-				if( totalLine.Type == InvoiceTotalLine.LineType.Total )
+				if( totalLine.Type == InvoiceTotalLineType.GrandTotal )
 				{
 					row.Style.Font = regularBoldFont;
 				}

@@ -168,3 +168,11 @@ static class Settings
     public static DateTimeOffset SyncedTimestamp_iCloud { get => SettingsHelper.GetSetting<DateTimeOffset>("syncedTimestamp_iCloud"); set => SettingsHelper.SetSetting("syncedTimestamp_iCloud", value); }
     public static DateTimeOffset SyncedTimestampCloud_iCloud { get => SettingsHelper.GetSetting<DateTimeOffset>("syncedTimestampCloud_iCloud"); set => SettingsHelper.SetSetting("syncedTimestampCloud_iCloud", value); }
 }
+
+/// <summary>
+/// Values of Settings.PageNumbering.
+/// </summary>
+static class PageNumbering
+{
+    public const int Plain = 1;
+}

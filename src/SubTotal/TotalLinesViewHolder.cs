@@ -24,6 +24,6 @@ sealed class TotalLinesViewHolder : RecyclerView.ViewHolder
 		value.Text = totalLine.Value_Formatted;
 		// Both views are always set, so a recycled header row doesn't keep bold text when rebound
 		// to a normal line.
-		value.Typeface = title.Typeface = (totalLine.Type == InvoiceTotalLineType.Header ? Android.Graphics.Typeface.DefaultBold : Android.Graphics.Typeface.Default)!;
+		value.Typeface = title.Typeface = (totalLine.Type == InvoiceTotalLineType.GrandTotal ? Android.Graphics.Typeface.DefaultBold : Android.Graphics.Typeface.Default)!;
 	}
 }

@@ -135,7 +135,7 @@ namespace AndroidX.Activity.Result.Contract
 				new Intent(Intent.ActionGetContent).AddCategory(Intent.CategoryOpenable).SetType((string)input);
 
 			public override Java.Lang.Object ParseResult(int resultCode, Intent intent) =>
-				resultCode == (int)Result.Ok ? intent?.Data : null;
+				resultCode == (int)Android.App.Result.Ok ? intent?.Data : null;
 		}
 
 		public class StartActivityForResult : ActivityResultContract

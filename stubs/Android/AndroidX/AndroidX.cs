@@ -1,4 +1,4 @@
-// Stand-in of the Android platform: AndroidX core helpers (insets, colour arithmetic, pair), ViewPager2, CoordinatorLayout, the lifecycle namespace, plus android.graphics.Insets.
+// Stand-in of the Android platform: AndroidX core helpers (insets, colour arithmetic, pair, BundleCompat with android.os.IBinder), ViewPager2, CoordinatorLayout, the lifecycle namespace, plus android.graphics.Insets.
 using Android.Content;
 using Android.Views;
 
@@ -44,6 +44,22 @@ namespace AndroidX.Core.Util
 	{
 		public Java.Lang.Object First { get; } = first;
 		public Java.Lang.Object Second { get; } = second;
+	}
+}
+
+namespace Android.OS
+{
+	// Only as the parameter type of BundleCompat.PutBinder.
+	public interface IBinder
+	{
+	}
+}
+
+namespace AndroidX.Core.OS
+{
+	public static class BundleCompat
+	{
+		public static void PutBinder(Android.OS.Bundle bundle, string key, Android.OS.IBinder binder) => bundle.Map[key] = binder;
 	}
 }
 

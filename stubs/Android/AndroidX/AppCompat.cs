@@ -15,8 +15,12 @@ namespace AndroidX.AppCompat.App
 		public void SetSupportActionBar(AndroidX.AppCompat.Widget.Toolbar toolbar)
 		{
 			SupportToolbar = toolbar;
-			if (toolbar != null)
-				toolbar.ActionBarOf = this;
+			if (toolbar == null)
+				return;
+			toolbar.ActionBarOf = this;
+			// The action bar shows the activity's label, as on Android.
+			var label = (Attribute.GetCustomAttribute(GetType(), typeof(Android.App.ActivityAttribute)) as Android.App.ActivityAttribute)?.Label;
+			toolbar.Title ??= label != null ? Device.Current.Resources.ResolveText(label, Resources.Locale) : ApplicationInfo.LoadLabel(PackageManager);
 		}
 	}
 
@@ -29,7 +33,17 @@ namespace AndroidX.AppCompat.App
 		public static int DefaultNightMode { get; set; } = ModeNightFollowSystem;
 	}
 
-	public class AlertDialog : Android.App.Dialog
+	public class AppCompatDialog : Android.App.Dialog
+	{
+		public AppCompatDialog(Context context) : base(context) { }
+	}
+
+	public class AppCompatDialogFragment : AndroidX.Fragment.App.DialogFragment
+	{
+		public override Android.App.Dialog OnCreateDialog(Android.OS.Bundle savedInstanceState) => new AppCompatDialog(RequireContext());
+	}
+
+	public class AlertDialog : AppCompatDialog
 	{
 		internal sealed class Choice
 		{

@@ -180,6 +180,7 @@ namespace AndroidX.Fragment.App
 			if (Dialog == null)
 				return;
 			Dialog.SetCancelable(cancelable);
+			Dialog.Owner = this;
 			Dialog.Dismissed = () => OnDismiss(Dialog);
 			Dialog.CancelEvent += (s, e) => OnCancel(Dialog);
 			var view = OnCreateView(inflater, null, null);

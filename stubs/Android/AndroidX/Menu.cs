@@ -19,6 +19,9 @@ namespace AndroidX.AppCompat.View.Menu
 
 		public void SetOptionalIconsVisible(bool visible) { }
 
+		// An item of another menu shown here too (a toolbar sub-menu opened as a popup).
+		internal void Adopt(MenuItemImpl item) => items.Add(item);
+
 		public IMenuItem Add(int groupId, int itemId, int order, int titleRes) => Add(groupId, itemId, order, Context.GetString(titleRes));
 
 		public IMenuItem Add(int groupId, int itemId, int order, string title)

@@ -267,7 +267,7 @@ namespace AndroidX.Preference
 					if (list.CallChangeListener(value))
 						list.Value = value;
 				})
-				.SetNegativeButton(Android.Resource.String.Cancel, (EventHandler<DialogClickEventArgs>)null)
+				.SetNegativeButton(Device.Current.Resources.ResolveText("@android:string/cancel", null), (EventHandler<DialogClickEventArgs>)null)
 				.Show();
 		}
 	}

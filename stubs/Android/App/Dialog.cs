@@ -10,6 +10,7 @@ namespace Android.App
 		IDialogInterfaceOnDismissListener dismissListener;
 		// The DialogFragment that shows this dialog, told when it goes away.
 		internal Action Dismissed;
+		internal AndroidX.Fragment.App.DialogFragment Owner;
 		Window window;
 
 		public Dialog(Context context) : this(context, 0) { }

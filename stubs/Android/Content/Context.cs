@@ -24,6 +24,7 @@ namespace Android.Content
 		public abstract ContentResolver ContentResolver { get; }
 		public abstract AssetManager Assets { get; }
 		public abstract Context ApplicationContext { get; }
+		public ApplicationInfo ApplicationInfo => new();
 		public abstract void StartActivity(Intent intent);
 		public abstract Java.Lang.Object GetSystemService(string name);
 		public abstract Context CreateConfigurationContext(Configuration overrideConfiguration);
@@ -65,7 +66,7 @@ namespace Android.Content
 	public class ComponentName : Java.Lang.Object
 	{
 		public ComponentName(string pkg, string cls) { PackageName = pkg; ClassName = cls; }
-		public ComponentName(Context context, Java.Lang.Class cls) : this(context.PackageName, cls.Name) { }
+		public ComponentName(Context context, Java.Lang.Class cls) : this(context.PackageName, cls.Type.FullName) { Type = cls.Type; }
 		public ComponentName(Context context, Type type) : this(context.PackageName, type.FullName) { Type = type; }
 
 		public string PackageName { get; }

@@ -79,7 +79,7 @@ namespace Android.Content
 		public Intent PutExtra(string name, long value) { Ensure().PutLong(name, value); return this; }
 		public Intent PutExtra(string name, bool value) { Ensure().PutBoolean(name, value); return this; }
 		public Intent PutExtra(string name, string[] value) { Ensure().PutStringArray(name, value); return this; }
-		public Intent PutExtra(string name, IParcelable value) { Ensure().PutParcelable(name, value); return this; }
+		public Intent PutExtra(string name, Java.Lang.Object value) { Ensure().Map[name] = value; return this; }
 		public Intent PutExtras(Bundle extras) { Ensure().PutAll(extras); return this; }
 
 		public bool HasExtra(string name) => extras?.ContainsKey(name) == true;

@@ -40,6 +40,19 @@ namespace Android.Content.PM
 		public bool Exported { get; }
 	}
 
+	public class ApplicationInfo : Java.Lang.Object
+	{
+		internal ApplicationInfo() { }
+
+		/// <summary>The label from the manifest, else the [Application] attribute's.</summary>
+		public string LoadLabel(PackageManager pm)
+		{
+			var device = Device.Current;
+			return device.Resources.Label ?? device.App?.GetType().GetCustomAttributes(typeof(Android.App.ApplicationAttribute), false)
+				.Cast<Android.App.ApplicationAttribute>().Select(a => a.Label).FirstOrDefault(l => l != null);
+		}
+	}
+
 	public class InstallSourceInfo : Java.Lang.Object
 	{
 		public string InstallingPackageName => null;

@@ -19,6 +19,8 @@ namespace Android.Content.Res
 
 		public Configuration Configuration { get; }
 
+		public Android.Util.DisplayMetrics DisplayMetrics => new() { Density = Device.Current.Density };
+
 		// "de" for a German configuration, null for the default values.
 		internal string Locale => Configuration.Locale?.Culture.Name;
 		static ResourceTable Table => Device.Current.Resources;

@@ -12,7 +12,6 @@ internal sealed class AppContext : Context
 	static PackageManager packageManager;
 	static ContentResolver contentResolver;
 	static AssetManager assets;
-	static Android.OS.PowerManager power;
 
 	public AppContext(Device device, Configuration configuration)
 	{
@@ -39,10 +38,18 @@ internal sealed class AppContext : Context
 
 	public override void StartActivity(Intent intent) => device.Activities.Start(intent, null, -1, null);
 
-	public override Java.Lang.Object GetSystemService(string name) => name switch {
-		PowerService => power ??= new Android.OS.PowerManager(),
-		_ => null,
-	};
+	public override Java.Lang.Object GetSystemService(string name)
+	{
+		lock (device.Services) {
+			if (!device.Services.TryGetValue(name, out var service))
+				device.Services[name] = service = name switch {
+					PowerService => new Android.OS.PowerManager(),
+					JobSchedulerService => new Android.App.Job.JobScheduler(),
+					_ => null,
+				};
+			return service;
+		}
+	}
 
 	public override Context CreateConfigurationContext(Configuration overrideConfiguration) => new AppContext(device, overrideConfiguration);
 

@@ -10,6 +10,7 @@ public sealed partial class Device : IDisposable
 	readonly TextWriter output;
 	readonly object outputGate = new();
 	readonly Dictionary<string, PreferencesFile> preferences = new();
+	internal readonly Dictionary<string, Java.Lang.Object> Services = new();
 
 	/// <summary>The device the stand-in talks to (one app runs per process).</summary>
 	public static Device Current { get; private set; }
@@ -58,6 +59,8 @@ public sealed partial class Device : IDisposable
 	internal List<Dialog> Dialogs { get; } = new();
 	internal List<AndroidX.AppCompat.Widget.PopupMenu> Popups { get; } = new();
 	internal View Focused { get; private set; }
+	// The action of the last snackbar shown, for "tap snackbar".
+	internal Action Snackbar { get; set; }
 	int inflight;
 
 	/// <summary>The activity on top of the stack, null once the app has closed.</summary>

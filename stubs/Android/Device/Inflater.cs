@@ -235,6 +235,12 @@ internal static class Inflater
 				case "app:placeholderText" when view is TextInputLayout til:
 					til.PlaceholderText = Text(v);
 					break;
+				case "app:singleSelection" when view is MaterialButtonToggleGroup group:
+					group.SingleSelection = v == "true";
+					break;
+				case "app:selectionRequired" when view is MaterialButtonToggleGroup group:
+					group.SelectionRequired = v == "true";
+					break;
 				case "app:checkedButton" when view is MaterialButtonToggleGroup group:
 					group.InitialCheck = Table.ResolveReference(v);
 					break;

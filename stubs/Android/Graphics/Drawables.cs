@@ -13,8 +13,10 @@ namespace Android.Graphics.Drawables
 		public virtual void Draw(Canvas canvas) { }
 	}
 
-	public class BitmapDrawable(Android.Content.Res.Resources res, Bitmap bitmap) : Drawable
+	public class BitmapDrawable : Drawable
 	{
+		readonly Bitmap bitmap;
+		public BitmapDrawable(Android.Content.Res.Resources res, Bitmap bitmap) => this.bitmap = bitmap;
 		public override int IntrinsicWidth => bitmap.Width;
 		public override int IntrinsicHeight => bitmap.Height;
 	}

@@ -38,13 +38,6 @@ namespace Android.Runtime
 	public enum JniHandleOwnership { DoNotTransfer, TransferLocalRef, TransferGlobalRef }
 
 	[AttributeUsage(AttributeTargets.All)]
-	public sealed class PreserveAttribute : Attribute
-	{
-		public bool AllMembers { get; set; }
-		public bool Conditional { get; set; }
-	}
-
-	[AttributeUsage(AttributeTargets.All)]
 	public sealed class RegisterAttribute(string name) : Attribute
 	{
 		public string Name { get; } = name;

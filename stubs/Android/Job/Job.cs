@@ -55,6 +55,30 @@ namespace Android.App.Job
 		}
 	}
 
+	/// <summary>A job's service. (On Android it derives from Service; here from ContextWrapper, on the app's context.)</summary>
+	public abstract class JobService : ContextWrapper
+	{
+		protected JobService() : base(null) { }
+
+		public abstract bool OnStartJob(JobParameters @params);
+		public abstract bool OnStopJob(JobParameters @params);
+
+		public void JobFinished(JobParameters @params, bool wantsReschedule) => @params.Finish(wantsReschedule);
+
+		/// <summary>For the device's `jobs` command: creates the job's service on the app's context and starts it; the answer's Finished completes when the job is done.</summary>
+		internal static JobParameters Start(JobInfo job)
+		{
+			var device = AndroidDevice.Device.Current;
+			var type = job.Service.Type ?? device.AppAssembly.GetType(job.Service.ClassName, throwOnError: true);
+			var service = (JobService)Activator.CreateInstance(type, nonPublic: true);
+			service.Attach(device.Context);
+			var parameters = new JobParameters(job.Id);
+			if (!service.OnStartJob(parameters))
+				parameters.Finish(false);
+			return parameters;
+		}
+	}
+
 	public class JobParameters : Java.Lang.Object
 	{
 		readonly TaskCompletionSource<bool> finished = new(TaskCreationOptions.RunContinuationsAsynchronously);

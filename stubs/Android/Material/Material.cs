@@ -37,8 +37,10 @@ namespace Google.Android.Material.Color
 namespace Google.Android.Material.Elevation
 {
 	/// <summary>The light theme has no elevation overlay: colours pass unchanged.</summary>
-	public class ElevationOverlayProvider(Context context) : Java.Lang.Object
+	public class ElevationOverlayProvider : Java.Lang.Object
 	{
+		public ElevationOverlayProvider(Context context) { }
+
 		public int ThemeSurfaceColor => global::Android.Graphics.Color.White;
 		public int CompositeOverlay(int backgroundColor, float elevation) => backgroundColor;
 	}

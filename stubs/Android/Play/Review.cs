@@ -1,4 +1,4 @@
-// Stand-in of the Android platform: Play in-app review and its tasks (Play Core and Play services); the request succeeds and launching the flow prints `review: shown`.
+// Stand-in of the Android platform: Play in-app review and its Play Core tasks; the request succeeds and launching the flow prints `review: shown`.
 using Android.App;
 using Android.Content;
 
@@ -57,17 +57,5 @@ namespace Xamarin.Google.Android.Play.Core.Review
 				return new(null);
 			}
 		}
-	}
-}
-
-namespace Android.Gms.Tasks
-{
-	public interface IOnCompleteListener
-	{
-		void OnComplete(Task task);
-	}
-
-	public abstract class Task : Java.Lang.Object
-	{
 	}
 }

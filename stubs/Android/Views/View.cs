@@ -32,6 +32,7 @@ namespace Android.Views
 		public ViewGroup.LayoutParams LayoutParameters { get; set; }
 		public Java.Lang.Object Tag { get; set; }
 		public ColorStateList BackgroundTintList { get; set; }
+		internal Color? BackgroundColor { get; private set; }
 		public bool IsFocused { get; private set; }
 		public int PaddingLeft { get; private set; }
 		public int PaddingTop { get; private set; }
@@ -96,6 +97,8 @@ namespace Android.Views
 		}
 
 		public virtual bool OnTouchEvent(MotionEvent e) => false;
+
+		public void SetBackgroundColor(Color color) => BackgroundColor = color;
 
 		public void SetPadding(int left, int top, int right, int bottom)
 		{
@@ -190,9 +193,20 @@ namespace Android.Views
 		}
 	}
 
+	/// <summary>The device's screen has no system bars or keyboard taking space: all insets are zero.</summary>
 	public class WindowInsets : Java.Lang.Object
 	{
 		internal WindowInsets() { }
+
+		public Android.Graphics.Insets GetInsets(int typeMask) => new(0, 0, 0, 0);
+
+		public static class Type
+		{
+			public static int StatusBars() => 1;
+			public static int NavigationBars() => 2;
+			public static int Ime() => 8;
+			public static int SystemBars() => 7;
+		}
 	}
 
 	public class ViewGroup : View, IViewParent

@@ -2,6 +2,7 @@
 using Android.Content;
 using Android.Graphics;
 using Android.Text;
+using Android.Text.Method;
 using Android.Views;
 using Android.Views.InputMethods;
 using AndroidDevice;
@@ -46,6 +47,9 @@ namespace Android.Widget
 		public event EventHandler<EditorActionEventArgs> EditorAction;
 
 		public void SetText(int resid) => Text = Context.GetString(resid);
+
+		internal Color? TextColor { get; private set; }
+		public void SetTextColor(Color color) => TextColor = color;
 
 		/// <summary>The device pressing the keyboard's action key in this field.</summary>
 		internal bool PerformEditorAction(ImeAction action)
