@@ -114,7 +114,8 @@ internal sealed class App : Application, Application.IActivityLifecycleCallbacks
     /// </summary>
     public static bool IsProVersion => Settings.IsProVersion || InTrialPhase;
 
-    private const string BASE64_PUBLIC_KEY = "YOUR_BASE64_PUBLIC_KEY";
+    // A placeholder that parses as base64 and is no RSA key, so no purchase verifies against it.
+    private const string BASE64_PUBLIC_KEY = "YOUR/BASE64/PUBLIC/KEY==";
 
     private static DateTimeOffset TrialEndDate => Settings.InstallationDate.AddDays(7);
     public static bool InTrialPhase => TrialEndDate > DateTimeOffset.UtcNow;

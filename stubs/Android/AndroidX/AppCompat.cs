@@ -187,7 +187,7 @@ namespace AndroidX.AppCompat.Widget
 		public event EventHandler<NavigationClickEventArgs> NavigationClick;
 		public event EventHandler<MenuItemClickEventArgs> MenuItemClick;
 
-		internal bool HasNavigation => NavigationClick != null || ActionBarOf != null;
+		internal bool HasNavigation => NavigationClick != null || NavigationIconRes != 0;
 
 		public void InflateMenu(int resId) => new MenuInflater(Context).Inflate(resId, Menu);
 

@@ -70,6 +70,18 @@ public sealed partial class Device : IDisposable
 	/// <summary>Creates the [Application] class, runs OnCreate and starts the MainLauncher activity, then prints the screen.</summary>
 	public void Start()
 	{
+		try {
+			Launch();
+		}
+		catch (Exception e) {
+			Report(e is TargetInvocationException t ? t.InnerException : e);
+		}
+		Settle();
+		Print(Screen());
+	}
+
+	void Launch()
+	{
 		Main.Invoke(() => {
 			var type = AppAssembly.GetTypes().FirstOrDefault(t => t.IsDefined(typeof(ApplicationAttribute), false) && typeof(Application).IsAssignableFrom(t))
 				?? typeof(Application);
@@ -89,8 +101,6 @@ public sealed partial class Device : IDisposable
 			intent.Component = new Android.Content.ComponentName(Context.PackageName, launcher.FullName) { Type = launcher };
 			Activities.Start(intent, null, -1, null);
 		});
-		Settle();
-		Print(Screen());
 	}
 
 	/// <summary>Runs one command, lets the app settle and prints the screen (not after quit). Returns the screen, or null after quit.</summary>

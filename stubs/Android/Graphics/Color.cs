@@ -15,8 +15,6 @@ namespace Android.Graphics
 		public byte G => (byte)(argb >> 8);
 		public byte B => (byte)argb;
 
-		public int ToArgb() => argb;
-
 		public static implicit operator int(Color color) => color.argb;
 
 		public static Color Black => new(unchecked((int)0xFF000000));

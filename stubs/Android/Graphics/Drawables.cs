@@ -1,4 +1,4 @@
-// Stand-in of the Android platform: drawables (bounds and colours kept, drawing does nothing).
+// Stand-in of the Android platform: drawables (bounds kept, drawing does nothing).
 namespace Android.Graphics.Drawables
 {
 	public abstract class Drawable : Java.Lang.Object
@@ -6,7 +6,7 @@ namespace Android.Graphics.Drawables
 		public virtual int IntrinsicWidth => -1;
 		public virtual int IntrinsicHeight => -1;
 
-		public Rect Bounds { get; set; } = new();
+		public Rect Bounds { get; set; } = new(0, 0, 0, 0);
 
 		public void SetBounds(int left, int top, int right, int bottom) => Bounds = new Rect(left, top, right, bottom);
 

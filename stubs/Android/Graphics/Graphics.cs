@@ -97,38 +97,30 @@ namespace Android.Graphics
 
 	public class Rect : Java.Lang.Object
 	{
-		public Rect() { }
 		public Rect(int left, int top, int right, int bottom)
 		{
 			Left = left;
-			Top = top;
 			Right = right;
-			Bottom = bottom;
 		}
 
-		public int Left { get; set; }
-		public int Top { get; set; }
-		public int Right { get; set; }
-		public int Bottom { get; set; }
+		public int Left { get; }
+		public int Right { get; }
 
 		public int Width() => Right - Left;
 	}
 
 	public class Typeface : Java.Lang.Object
 	{
-		Typeface(string name) => Name = name;
+		Typeface() { }
 
-		/// <summary>The family or asset file name, for the device's screen.</summary>
-		internal string Name { get; }
-
-		public static Typeface Default { get; } = new("sans-serif");
-		public static Typeface DefaultBold { get; } = new("sans-serif bold");
+		public static Typeface Default { get; } = new();
+		public static Typeface DefaultBold { get; } = new();
 
 		/// <summary>A font file from the assets; a missing file throws.</summary>
 		public static Typeface CreateFromAsset(Android.Content.Res.AssetManager mgr, string path)
 		{
 			mgr.Open(path).Dispose();
-			return new(path);
+			return new();
 		}
 	}
 }

@@ -1,4 +1,4 @@
-// Stand-in of the Android platform: java.lang types (Class, Boolean, String, ICharSequence, IRunnable, exceptions) and java.lang.reflect.Method.
+// Stand-in of the Android platform: java.lang types (Class, Boolean, String, ICharSequence, exceptions) and java.lang.reflect.Method.
 using System.Reflection;
 
 namespace Java.Lang
@@ -57,32 +57,10 @@ namespace Java.Lang
 		public override string ToString() => value;
 	}
 
-	public interface IRunnable
-	{
-		void Run();
-	}
+	/// <summary>java.lang.Exception: a .NET exception.</summary>
+	public class Exception(string message) : System.Exception(message) { }
 
-	/// <summary>java.lang.Throwable: a .NET exception.</summary>
-	public class Throwable : System.Exception
-	{
-		public Throwable() { }
-		public Throwable(string message) : base(message) { }
-		public Throwable(string message, System.Exception cause) : base(message, cause) { }
-	}
-
-	public class Exception : Throwable
-	{
-		public Exception() { }
-		public Exception(string message) : base(message) { }
-	}
-
-	public class RuntimeException : Exception
-	{
-		public RuntimeException() { }
-		public RuntimeException(string message) : base(message) { }
-	}
-
-	public class IllegalArgumentException(string message) : RuntimeException(message) { }
+	public class IllegalArgumentException(string message) : Exception(message) { }
 
 	public class ClassNotFoundException(string message) : Exception(message) { }
 }

@@ -11,25 +11,19 @@ namespace Android.App.Job
 		{
 			Id = builder.JobId;
 			Service = builder.JobService;
-			IntervalMillis = builder.Interval;
-			IsPersisted = builder.Persisted;
 		}
 
 		public int Id { get; }
 		public ComponentName Service { get; }
-		public long IntervalMillis { get; }
-		public bool IsPersisted { get; }
 
 		public class Builder(int jobId, ComponentName jobService) : Java.Lang.Object
 		{
 			internal readonly int JobId = jobId;
 			internal readonly ComponentName JobService = jobService;
-			internal long Interval;
-			internal bool Persisted;
 
-			public Builder SetPeriodic(long intervalMillis) { Interval = intervalMillis; return this; }
+			public Builder SetPeriodic(long intervalMillis) => this;
 			public Builder SetRequiredNetworkType(NetworkType networkType) => this;
-			public Builder SetPersisted(bool isPersisted) { Persisted = isPersisted; return this; }
+			public Builder SetPersisted(bool isPersisted) => this;
 			public JobInfo Build() => new(this);
 		}
 	}

@@ -245,7 +245,7 @@ namespace Android.BillingClient.Api
 		BillingClient(IPurchasesUpdatedListener listener)
 		{
 			this.listener = listener;
-			PurchaseRecorded += purchase => OnMain(() => listener.OnPurchasesUpdated(new BillingResult(BillingResponseCode.Ok), [purchase]));
+			PurchaseRecorded += purchase => OnMain(() => listener?.OnPurchasesUpdated(new BillingResult(BillingResponseCode.Ok), [purchase]));
 		}
 
 		/// <summary>For tests only (nothing in the app calls it): records a purchase of the product, which later queries report, and tells every client's listener about it as a finished purchase flow would.</summary>
@@ -298,7 +298,7 @@ namespace Android.BillingClient.Api
 		/// <summary>The flow opens and the user leaves it: the listener hears "cancelled".</summary>
 		public BillingResult LaunchBillingFlow(Activity activity, BillingFlowParams flowParams)
 		{
-			OnMain(() => listener.OnPurchasesUpdated(new BillingResult(BillingResponseCode.UserCanceled), null));
+			OnMain(() => listener?.OnPurchasesUpdated(new BillingResult(BillingResponseCode.UserCanceled), null));
 			return new BillingResult(BillingResponseCode.Ok);
 		}
 

@@ -17,15 +17,12 @@ namespace Android.Text
 		ExclusiveExclusive = 0x21,
 	}
 
-	/// <summary>Text with spans; the spans are kept so that the device can show and follow links.</summary>
+	/// <summary>Text with spans; spans change nothing on the text screen.</summary>
 	public class SpannableStringBuilder : Java.Lang.Object, Java.Lang.ICharSequence
 	{
 		readonly StringBuilder text;
-		readonly List<(Java.Lang.Object Span, int Start, int End)> spans = [];
 
 		public SpannableStringBuilder(string text) => this.text = new StringBuilder(text);
-
-		internal IReadOnlyList<(Java.Lang.Object Span, int Start, int End)> Spans => spans;
 
 		public int Length() => text.Length;
 
@@ -35,7 +32,7 @@ namespace Android.Text
 			return this;
 		}
 
-		public void SetSpan(Java.Lang.Object what, int start, int end, SpanTypes flags) => spans.Add((what, start, end));
+		public void SetSpan(Java.Lang.Object what, int start, int end, SpanTypes flags) { }
 
 		public IEnumerator<char> GetEnumerator() => text.ToString().GetEnumerator();
 		System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
@@ -54,9 +51,9 @@ namespace Android.Text
 
 namespace Android.Text.Style
 {
-	public class URLSpan(string url) : Java.Lang.Object
+	public class URLSpan : Java.Lang.Object
 	{
-		public string URL { get; } = url;
+		public URLSpan(string url) { }
 	}
 }
 
