@@ -228,6 +228,8 @@ namespace AndroidX.Preference
 			string Attr(string name) => (string)e.Attribute(AndroidNs + name) ?? (string)e.Attribute(AppNs + name);
 			var table = Device.Current.Resources;
 			var name = e.Name.LocalName;
+			if (name.StartsWith("androidx.preference."))
+				name = name.Substring(20);
 			var type = typeof(Preference).Assembly.GetType("AndroidX.Preference." + name)
 				?? (name.Contains('.') ? Inflater.FindAppType(name) : null)
 				?? (e.HasElements ? typeof(PreferenceCategory) : typeof(Preference));

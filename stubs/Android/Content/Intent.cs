@@ -83,7 +83,7 @@ namespace Android.Content
 		public Intent PutExtras(Bundle extras) { Ensure().PutAll(extras); return this; }
 
 		public bool HasExtra(string name) => extras?.ContainsKey(name) == true;
-		public string GetStringExtra(string name) => extras?.Map.TryGetValue(name, out var v) == true ? v?.ToString() : null;
+		public string GetStringExtra(string name) => extras?.Map.TryGetValue(name, out var v) == true ? v as string : null;
 		public int GetIntExtra(string name, int defaultValue) => extras?.Map.TryGetValue(name, out var v) == true && v is int i ? i : defaultValue;
 		public long GetLongExtra(string name, long defaultValue) => extras?.Map.TryGetValue(name, out var v) == true && v is long l ? l : defaultValue;
 		public bool GetBooleanExtra(string name, bool defaultValue) => extras?.Map.TryGetValue(name, out var v) == true && v is bool b ? b : defaultValue;

@@ -141,4 +141,19 @@ namespace AndroidDevice
 			}
 		}
 	}
+
+	/// <summary>A preferences file by name, on whichever device is current.</summary>
+	internal sealed class PreferencesFollower(string name) : Java.Lang.Object, ISharedPreferences
+	{
+		PreferencesFile File => Device.Current.PreferencesFile(name);
+		public bool Contains(string key) => File.Contains(key);
+		public bool GetBoolean(string key, bool defValue) => File.GetBoolean(key, defValue);
+		public int GetInt(string key, int defValue) => File.GetInt(key, defValue);
+		public long GetLong(string key, long defValue) => File.GetLong(key, defValue);
+		public float GetFloat(string key, float defValue) => File.GetFloat(key, defValue);
+		public string GetString(string key, string defValue) => File.GetString(key, defValue);
+		public ICollection<string> GetStringSet(string key, ICollection<string> defValues) => File.GetStringSet(key, defValues);
+		public IDictionary<string, object> All => File.All;
+		public ISharedPreferencesEditor Edit() => File.Edit();
+	}
 }

@@ -131,7 +131,7 @@ public sealed partial class Device
 	{
 		var id = Resources.GetId("id", idName);
 		if (id == 0)
-			throw Fail("no id named " + idName);
+			return FindByType(idName);
 		return Main.Invoke(() => {
 			foreach (var root in Roots())
 				if (FindShown(root, id) is View v)
@@ -143,6 +143,17 @@ public sealed partial class Device
 			throw Fail("no visible view " + idName);
 		});
 	}
+
+	// Views without an id are named by their class (ColorWheel).
+	View FindByType(string typeName) => Main.Invoke(() => {
+		View Search(View v) => v.Visibility != ViewStates.Visible ? null
+			: v.GetType().Name == typeName ? v
+			: v is ViewGroup g ? g.Children.Select(Search).FirstOrDefault(f => f != null) : null;
+		foreach (var root in Roots())
+			if (Search(root) is View v)
+				return v;
+		throw Fail("no id or visible view named " + typeName);
+	});
 
 	/// <summary>The text of the visible view with this id name.</summary>
 	public string Text(string idName) => Main.Invoke(() => (FindView(idName) as TextView)?.Text);
@@ -197,6 +208,17 @@ public sealed partial class Device
 				break;
 			case AutoCompleteTextView or Spinner when !longClick:
 				Pick(view, row);
+				break;
+			case ViewGroup group:
+				// In other containers N is the N-th visible child (a palette's colour buttons).
+				var children = group.Children.Where(c => c.Visibility == ViewStates.Visible).ToList();
+				if (row < 0 || row >= children.Count)
+					throw Fail("the view has " + children.Count + " visible children");
+				var child = Clickable(children[row], longClick) ?? throw Fail("child " + row + " does not react");
+				if (longClick)
+					child.PerformLongClick();
+				else
+					child.PerformClick();
 				break;
 			default:
 				throw Fail("not a list");

@@ -191,7 +191,10 @@ public sealed partial class Device : IDisposable
 		view?.SetFocused(true);
 	}
 
-	internal PreferencesFile Preferences(string name)
+	// Preferences the app holds on to (in static fields) follow the current device.
+	internal PreferencesFollower Preferences(string name) => new(name);
+
+	internal PreferencesFile PreferencesFile(string name)
 	{
 		lock (preferences) {
 			if (!preferences.TryGetValue(name, out var file))

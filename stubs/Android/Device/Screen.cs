@@ -149,6 +149,8 @@ public sealed partial class Device
 		}
 		if (v is AutoCompleteTextView ac && ac.Adapter is IListAdapter a && a.Count > 0)
 			parts.Add(a.Count <= 8 ? "choices: " + string.Join(" | ", Enumerable.Range(0, a.Count).Select(i => a.GetItem(i)?.ToString())) : "(" + a.Count + " choices)");
+		if (v.BackgroundTintList != null)
+			parts.Add("tint=" + new Android.Graphics.Color(v.BackgroundTintList.DefaultColor));
 		if (v is MaterialButton mb) {
 			if (mb.Text.Length == 0 && mb.IconResource != 0)
 				parts.Add("icon=" + IdName(mb.IconResource));
@@ -193,7 +195,7 @@ public sealed partial class Device
 			sb.AppendLine("date picker: " + Quote(picker.Title) + " selected=" + selected + ", waiting for: date YYYY-MM-DD");
 		}
 		else
-			sb.AppendLine("dialog" + (dialog.Owner != null ? " (" + dialog.Owner.GetType().Name + ")" : "") + ": " + Quote(dialog.Title));
+			sb.AppendLine("dialog" + (dialog.Owner != null ? " (" + dialog.Owner.GetType().Name + ")" : "") + (dialog.Title != null ? ": " + Quote(dialog.Title) : ":"));
 		if (dialog is AlertDialog alert && alert.Message != null)
 			sb.AppendLine("  message: " + Quote(alert.Message));
 		foreach (var c in ((ViewGroup)dialog.Window.Content).Children)
