@@ -56,7 +56,7 @@ namespace SubTotal
                 else percentage_input.Error = MeltaRo.Tools.GetString(Resource.String.errorInvalidNumber);
             };
             return ((MaterialAlertDialogBuilder)new MaterialAlertDialogBuilder(Activity)
-                .SetTitle(MeltaRo.Tools.GetString(Adjustment.Type == 0 ? Resource.String.discount : Resource.String.fee))
+                .SetTitle(MeltaRo.Tools.GetString(Adjustment.Type == AdjustmentType.DISCOUNT ? Resource.String.discount : Resource.String.fee))
                 .SetView(view)).SetNegativeButton(Resource.String.deleteItem, (se, ev) => DatabaseHelper.DeleteAdjustment(Adjustment, invoice))
                 .SetPositiveButton(Resource.String.dialogDone)
                 .Create();

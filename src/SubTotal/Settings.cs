@@ -157,16 +157,16 @@ static class Settings
     }
 
     // Local and remote modification times of the last sync, one pair per provider.
-    public static DateTimeOffset SyncedTimestamp_WebDav { get => SettingsHelper.GetSetting<DateTimeOffset>("syncedTimestamp_WebDav"); set => SettingsHelper.SetSetting("syncedTimestamp_WebDav", value); }
-    public static DateTimeOffset SyncedTimestampCloud_WebDav { get => SettingsHelper.GetSetting<DateTimeOffset>("syncedTimestampCloud_WebDav"); set => SettingsHelper.SetSetting("syncedTimestampCloud_WebDav", value); }
-    public static DateTimeOffset SyncedTimestamp_Dropbox { get => SettingsHelper.GetSetting<DateTimeOffset>("syncedTimestamp_Dropbox"); set => SettingsHelper.SetSetting("syncedTimestamp_Dropbox", value); }
-    public static DateTimeOffset SyncedTimestampCloud_Dropbox { get => SettingsHelper.GetSetting<DateTimeOffset>("syncedTimestampCloud_Dropbox"); set => SettingsHelper.SetSetting("syncedTimestampCloud_Dropbox", value); }
-    public static DateTimeOffset SyncedTimestamp_GoogleDrive { get => SettingsHelper.GetSetting<DateTimeOffset>("syncedTimestamp_GoogleDrive"); set => SettingsHelper.SetSetting("syncedTimestamp_GoogleDrive", value); }
-    public static DateTimeOffset SyncedTimestampCloud_GoogleDrive { get => SettingsHelper.GetSetting<DateTimeOffset>("syncedTimestampCloud_GoogleDrive"); set => SettingsHelper.SetSetting("syncedTimestampCloud_GoogleDrive", value); }
-    public static DateTimeOffset SyncedTimestamp_OneDrive { get => SettingsHelper.GetSetting<DateTimeOffset>("syncedTimestamp_OneDrive"); set => SettingsHelper.SetSetting("syncedTimestamp_OneDrive", value); }
-    public static DateTimeOffset SyncedTimestampCloud_OneDrive { get => SettingsHelper.GetSetting<DateTimeOffset>("syncedTimestampCloud_OneDrive"); set => SettingsHelper.SetSetting("syncedTimestampCloud_OneDrive", value); }
-    public static DateTimeOffset SyncedTimestamp_iCloud { get => SettingsHelper.GetSetting<DateTimeOffset>("syncedTimestamp_iCloud"); set => SettingsHelper.SetSetting("syncedTimestamp_iCloud", value); }
-    public static DateTimeOffset SyncedTimestampCloud_iCloud { get => SettingsHelper.GetSetting<DateTimeOffset>("syncedTimestampCloud_iCloud"); set => SettingsHelper.SetSetting("syncedTimestampCloud_iCloud", value); }
+    public static DateTimeOffset SyncedTimestamp_WebDav { get => SettingsHelper.GetSetting<DateTimeOffset>("syncedDatabaseTimestampWebDav"); set => SettingsHelper.SetSetting("syncedDatabaseTimestampWebDav", value); }
+    public static DateTimeOffset SyncedTimestampCloud_WebDav { get => SettingsHelper.GetSetting<DateTimeOffset>("syncedDatabaseTimestampCloudWebDav"); set => SettingsHelper.SetSetting("syncedDatabaseTimestampCloudWebDav", value); }
+    public static DateTimeOffset SyncedTimestamp_Dropbox { get => SettingsHelper.GetSetting<DateTimeOffset>("syncedDatabaseTimestampDropbox"); set => SettingsHelper.SetSetting("syncedDatabaseTimestampDropbox", value); }
+    public static DateTimeOffset SyncedTimestampCloud_Dropbox { get => SettingsHelper.GetSetting<DateTimeOffset>("syncedDatabaseTimestampCloudDropbox"); set => SettingsHelper.SetSetting("syncedDatabaseTimestampCloudDropbox", value); }
+    public static DateTimeOffset SyncedTimestamp_GoogleDrive { get => SettingsHelper.GetSetting<DateTimeOffset>("syncedDatabaseTimestampGoogleDrive"); set => SettingsHelper.SetSetting("syncedDatabaseTimestampGoogleDrive", value); }
+    public static DateTimeOffset SyncedTimestampCloud_GoogleDrive { get => SettingsHelper.GetSetting<DateTimeOffset>("syncedDatabaseTimestampCloudGoogleDrive"); set => SettingsHelper.SetSetting("syncedDatabaseTimestampCloudGoogleDrive", value); }
+    public static DateTimeOffset SyncedTimestamp_OneDrive { get => SettingsHelper.GetSetting<DateTimeOffset>("syncedDatabaseTimestamp"); set => SettingsHelper.SetSetting("syncedDatabaseTimestamp", value); }
+    public static DateTimeOffset SyncedTimestampCloud_OneDrive { get => SettingsHelper.GetSetting<DateTimeOffset>("syncedDatabaseTimestampCloudOneDrive"); set => SettingsHelper.SetSetting("syncedDatabaseTimestampCloudOneDrive", value); }
+    public static DateTimeOffset SyncedTimestamp_iCloud { get => SettingsHelper.GetSetting<DateTimeOffset>("syncedDatabaseTimestampiCloud"); set => SettingsHelper.SetSetting("syncedDatabaseTimestampiCloud", value); }
+    public static DateTimeOffset SyncedTimestampCloud_iCloud { get => SettingsHelper.GetSetting<DateTimeOffset>("syncedDatabaseTimestampCloudiCloud"); set => SettingsHelper.SetSetting("syncedDatabaseTimestampCloudiCloud", value); }
 }
 
 /// <summary>

@@ -158,8 +158,8 @@ static class SyncManager
 	};
 
 	/// <summary>
-	/// Forgets the stored credentials of the current sync mode and the signed-in user, and turns sync
-	/// off: without credentials it cannot run, and the next choice of a mode signs in again.
+	/// Forgets the stored credentials of the current sync mode and the signed-in user; the next sync
+	/// signs in again.
 	/// </summary>
 	public static void ClearCachedAuthToken()
 	{
@@ -170,7 +170,6 @@ static class SyncManager
 				break;
 		}
 		Settings.CloudUser = null;
-		Settings.SyncMode = SyncMode.Disabled;
 	}
 
 	/// <summary>
