@@ -201,12 +201,13 @@ internal sealed class InvoiceTypeActivity : AppCompatActivity, IOnColorSelectedL
         colorPicker.Text = MeltaRo.Tools.ToHex(invoiceType.ColorObject, false);
         colorPicker.Click += (_, _) => MeltaRo.Tools.ShowAllowStateLoss(ColorDialog.NewInstance(invoiceType.Color, Resource.String.accent_color), SupportFragmentManager, "picker");
 
-        // TaxMode 0 means tax inclusive and any other value exclusive. Only the inclusive button
-        // is observed, since switching within the toggle group always changes its checked state.
-        FindViewById<MaterialButtonToggleGroup>(Resource.Id.taxGroup)!.Check(invoiceType.TaxMode == 0 ? Resource.Id.taxInclusive : Resource.Id.taxExclusive);
+        // TaxMode 0 means net prices (tax exclusive) and any other value gross (tax inclusive).
+        // Only the inclusive button is observed, since switching within the toggle group always
+        // changes its checked state.
+        FindViewById<MaterialButtonToggleGroup>(Resource.Id.taxGroup)!.Check(invoiceType.TaxMode == 0 ? Resource.Id.taxExclusive : Resource.Id.taxInclusive);
         FindViewById<MaterialButton>(Resource.Id.taxInclusive)!.CheckedChange += (_, e) =>
         {
-            DatabaseHelper.ChangeTaxMode(invoiceType, e.P1);
+            DatabaseHelper.ChangeTaxMode(invoiceType, !e.P1);
         };
 
         nameBox = FindViewById<TextInputEditText>(Resource.Id.nameBox)!;

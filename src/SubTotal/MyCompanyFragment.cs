@@ -141,7 +141,7 @@ sealed class MyCompanyFragment : AndroidX.Fragment.App.Fragment, IOnColorSelecte
                 changesMade = true;
                 // Keeps the profile this pick was made for, so the awaited result is stored on it.
                 var company = Company;
-                company.Logo = await CompressAndSaveImage(uri);
+                company.Logo = await CompressAndSaveImage(uri) ?? company.Logo;
                 UpdateLogoButtons();
             }));
 
@@ -289,11 +289,12 @@ sealed class MyCompanyFragment : AndroidX.Fragment.App.Fragment, IOnColorSelecte
                 return stream.ToArray();
             }
         }
-        catch (IOException ex)
+        catch (Exception ex)
         {
+            // A file that is no image decodes to no bitmap, and scaling that throws.
             ex.LogException();
             Tools.ShowToast("Error: Could not retrieve data");
-            // A null result clears the logo, the same as the remove button does.
+            // A null result leaves the logo as it was.
             return null;
         }
     }

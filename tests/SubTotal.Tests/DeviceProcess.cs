@@ -8,7 +8,7 @@ namespace SubTotal.Tests;
 /// </summary>
 static class DeviceProcess
 {
-    static readonly string HostDll = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory,
+    internal static readonly string HostDll = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory,
         "../../../../../stubs/AndroidHost/bin", new DirectoryInfo(AppContext.BaseDirectory).Parent!.Name, "net10.0/AndroidHost.dll"));
 
     public static string Run(string dataDir, params string[] commands)

@@ -107,8 +107,9 @@ public sealed partial class Device
 	// Where views are looked for: the top dialog's content, else the top activity.
 	IEnumerable<View> Roots()
 	{
-		for (int i = Dialogs.Count - 1; i >= 0; i--)
-			yield return Dialogs[i].Window.DecorView;
+		var dialogs = ShownDialogs;
+		for (int i = dialogs.Count - 1; i >= 0; i--)
+			yield return dialogs[i].Window.DecorView;
 		if (Activities.Top is Activity top)
 			yield return top.Window.DecorView;
 	}
@@ -255,7 +256,7 @@ public sealed partial class Device
 		}
 	}
 
-	Dialog TopDialog => Dialogs.Count > 0 ? Dialogs[^1] : throw Fail("no dialog is open");
+	Dialog TopDialog => ShownDialogs.LastOrDefault() ?? throw Fail("no dialog is open");
 
 	void DialogCommand(string what, int n)
 	{
@@ -325,7 +326,7 @@ public sealed partial class Device
 			request.Answer(null);
 			return;
 		}
-		if (Dialogs.Count > 0) {
+		if (ShownDialogs.Count > 0) {
 			if (!TopDialog.Cancelable)
 				throw Fail("the dialog cannot be cancelled");
 			TopDialog.Cancel();
@@ -348,7 +349,7 @@ public sealed partial class Device
 	{
 		if (!DateTime.TryParseExact(day, "yyyy-MM-dd", CultureInfo.InvariantCulture, DateTimeStyles.None, out var date))
 			throw Fail("date YYYY-MM-DD");
-		var picker = Dialogs.LastOrDefault(d => d.Owner is MaterialDatePicker)?.Owner as MaterialDatePicker ?? throw Fail("no date picker is open");
+		var picker = ShownDialogs.LastOrDefault(d => d.Owner is MaterialDatePicker)?.Owner as MaterialDatePicker ?? throw Fail("no date picker is open");
 		picker.Confirm(date);
 	}
 

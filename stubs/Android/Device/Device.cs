@@ -57,6 +57,8 @@ public sealed partial class Device : IDisposable
 	internal AppContext Context { get; }
 	internal Application App { get; private set; }
 	internal List<Dialog> Dialogs { get; } = new();
+	// The dialogs on screen: a dialog of an activity below the top one is hidden behind it.
+	internal List<Dialog> ShownDialogs => Dialogs.Where(d => d.Context is not Activity a || a == Activities.Top).ToList();
 	internal List<AndroidX.AppCompat.Widget.PopupMenu> Popups { get; } = new();
 	internal View Focused { get; private set; }
 	// The action of the last snackbar shown, for "tap snackbar".

@@ -34,7 +34,7 @@ public sealed partial class Device
 			foreach (var c in top.Window.Content.Children)
 				Tree(sb, c, 1);
 		}
-		foreach (var dialog in Dialogs.ToList())
+		foreach (var dialog in ShownDialogs)
 			Dialog(sb, dialog);
 		foreach (var popup in Popups.ToList()) {
 			sb.AppendLine("popup menu:");
@@ -76,7 +76,7 @@ public sealed partial class Device
 	}
 
 	// Containers without an id only arrange their children: their children are shown in their place.
-	static bool Plain(View v) => v.Id == -1 && v is ViewGroup && !(v is AdapterView || v is RecyclerView || v is Toolbar || v is NavigationBarView
+	static bool Plain(View v) => v.Id == -1 && v is ViewGroup && !(v is AdapterView || v is Google.Android.Material.Card.MaterialCardView { CardBackgroundColor: not null } || v is RecyclerView || v is Toolbar || v is NavigationBarView
 		|| v is TextInputLayout || v is MaterialButtonToggleGroup || v is PreferenceListView)
 		&& (v.GetType().Namespace is "Android.Widget" or "Android.Views" || v.GetType().Name.EndsWith("Layout") || v.GetType().Name.EndsWith("ScrollView")
 			|| v.GetType().Name.EndsWith("CardView") || v.GetType().Name == "FragmentContainerView");
@@ -143,6 +143,9 @@ public sealed partial class Device
 			case RecyclerView rv:
 				parts.Add("(" + rv.Holders.Count + " rows)");
 				break;
+			case Google.Android.Material.Card.MaterialCardView { CardBackgroundColor: { } card }:
+				parts.Add("color=" + card);
+				break;
 			case ImageView iv when iv.ImageResource != 0:
 				parts.Add("image=" + IdName(iv.ImageResource));
 				break;
@@ -154,6 +157,8 @@ public sealed partial class Device
 		if (v is MaterialButton mb) {
 			if (mb.Text.Length == 0 && mb.IconResource != 0)
 				parts.Add("icon=" + IdName(mb.IconResource));
+			else if (mb.Icon is Android.Graphics.Drawables.BitmapDrawable bitmap)
+				parts.Add("icon=bitmap " + bitmap.IntrinsicWidth + "x" + bitmap.IntrinsicHeight);
 			if (mb.Checkable)
 				parts.Add(mb.Checked ? "[checked]" : "[unchecked]");
 		}

@@ -1,30 +1,29 @@
-// Stand-in of the Android platform: graphics types (Bitmap, BitmapFactory, Canvas, Paint, Rect, Typeface); drawing does nothing.
+// Stand-in of the Android platform: graphics types (Bitmap, BitmapFactory, Canvas, Paint, Rect, Typeface); bitmaps decode, scale and encode PNG through SkiaSharp, drawing does nothing.
+using SkiaSharp;
+
 namespace Android.Graphics
 {
-	/// <summary>A bitmap: its size and the encoded image it came from (no pixels are decoded yet).</summary>
+	/// <summary>A bitmap held as SkiaSharp pixels.</summary>
 	public class Bitmap : Java.Lang.Object
 	{
-		internal Bitmap(int width, int height, byte[] encoded)
-		{
-			Width = width;
-			Height = height;
-			Encoded = encoded;
-		}
+		internal Bitmap(SKBitmap pixels) => Pixels = pixels;
 
-		public int Width { get; }
-		public int Height { get; }
-		internal byte[] Encoded { get; }
+		internal SKBitmap Pixels { get; }
+		public int Width => Pixels.Width;
+		public int Height => Pixels.Height;
 
-		public static Bitmap CreateBitmap(int width, int height, Config config) => new(width, height, null);
+		public static Bitmap CreateBitmap(int width, int height, Config config) => new(new SKBitmap(width, height));
 
-		public static Bitmap CreateScaledBitmap(Bitmap src, int dstWidth, int dstHeight, bool filter) => new(dstWidth, dstHeight, src.Encoded);
+		public static Bitmap CreateScaledBitmap(Bitmap src, int dstWidth, int dstHeight, bool filter) =>
+			new(src.Pixels.Resize(new SKImageInfo(dstWidth, dstHeight), filter ? new SKSamplingOptions(SKFilterMode.Linear) : default));
 
-		/// <summary>Writes the image it was decoded from.</summary>
+		/// <summary>Encodes the pixels as PNG (lossless: the quality is ignored, as on Android).</summary>
 		public async Task<bool> CompressAsync(CompressFormat format, int quality, Stream stream)
 		{
-			if (Encoded == null)
+			using var data = Pixels.Encode(SKEncodedImageFormat.Png, quality);
+			if (data == null)
 				return false;
-			await stream.WriteAsync(Encoded);
+			await stream.WriteAsync(data.ToArray());
 			return true;
 		}
 
@@ -41,6 +40,7 @@ namespace Android.Graphics
 		}
 	}
 
+	/// <summary>Decodes PNG, JPEG and the other formats SkiaSharp reads; data that is no image gives null.</summary>
 	public static class BitmapFactory
 	{
 		public sealed class Options : Java.Lang.Object
@@ -51,13 +51,26 @@ namespace Android.Graphics
 			public int OutHeight { get; set; }
 		}
 
-		public static Bitmap DecodeByteArray(byte[] data, int offset, int length) => new(0, 0, data[offset..(offset + length)]);
+		public static Bitmap DecodeByteArray(byte[] data, int offset, int length) => Decode(data.AsSpan(offset, length).ToArray(), null);
 
-		/// <summary>Reads the file behind the descriptor; with InJustDecodeBounds it answers null.</summary>
-		public static async Task<Bitmap> DecodeFileDescriptorAsync(Java.IO.FileDescriptor fd, Rect outPadding, Options opts)
+		/// <summary>Reads the file behind the descriptor; with InJustDecodeBounds it only sets the size and answers null.</summary>
+		public static async Task<Bitmap> DecodeFileDescriptorAsync(Java.IO.FileDescriptor fd, Rect outPadding, Options opts) =>
+			Decode(await File.ReadAllBytesAsync(fd.Path), opts);
+
+		/// <summary>The size is divided by InSampleSize (taken down to a power of two); Out* get the result's size, or -1.</summary>
+		static Bitmap Decode(byte[] data, Options opts)
 		{
-			var bytes = await File.ReadAllBytesAsync(fd.Path);
-			return opts?.InJustDecodeBounds == true ? null : new Bitmap(0, 0, bytes);
+			using var codec = SKCodec.Create(new SKMemoryStream(data));
+			var sample = 1;
+			while (sample * 2 <= (opts?.InSampleSize ?? 1))
+				sample *= 2;
+			int width = codec == null ? -1 : codec.Info.Width / sample, height = codec == null ? -1 : codec.Info.Height / sample;
+			if (opts != null)
+				(opts.OutWidth, opts.OutHeight) = (width, height);
+			if (codec == null || opts?.InJustDecodeBounds == true)
+				return null;
+			var pixels = SKBitmap.Decode(codec);
+			return new Bitmap(sample == 1 ? pixels : pixels.Resize(new SKImageInfo(width, height), new SKSamplingOptions(SKFilterMode.Linear)));
 		}
 	}
 

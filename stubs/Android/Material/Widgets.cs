@@ -113,7 +113,8 @@ namespace Google.Android.Material.Button
 
 		public MaterialButton(Context context) : base(context) { }
 
-		public Drawable Icon { get; set; }
+		Drawable icon;
+		public Drawable Icon { get => icon; set { icon = value; IconResource = (value as ResourceDrawable)?.Id ?? 0; } }
 		public int IconSize { get; set; }
 		public int IconPadding { get; set; }
 		public int IconGravity { get; set; }
@@ -339,7 +340,8 @@ namespace Google.Android.Material.Card
 		public MaterialCardView(Context context) : base(context) { }
 
 		public int StrokeWidth { get; set; }
-		public void SetCardBackgroundColor(global::Android.Graphics.Color color) { }
+		internal global::Android.Graphics.Color? CardBackgroundColor { get; private set; }
+		public void SetCardBackgroundColor(global::Android.Graphics.Color color) => CardBackgroundColor = color;
 	}
 }
 

@@ -26,7 +26,11 @@ namespace Android.Widget
 			{
 				var before = text.Length;
 				text = value ?? "";
+				errorSet = false;
 				TextChanged?.Invoke(this, new TextChangedEventArgs(text, 0, before, text.Length));
+				// As on the platform, an edit hides the field's error unless a listener set it again.
+				if (!errorSet && this is EditText)
+					error = null;
 			}
 		}
 
@@ -37,7 +41,9 @@ namespace Android.Widget
 		}
 
 		public virtual string Hint { get; set; }
-		public virtual string Error { get; set; }
+		string error;
+		bool errorSet;
+		public virtual string Error { get => error; set { error = value; errorSet = true; } }
 		public Typeface Typeface { get; set; }
 		public IMovementMethod MovementMethod { get; set; }
 		public InputTypes InputType { get; set; }
