@@ -393,7 +393,7 @@ namespace MeltaRo
 			return true;
 		}
 
-		public static bool IsSyncInternetProblem(Exception e) => (e is HttpRequestException) || (e is System.Net.WebException) || (e.InnerException is SocketException || e.InnerException is HttpRequestException);
+		public static bool IsSyncInternetProblem(this Exception e) => (e is HttpRequestException) || (e is System.Net.WebException) || (e.InnerException is SocketException || e.InnerException is HttpRequestException);
 
 		/// <param name="repeats">Number of times each action should run for each measurement.</param>
 		public static void Benchmark(Action action1, Action action2, int repeats = 1, string id = null) {

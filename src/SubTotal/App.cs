@@ -102,6 +102,20 @@ internal sealed class App : Application, Application.IActivityLifecycleCallbacks
     
     public static string DatabasePath = Path.Combine(Application.Context.FilesDir!.AbsolutePath, "data.db");
 
+    /// <summary>
+    /// Version of the synced data file, part of its remote name (data_v1.st) in every provider.
+    /// </summary>
+    public const int DbVersion = 1;
+
+    /// <summary>
+    /// The build's type, part of the name of the iCloud backup record.
+    /// </summary>
+#if DEBUG
+    public const string BuildType = "debug";
+#else
+    public const string BuildType = "release";
+#endif
+
     internal static void SetActiveCompany(Company company)
     {
         MyCompany = company;

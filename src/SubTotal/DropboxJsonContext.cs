@@ -12,6 +12,7 @@ namespace SubTotal
     [JsonSerializable(typeof(DropboxArgs))]
     [JsonSerializable(typeof(DropboxOAuthResponse))]
     [JsonSerializable(typeof(DropboxError))]
+    [JsonSerializable(typeof(DropboxException))]
 
     sealed partial class DropboxJsonContext : JsonSerializerContext { }
 }

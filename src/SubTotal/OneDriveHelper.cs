@@ -12,8 +12,8 @@ static class OneDriveHelper
 	static string Scopes = "Files.ReadWrite.AppFolder";
 	public const string ClientId = "00000000-0000-0000-0000-000000000000";
 	const string base_url = "https://graph.microsoft.com/v1.0/me/drive/special/approot";
-	static string FileName => $"data_v{App.DatabaseVersion}.st";
-	static string BackupFileName => $"backup_{DateTime.Today:yyyy-MM-dd}_v{App.DatabaseVersion}.st";
+	static string FileName => $"data_v{App.DbVersion}.st";
+	static string BackupFileName => $"backup_{DateTime.Today:yyyy-MM-dd}_v{App.DbVersion}.st";
 	const string Folder = "";
 	const string RedirectUri = "msal00000000-0000-0000-0000-000000000000://auth";
 

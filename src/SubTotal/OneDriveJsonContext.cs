@@ -12,6 +12,7 @@ namespace SubTotal
     [JsonSerializable(typeof(Dictionary<string, object>))]
     [JsonSerializable(typeof(GraphAuthResult))]
     [JsonSerializable(typeof(OneDriveError))]
+    [JsonSerializable(typeof(OneDriveException))]
 
     sealed partial class OneDriveJsonContext : JsonSerializerContext { }
 }

@@ -57,10 +57,20 @@ static class SyncManager
 			var feedbackHost = new SyncFeedbackHost(fromBackground, forced);
 			CurrentSync = feedbackHost;
 
-			// The cloud providers (OneDrive, Google Drive, Dropbox, iCloud) come into the build
-			// with their own issue.
 			switch (Settings.SyncMode)
 			{
+				case SyncMode.OneDrive:
+					await OneDriveHelper.Sync(feedbackHost);
+					break;
+				case SyncMode.GoogleDrive:
+					await GoogleDriveHelper.Sync(feedbackHost);
+					break;
+				case SyncMode.Dropbox:
+					await DropboxHelper.Sync(feedbackHost);
+					break;
+				case SyncMode.iCloud:
+					await ICloudHelper.Sync(feedbackHost);
+					break;
 				case SyncMode.WebDAV:
 					await WebDAVHelper.Sync(feedbackHost);
 					break;
@@ -167,6 +177,18 @@ static class SyncManager
 		{
 			case SyncMode.WebDAV:
 				SecureStorage.Remove("WebDAV");
+				break;
+			case SyncMode.OneDrive:
+				SecureStorage.Remove(OneDriveHelper.UserName);
+				break;
+			case SyncMode.GoogleDrive:
+				SecureStorage.Remove(GoogleDriveHelper.UserName);
+				break;
+			case SyncMode.Dropbox:
+				SecureStorage.Remove(DropboxHelper.UserName);
+				break;
+			case SyncMode.iCloud:
+				SecureStorage.Remove("iCloud");
 				break;
 		}
 		Settings.CloudUser = null;

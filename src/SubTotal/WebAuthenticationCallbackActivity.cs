@@ -16,11 +16,11 @@ DataScheme = "msal00000000-0000-0000-0000-000000000000",
 DataHost = "auth")]
 //authentication intents for other providers do not require this format
 [IntentFilter(new[] {"android.intent.action.VIEW"},Categories = new[]{"android.intent.category.DEFAULT", "android.intent.category.BROWSABLE"},
-DataScheme = "db-your-dropbox-app-key")]
+DataScheme = "db-YOUR_DROPBOX_APP_KEY")]
 [IntentFilter(new[] { "android.intent.action.VIEW" }, Categories = new[] { "android.intent.category.DEFAULT", "android.intent.category.BROWSABLE" },
-DataScheme = "com.googleusercontent.apps.your-google-client-id")]
+DataScheme = "com.googleusercontent.apps.YOUR_CLIENT_ID")]
 [IntentFilter(new[] { "android.intent.action.VIEW" }, Categories = new[] { "android.intent.category.DEFAULT", "android.intent.category.BROWSABLE" },
-DataScheme = "cloudkit-your-cloudkit-container-id")]
+DataScheme = "cloudkit-icloud.example.container")]
 internal sealed class WebAuthenticationCallbackActivity : Activity
 {
 	protected override void OnCreate(Bundle? savedInstanceState)

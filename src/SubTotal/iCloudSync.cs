@@ -36,11 +36,11 @@ namespace SubTotal
 		/// The schema version is part of the record name, so devices on different schemas never
 		/// overwrite each other's data.
 		/// </summary>
-		static string FileName = $"data_v{App.SchemeVersion}.st";
+		static string FileName = $"data_v{App.DbVersion}.st";
 		/// <summary>
 		/// One backup per calendar day: uploading again on the same day replaces that day's backup.
 		/// </summary>
-		private static string BackupFileName => $"backup_{DateTime.Today:yyyy-MM-dd}_v{App.SchemeVersion}_{App.BuildType}.st";
+		private static string BackupFileName => $"backup_{DateTime.Today:yyyy-MM-dd}_v{App.DbVersion}_{App.BuildType}.st";
 		private const string CallbackUrl = "cloudkit-icloud.example.container://redirect";
 		private const string RootUrl = "https://api.apple-cloudkit.com/database/1/iCloud.example.container/production/private/";
 		private const string ApiToken = "YOUR_CLOUDKIT_API_TOKEN";
@@ -179,7 +179,7 @@ namespace SubTotal
 					Settings.SyncMode = SyncMode.Disabled;
 					return false;
 				}
-				if (e is SQLiteException t2 && t2.Result == SQLite3.Result.Schema)
+				if (e is SQLiteException t2 && t2.Result == SQLite3.Result.SchemaChngd)
 				{
 					SyncManager.ShowSyncErrorPopup(feedbackHost, e.Message, true);
 					return false;

@@ -83,7 +83,7 @@ public sealed class SettingsJobTests
         DeviceProcess.Run(data, "dialog positive");
         var exported = Path.Combine(data, "other.db");
         File.Copy(Path.Combine(data, "files", "data.db"), exported);
-        using (var db = Db(exported))
+        using (var db = new SQLiteConnection(exported))
             db.Insert(new Invoice { InvoiceTypeId = 1, CompanyId = 1, InvoiceNo = "IMP-1", InvoiceDate = DateTime.Today, Currency = "USD" });
         using (var db = Db(data))
             db.Insert(new Invoice { InvoiceTypeId = 1, CompanyId = 1, InvoiceNo = "LOCAL-1", InvoiceDate = DateTime.Today, Currency = "USD" });
@@ -157,7 +157,7 @@ public sealed class SettingsJobTests
 public sealed class SettingsRulesTests(AppFixture app)
 {
     [Fact]
-    public void AMergeKeepsLocalInvoicesWhoseNumberTheImportLacks()
+    public async Task AMergeKeepsLocalInvoicesWhoseNumberTheImportLacks()
     {
         byte[] original = null, import = null;
         app.Device.OnMain(() =>
@@ -177,7 +177,7 @@ public sealed class SettingsRulesTests(AppFixture app)
         });
         try
         {
-            Assert.True(DatabaseHelper.ApplyNewDatabase(new MemoryStream(import), merge: true).Result);
+            Assert.True(await DatabaseHelper.ApplyNewDatabase(new MemoryStream(import), merge: true));
             var invoices = app.Device.OnMain(() =>
             {
                 DatabaseHelper.Init();
@@ -188,7 +188,7 @@ public sealed class SettingsRulesTests(AppFixture app)
         }
         finally
         {
-            DatabaseHelper.ApplyNewDatabase(new MemoryStream(original)).Wait();
+            await DatabaseHelper.ApplyNewDatabase(new MemoryStream(original));
             app.Device.OnMain(DatabaseHelper.Init);
         }
     }

@@ -118,7 +118,9 @@ sealed class RunningDevice : IDisposable
 
 /// <summary>
 /// The WebDAV sync jobs, each data folder a device of its own. A change within two seconds of a
-/// sync is not seen as a change, so the devices wait a little over that before they edit.
+/// sync is not seen as a change: each command takes at least 0.3 s (the device waits for the app
+/// to be quiet that long), and where fewer than seven commands lie between a sync and an edit the
+/// device waits a second.
 /// </summary>
 public sealed class SyncTests(WebDavServer server) : IClassFixture<WebDavServer>
 {
@@ -187,26 +189,25 @@ public sealed class SyncTests(WebDavServer server) : IClassFixture<WebDavServer>
         using var deviceA = new RunningDevice(a);
 
         // B changes an invoice and syncs; A's scheduled job downloads it.
-        Assert.Contains("your data was uploaded", DeviceProcess.Run(b, "wait 2100", "tap recyclerview 0", "type payment_terms FromB", "menu action_save", "nav nav_settings", "pref pref_syncNow"));
-        var jobs = deviceA.Run("jobs", "tap recyclerview 0");
-        Assert.Contains("payment_terms TextInputEditText \"FromB\"", jobs);
+        Assert.Contains("your data was uploaded", DeviceProcess.Run(b, "tap recyclerview 0", "type invoice_no 5", "menu action_save", "nav nav_settings", "pref pref_syncNow"));
+        Assert.Contains("\"Invoice #5\"", deviceA.Run("jobs"));
 
         // A changes first, B changes later and syncs first: A's sync downloads (the remote side is
         // newer), merges its own invoice in and uploads.
-        deviceA.Run(["back", "wait 2100", .. NewInvoice(42)]);
-        DeviceProcess.Run(b, ["wait 2100", .. NewInvoice(43), "nav nav_settings", "pref pref_syncNow"]);
+        deviceA.Run(["wait 1000", .. NewInvoice(42)]);
+        DeviceProcess.Run(b, [.. NewInvoice(43), "nav nav_settings", "pref pref_syncNow"]);
         var merged = deviceA.Run("nav nav_settings", "pref pref_syncNow", "nav nav_invoices");
         Assert.Contains("toast: Sync complete: the changes of both sides were merged", merged);
         Assert.Contains("\"Invoice #42\"", After(merged, "nav nav_invoices"));
         Assert.Contains("\"Invoice #43\"", After(merged, "nav nav_invoices"));
 
-        // B changes and syncs, A changes later: A's sync would upload (its side is newer), sees the
-        // remote change, and merges first.
-        DeviceProcess.Run(b, ["wait 2100", .. NewInvoice(44), "nav nav_settings", "pref pref_syncNow"]);
+        // B (after downloading the merge at start) changes and syncs, A changes later: A's sync
+        // would upload (its side is newer), sees the remote change, and merges first.
+        DeviceProcess.Run(b, ["wait 1000", .. NewInvoice(44), "nav nav_settings", "pref pref_syncNow"]);
         var uploaded = deviceA.Run([.. NewInvoice(45), "nav nav_settings", "pref pref_syncNow", "nav nav_invoices"]);
         Assert.Contains("toast: Sync complete: the changes of both sides were merged", uploaded);
         var list = After(uploaded, "nav nav_invoices");
-        Assert.All(new[] { 1, 42, 43, 44, 45 }, n => Assert.Contains($"\"Invoice #{n}\"", list));
+        Assert.All(new[] { 5, 42, 43, 44, 45 }, n => Assert.Contains($"\"Invoice #{n}\"", list));
     }
 
     [Fact]

@@ -1,4 +1,4 @@
-// Stand-in of the Android platform: Xamarin.Android.Net.AndroidMessageHandler, the platform's HTTP handler (a plain HttpClientHandler the device watches).
+// Stand-in of the Android platform: Xamarin.Android.Net.AndroidMessageHandler, the platform's HTTP handler (a plain HttpClientHandler the device watches; it sends the cloud hosts to the device's cloud stand-in).
 using AndroidDevice;
 
 namespace Xamarin.Android.Net
@@ -10,6 +10,8 @@ namespace Xamarin.Android.Net
 			// The device waits for requests in flight before it shows the screen.
 			var device = Device.Current;
 			device?.BeginRequest();
+			if (device != null)
+				request.RequestUri = device.Route(request.RequestUri);
 			try {
 				return await base.SendAsync(request, cancellationToken).ConfigureAwait(false);
 			}
