@@ -11,9 +11,12 @@ static class DeviceProcess
     internal static readonly string HostDll = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory,
         "../../../../../stubs/AndroidHost/bin", new DirectoryInfo(AppContext.BaseDirectory).Parent!.Name, "net10.0/AndroidHost.dll"));
 
-    public static string Run(string dataDir, params string[] commands)
+    public static string Run(string dataDir, params string[] commands) => RunWith([], dataDir, commands);
+
+    /// <summary>Run with more device options (--cloud URL).</summary>
+    public static string RunWith(string[] options, string dataDir, params string[] commands)
     {
-        var start = new ProcessStartInfo("dotnet", [HostDll, "--data", dataDir])
+        var start = new ProcessStartInfo("dotnet", [HostDll, "--data", dataDir, .. options])
         {
             RedirectStandardInput = true,
             RedirectStandardOutput = true,

@@ -120,7 +120,7 @@ public sealed class TemplatesJobTests
 [Collection("app")]
 public sealed class TemplateRuleTests(AppFixture app)
 {
-    static InvoiceType[] Three() => ["A", "B", "C"].Select((name, i) => new InvoiceType { Name = name, OrderIndex = i }).ToArray();
+    static InvoiceType[] Three() => new[] { "A", "B", "C" }.Select((name, i) => new InvoiceType { Name = name, OrderIndex = i }).ToArray();
 
     [Theory]
     [InlineData(0, 2, "BCA")]
