@@ -37,7 +37,7 @@ public sealed class CloudServer : IDisposable
     }
 
     /// <summary>Changes the stand-in's settings: refuse=true|false, tokenSeconds=N, recordError=CODE.</summary>
-    public void Set(string query) => http.PostAsync($"{Url}/standin?{query}", null).Result.EnsureSuccessStatusCode();
+    public void Set(string query) => http.PostAsync($"{Url}/standin?{query}", null).GetAwaiter().GetResult().EnsureSuccessStatusCode();
 
     public string Log { get { lock (log) return log.ToString(); } }
 
@@ -118,20 +118,20 @@ public sealed class CloudRuleTests(AppFixture app, CloudServer cloud) : IClassFi
     /// sync runs once more. Either way no new sign-in, and reset login forgets the tokens.
     /// </summary>
     [Theory]
-    [InlineData(SyncMode.GoogleDrive, GoogleDriveHelper.UserName, "expires_at", 5, 0)]
-    [InlineData(SyncMode.GoogleDrive, GoogleDriveHelper.UserName, "expires_at", 60, 1)]
-    [InlineData(SyncMode.OneDrive, OneDriveHelper.UserName, "expires_on", 5, 0)]
-    [InlineData(SyncMode.OneDrive, OneDriveHelper.UserName, "expires_on", 60, 1)]
-    [InlineData(SyncMode.Dropbox, DropboxHelper.UserName, "expires_at", 5, 0)]
-    [InlineData(SyncMode.Dropbox, DropboxHelper.UserName, "expires_at", 60, 1)]
-    public void AnExpiredOrRejectedTokenIsRefreshedWithoutSigningIn(SyncMode mode, string key, string expiresField, int storedMinutesLeft, int rejected)
+    [InlineData((int)SyncMode.GoogleDrive, GoogleDriveHelper.UserName, "expires_at", 5, 0)]
+    [InlineData((int)SyncMode.GoogleDrive, GoogleDriveHelper.UserName, "expires_at", 60, 1)]
+    [InlineData((int)SyncMode.OneDrive, OneDriveHelper.UserName, "expires_on", 5, 0)]
+    [InlineData((int)SyncMode.OneDrive, OneDriveHelper.UserName, "expires_on", 60, 1)]
+    [InlineData((int)SyncMode.Dropbox, DropboxHelper.UserName, "expires_at", 5, 0)]
+    [InlineData((int)SyncMode.Dropbox, DropboxHelper.UserName, "expires_at", 60, 1)]
+    public void AnExpiredOrRejectedTokenIsRefreshedWithoutSigningIn(int mode, string key, string expiresField, int storedMinutesLeft, int rejected)
     {
         var before = cloud.Log.Length;
         var events = app.Device.Events.Count;
         // The access token itself ran out a minute ago at the service.
         var expired = $"at.{DateTimeOffset.UtcNow.AddMinutes(-1).ToUnixTimeSeconds()}.x";
 
-        Sync(mode, () =>
+        Sync((SyncMode)mode, () =>
         {
             Settings.CloudUser = "someone";
             SecureStorage.Set(key, Token(expired, DateTime.UtcNow.AddMinutes(storedMinutesLeft), expiresField));
@@ -147,7 +147,7 @@ public sealed class CloudRuleTests(AppFixture app, CloudServer cloud) : IClassFi
             var stored = SecureStorage.Get(key);
             Assert.DoesNotContain(expired, stored);
             // Google and Dropbox answer a refresh without a refresh token: the used one is kept.
-            Assert.Equal(mode != SyncMode.OneDrive, stored.Contains("rt.kept"));
+            Assert.Equal(mode != (int)SyncMode.OneDrive, stored.Contains("rt.kept"));
             SyncManager.ClearCachedAuthToken();
             Assert.Null(SecureStorage.Get(key));
             Settings.SyncMode = SyncMode.Disabled;
@@ -155,16 +155,16 @@ public sealed class CloudRuleTests(AppFixture app, CloudServer cloud) : IClassFi
     }
 
     [Theory]
-    [InlineData(SyncMode.OneDrive, OneDriveHelper.UserName)]
-    [InlineData(SyncMode.GoogleDrive, GoogleDriveHelper.UserName)]
-    [InlineData(SyncMode.Dropbox, DropboxHelper.UserName)]
-    public void ARefusedSignInTurnsSyncOff(SyncMode mode, string key)
+    [InlineData((int)SyncMode.OneDrive, OneDriveHelper.UserName)]
+    [InlineData((int)SyncMode.GoogleDrive, GoogleDriveHelper.UserName)]
+    [InlineData((int)SyncMode.Dropbox, DropboxHelper.UserName)]
+    public void ARefusedSignInTurnsSyncOff(int mode, string key)
     {
         var events = app.Device.Events.Count;
         cloud.Set("refuse=true");
         try
         {
-            Sync(mode, () => SecureStorage.Remove(key));
+            Sync((SyncMode)mode, () => SecureStorage.Remove(key));
         }
         finally
         {

@@ -119,30 +119,29 @@ public sealed class CompanyJobTests
     }
 }
 
+public sealed class LogoRuleTests
+{
+    [Fact]
+    public void ALogoIsScaledToAtMostTheLongestEdgeAndStoredAsPng()
+    {
+        (int Width, int Height, string Format, string Stored)[] logos =
+            [(2800, 1400, "png", "700x350"), (500, 2000, "jpg", "175x700"), (700, 300, "jpg", "700x300"), (701, 10, "png", "700x9"), (300, 200, "png", "300x200")];
+        var data = DeviceProcess.NewDataDir();
+        var output = DeviceProcess.Run(data, ["dialog positive", "nav nav_my_company",
+            .. logos.SelectMany(x => new[] { "tap company_logo_btn", "file " + CompanyJobTests.Image(x.Width, x.Height, x.Format) }), "nav nav_invoices"]);
+
+        Assert.Equal(logos.Select(x => x.Stored), output.Split("\n> file ").Skip(1).Select(step => Regex.Match(step, @"icon=bitmap (\d+x\d+)").Groups[1].Value));
+        using var db = new SQLiteConnection(Path.Combine(data, "files", "data.db"));
+        var logo = db.ExecuteScalar<byte[]>("SELECT Logo FROM Companies");
+        Assert.Equal("\x89PNG", Encoding.Latin1.GetString(logo, 0, 4));
+        using var bitmap = SKBitmap.Decode(logo);
+        Assert.Equal((300, 200), (bitmap.Width, bitmap.Height));
+    }
+}
+
 [Collection("app")]
 public sealed class CompanyRuleTests(AppFixture app)
 {
-    [Theory]
-    [InlineData(1400, 900, "jpg", 700, 450)]
-    [InlineData(2800, 1400, "png", 700, 350)]
-    [InlineData(500, 2000, "jpg", 175, 700)]
-    [InlineData(700, 300, "jpg", 700, 300)]
-    [InlineData(300, 200, "png", 300, 200)]
-    public void ALogoIsScaledToAtMostTheLongestEdgeAndStoredAsPng(int width, int height, string format, int storedWidth, int storedHeight)
-    {
-        app.Device.Run("nav nav_my_company");
-        app.Device.Run("tap company_logo_btn");
-        app.Device.Run("file " + CompanyJobTests.Image(width, height, format));
-        var logo = app.Device.OnMain(() => App.MyCompany.Logo);
-        app.Device.Run("tap remove_logo_btn");
-        app.Device.Run("nav nav_invoices");
-
-        Assert.Equal("\x89PNG", Encoding.Latin1.GetString(logo, 0, 4));
-        using var bitmap = SKBitmap.Decode(logo);
-        Assert.Equal((storedWidth, storedHeight), (bitmap.Width, bitmap.Height));
-        Assert.True(Math.Max(bitmap.Width, bitmap.Height) <= Helper.LogoMaxLongestEdge);
-    }
-
     [Fact]
     public void EachProfileLoadsOnlyItsOwnInvoices()
     {

@@ -8,10 +8,12 @@ namespace SubTotal.Tests;
 /// <summary>The settings screen on the device: list and PDF options, database export, import and reset.</summary>
 public sealed class SettingsJobTests
 {
-    /// <summary>The screen printed after the first run of this command.</summary>
-    static string After(string output, string command)
+    /// <summary>The screen printed after the n-th (from 0) run of this command.</summary>
+    internal static string After(string output, string command, int n = 0)
     {
-        var start = output.IndexOf("> " + command + "\n", StringComparison.Ordinal);
+        var start = -1;
+        for (var i = 0; i <= n; i++)
+            start = output.IndexOf("> " + command + "\n", start + 1, StringComparison.Ordinal);
         Assert.True(start >= 0, "no command " + command);
         var end = output.IndexOf("\n> ", start + 1, StringComparison.Ordinal);
         return end < 0 ? output[start..] : output[start..end];

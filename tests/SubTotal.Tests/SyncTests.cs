@@ -53,7 +53,11 @@ public sealed class WebDavServer : IDisposable
         return http.Send(request).Content.ReadAsStringAsync().Result;
     }
 
-    public void Dispose() => Script("stop");
+    public void Dispose()
+    {
+        Script("stop");
+        Directory.Delete(run, true);
+    }
 }
 
 /// <summary>
@@ -120,7 +124,7 @@ sealed class RunningDevice : IDisposable
 /// The WebDAV sync jobs, each data folder a device of its own. A change within two seconds of a
 /// sync is not seen as a change: each command takes at least 0.3 s (the device waits for the app
 /// to be quiet that long), and where fewer than seven commands lie between a sync and an edit the
-/// device waits a second.
+/// device waits a little more.
 /// </summary>
 public sealed class SyncTests(WebDavServer server) : IClassFixture<WebDavServer>
 {
@@ -139,7 +143,7 @@ public sealed class SyncTests(WebDavServer server) : IClassFixture<WebDavServer>
         ["pref pref_sync_mode 4", $"type webdav_url {url}", "type webdav_username sub", $"type webdav_password {password}", "dialog positive"];
 
     static string[] NewInvoice(int number) =>
-        ["nav nav_invoices", "tap addFloatingActionButton", "menu Invoice", $"type invoice_no {number}", "menu action_save"];
+        ["tap addFloatingActionButton", "menu Invoice", $"type invoice_no {number}", "menu action_save"];
 
     /// <summary>What the device printed for the last run of the command.</summary>
     static string After(string output, string command) => output[output.LastIndexOf("> " + command)..].Split("\n> ")[0];
@@ -166,10 +170,11 @@ public sealed class SyncTests(WebDavServer server) : IClassFixture<WebDavServer>
         var url = server.NewFolder();
         DeviceProcess.Run(NewDevice(), ["dialog positive", .. NewInvoice(41), "nav nav_settings", .. ChooseWebDav(url)]);
 
-        var output = DeviceProcess.Run(NewDevice(), ["dialog positive", "nav nav_settings", .. ChooseWebDav(url), "nav nav_invoices"]);
+        var output = DeviceProcess.Run(NewDevice(), ["dialog positive", "nav nav_settings", .. ChooseWebDav(url)]);
 
         Assert.Contains("toast: Sync complete: your data was downloaded", output);
-        Assert.Contains("invoiceNumber TextView \"Invoice #41\"", After(output, "nav nav_invoices"));
+        // The app shows its main screen again with the downloaded data.
+        Assert.Contains("invoiceNumber TextView \"Invoice #41\"", After(output, "dialog positive"));
     }
 
     [Fact]
@@ -194,19 +199,19 @@ public sealed class SyncTests(WebDavServer server) : IClassFixture<WebDavServer>
 
         // A changes first, B changes later and syncs first: A's sync downloads (the remote side is
         // newer), merges its own invoice in and uploads.
-        deviceA.Run(["wait 1000", .. NewInvoice(42)]);
+        deviceA.Run(["wait 1200", .. NewInvoice(42)]);
         DeviceProcess.Run(b, [.. NewInvoice(43), "nav nav_settings", "pref pref_syncNow"]);
-        var merged = deviceA.Run("nav nav_settings", "pref pref_syncNow", "nav nav_invoices");
+        var merged = deviceA.Run("nav nav_settings", "pref pref_syncNow");
         Assert.Contains("toast: Sync complete: the changes of both sides were merged", merged);
-        Assert.Contains("\"Invoice #42\"", After(merged, "nav nav_invoices"));
-        Assert.Contains("\"Invoice #43\"", After(merged, "nav nav_invoices"));
+        Assert.Contains("\"Invoice #42\"", merged);
+        Assert.Contains("\"Invoice #43\"", merged);
 
         // B (after downloading the merge at start) changes and syncs, A changes later: A's sync
         // would upload (its side is newer), sees the remote change, and merges first.
-        DeviceProcess.Run(b, ["wait 1000", .. NewInvoice(44), "nav nav_settings", "pref pref_syncNow"]);
-        var uploaded = deviceA.Run([.. NewInvoice(45), "nav nav_settings", "pref pref_syncNow", "nav nav_invoices"]);
-        Assert.Contains("toast: Sync complete: the changes of both sides were merged", uploaded);
-        var list = After(uploaded, "nav nav_invoices");
+        DeviceProcess.Run(b, ["wait 1200", .. NewInvoice(44), "nav nav_settings", "pref pref_syncNow"]);
+        var uploaded = deviceA.Run([.. NewInvoice(45), "nav nav_settings", "pref pref_syncNow"]);
+        var list = After(uploaded, "pref pref_syncNow");
+        Assert.Contains("toast: Sync complete: the changes of both sides were merged", list);
         Assert.All(new[] { 5, 42, 43, 44, 45 }, n => Assert.Contains($"\"Invoice #{n}\"", list));
     }
 

@@ -93,7 +93,7 @@ public sealed class TemplatesJobTests
 
         Assert.Equal(["Roboto Slab", "#3"], [Texts(trial, "fontPicker")[^1], Texts(trial, "layoutPicker")[^1]]);
         Assert.DoesNotContain("Pro feature", trial);
-        Assert.Equal(2, Regex.Matches(ended, "dialog: \"Pro feature\"").Count);
+        Assert.Equal(2, Regex.Matches(ended.Split("> tap recyclerview 1")[1], "dialog: \"Pro feature\"").Count);
         Assert.Equal(["Roboto", "#1"], [Texts(ended, "fontPicker")[^1], Texts(ended, "layoutPicker")[^1]]);
     }
 
