@@ -49,16 +49,15 @@ public sealed class ProTests
     public void AfterTheTrialTheProFeaturesAreResetAndPrompted()
     {
         var data = DeviceProcess.NewDataDir();
+        var trial = DeviceProcess.Run(data, "dialog positive", "nav nav_invoice_types", "tap recyclerview 0", "pick fontPicker 2", "pick layoutPicker 2", "menu save");
         using var db = new SQLiteConnection(Path.Combine(data, "files", "data.db"));
         var proTemplates = "SELECT COUNT(*) FROM InvoiceTypes WHERE Font<>'Roboto' OR Layout<>0";
-
-        var trial = DeviceProcess.Run(data, "dialog positive", "nav nav_invoice_types", "tap recyclerview 0", "pick fontPicker 2", "pick layoutPicker 2", "menu save");
         Assert.DoesNotContain(ProPrompt, trial);
         Assert.Equal(1, db.ExecuteScalar<int>(proTemplates));
 
         SetPrefs(data, InstalledDaysAgo(8), ("syncMode", "int", 4));
         var expired = DeviceProcess.Run(data, "dialog negative", "nav nav_invoice_types", "tap recyclerview 0", "pick fontPicker 2", "dialog negative",
-            "pick layoutPicker 2", "back", "nav nav_my_company", "tap font_btn", "dialog negative", "nav nav_settings", "pref pref_sync_mode 4");
+            "pick layoutPicker 2", "dialog negative", "back", "nav nav_my_company", "tap font_btn", "dialog negative", "nav nav_settings", "pref pref_sync_mode 4");
 
         Assert.Contains(ProPrompt, expired[..expired.IndexOf("> ", StringComparison.Ordinal)]);
         Assert.Equal(0, db.ExecuteScalar<int>(proTemplates));
@@ -115,6 +114,16 @@ public sealed class ProRulesTests(AppFixture app)
         finally { app.Device.OnMain(() => Settings.InstallationDate = installed); }
     }
 
+    /// <summary>Closes the dialog the screen shows, without waiting for the app to settle (parallel tests keep the thread pool busy).</summary>
+    void Dismiss(string screen)
+    {
+        if (!screen.Contains("dialog:")) return;
+        var timeout = app.Device.SettleTimeoutMillis;
+        app.Device.SettleTimeoutMillis = 0;
+        try { app.Device.Run("dialog negative"); }
+        finally { app.Device.SettleTimeoutMillis = timeout; }
+    }
+
     [Theory]
     [InlineData(0, false, true, true, 6)]
     [InlineData(7 * 24 * 60 - 1, false, true, true, 0)]
@@ -150,11 +159,11 @@ public sealed class ProRulesTests(AppFixture app)
             App.TryResetProFeatures();
             return (Settings.SyncMode, DatabaseHelper.AllInvoiceTypes[0].Font);
         });
-        try { screen = app.Device.Run("screen"); }
+        try { screen = app.Device.Screen(); }
         finally
         {
             app.Device.OnMain(() => { Settings.SyncMode = SyncMode.Disabled; DatabaseHelper.AllInvoiceTypes[0].Font = "Roboto"; });
-            if (screen.Contains("dialog:")) app.Device.Run("dialog negative");
+            Dismiss(screen);
         }
         Assert.Equal(reset, screen.Contains("dialog: \"Pro feature\""));
         Assert.Equal(reset ? (SyncMode.Disabled, "Roboto") : (mode, font), after);
@@ -186,11 +195,11 @@ public sealed class ProRulesTests(AppFixture app)
                 Helper.CheckNags();
                 return 0;
             });
-            screen = app.Device.Run("screen");
+            screen = app.Device.Screen();
         }
         finally
         {
-            if (screen.Contains("dialog:")) app.Device.Run("dialog negative");
+            Dismiss(screen);
             app.Device.OnMain(() =>
             {
                 Settings.StartupCount = count;
