@@ -98,15 +98,26 @@ public sealed class CloudRuleTests(AppFixture app, CloudServer cloud) : IClassFi
                 arrange?.Invoke();
                 return SyncManager.Sync(forced: true);
             });
-            var screen = app.Device.Run("screen");
-            Assert.True(task.IsCompleted, "the sync did not end");
-            return screen;
+            Assert.True(SpinWait.SpinUntil(() => task.IsCompleted, 30_000), "the sync did not end");
+            return Command("screen");
         }
         finally
         {
             app.Device.CloudUrl = null;
             app.Device.OnMain(() => Settings.NtpServer = ntp);
         }
+    }
+
+    /// <summary>
+    /// Runs a device command, settling for at most a second: the tests running beside these keep
+    /// the thread pool of this process busy, which the device would wait out.
+    /// </summary>
+    string Command(string command)
+    {
+        var settle = app.Device.SettleTimeoutMillis;
+        app.Device.SettleTimeoutMillis = 1000;
+        try { return app.Device.Run(command); }
+        finally { app.Device.SettleTimeoutMillis = settle; }
     }
 
     static string Token(string accessToken, DateTime expires, string expiresField) =>
@@ -193,7 +204,7 @@ public sealed class CloudRuleTests(AppFixture app, CloudServer cloud) : IClassFi
 
         Assert.Contains("Not enough storage space", screen);
         Assert.False(File.Exists(Path.Combine(cloud.Folder, "records.json")));
-        app.Device.Run("dialog positive");
+        Command("dialog positive");
     }
 
     /// <summary>The id token's payload is base64url without padding, whatever its length.</summary>
