@@ -57,6 +57,7 @@ static class DatabaseHelper
         
         InvoiceType invoiceInvoiceType = InvoiceType.CreateNew();
         invoiceInvoiceType.Color = "#FF5875F7";
+        invoiceInvoiceType.OrderIndex = 0;
         // Invoice is first default
         db.Insert(invoiceInvoiceType);
 
