@@ -595,7 +595,9 @@ static class DatabaseHelper
 
     public static void DuplicateInvoiceType(InvoiceType invoiceType)
     {
-        SaveInvoiceType(invoiceType.CreateDuplicate());
+        var duplicate = invoiceType.CreateDuplicate();
+        duplicate.OrderIndex = AllInvoiceTypes.Select(x => x.OrderIndex).DefaultIfEmpty(-1).Max() + 1;
+        SaveInvoiceType(duplicate);
     }
 
     public static void TryDeleteInvoiceType(InvoiceType invoiceType, Action callback = null)

@@ -66,9 +66,7 @@ namespace SubTotal
             {
                 string version = Intent.GetStringExtra("version");
                 string data = Intent.GetStringExtra("invoice");
-                // The version string and the version integer are both read from the extra
-                // "version"; "protocolVersion" is only checked for presence.
-                invoice = Helper.GetInvoiceFromWorkingHours(Intent.GetIntExtra("version", 0), version, data);
+                invoice = Helper.GetInvoiceFromWorkingHours(Intent.GetIntExtra("protocolVersion", 0), version, data);
             }
             if (invoice == null)
             {

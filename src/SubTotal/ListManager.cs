@@ -118,7 +118,7 @@ static class ListManager
 
     public static Task BuildDescriptionCache() => Task.Run(() =>
     {
-        DescriptionCache ??= DatabaseHelper.AllInvoices.OrderByDescending(x => x.InvoiceDate)
+        DescriptionCache = DatabaseHelper.AllInvoices.OrderByDescending(x => x.InvoiceDate)
             .SelectMany(x => x.Items).DistinctBy(x => x.Name).ToList();
     });
 

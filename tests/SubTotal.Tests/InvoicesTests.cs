@@ -107,11 +107,14 @@ public sealed class InvoicesTests
         var output = DeviceProcess.Run(data, "dialog positive", "tap addFloatingActionButton", "menu Invoice",
             "pick currency_picker 0", "tap invoice_due_date", "tap cancel_button",
             "tap client_picker", "pick clientname 0", "dialog positive", "type invoice_no A-1",
-            "tap addItem", "type invoiceline cons", "wait 400", "pick invoiceline 0", "dialog positive", "menu action_save");
+            "tap addItem", "type invoiceline cons", "wait 400", "pick invoiceline 0", "dialog positive", "menu action_save",
+            "tap addFloatingActionButton", "menu Invoice", "tap addItem", "type invoiceline Hosting, 12 months", "type editTextUnitPrice 9",
+            "dialog positive", "menu action_save", "tap addFloatingActionButton", "menu Invoice", "tap addItem", "type invoiceline host", "wait 400");
 
         Assert.Contains("clientaddress TextInputEditText \"1 Road\\nTown\"", After(output, "pick clientname 0"));
         Assert.Contains("invoiceline MaterialAutoCompleteTextView \"cons\" choices: Consulting", After(output, "wait 400"));
         Assert.Contains("editTextUnit TextInputEditText \"h\"", After(output, "pick invoiceline 0"));
+        Assert.Contains("invoiceline MaterialAutoCompleteTextView \"host\" choices: Hosting, 12 months", After(output, "wait 400", 1));
         Assert.Contains("toast: Invoice number A-1 is empty or already in use. It was changed to A-2.", output);
         using var db = Db(data);
         var invoice = db.Table<Invoice>().Single(x => x.InvoiceNo == "A-2");
@@ -153,14 +156,16 @@ public sealed class InvoicesTests
         var file = Path.Combine(data, "invoice.json");
         File.WriteAllText(file, """{"Currency":"€","Items":[{"Name":"Development","Quantity":1.335,"UnitPrice":80},{"Name":"Meeting","Quantity":0.5,"UnitPrice":60}]}""");
 
-        var output = DeviceProcess.Run(data, "dialog positive", $"intent zenvafen.subtotal.invoice invoice=@{file} protocolVersion=1 version=1", "back",
-            $"intent zenvafen.subtotal.invoice invoice=@{file} protocolVersion=1 version=2");
+        var output = DeviceProcess.Run(data, "dialog positive", $"intent zenvafen.subtotal.invoice invoice=@{file} protocolVersion=1 version=1.0", "back",
+            $"intent zenvafen.subtotal.invoice invoice=@{file} protocolVersion=2 version=2.4.0");
 
-        var imported = After(output, "intent zenvafen.subtotal.invoice invoice=@" + file + " protocolVersion=1 version=1");
+        var imported = After(output, "intent zenvafen.subtotal.invoice invoice=@" + file + " protocolVersion=1 version=1.0");
         Assert.Contains("currency_picker MaterialAutoCompleteTextView \"EUR\"", imported);
         Assert.Contains("lineItemName TextView \"Development\"\n        lineItemAmount TextView \"1.34 × €80.00\"", imported);
         Assert.Contains("lineItemAmount TextView \"0.5 × €60.00\"", imported);
-        Assert.Contains("Please update the app.", output);
+        var newer = After(output, "intent zenvafen.subtotal.invoice invoice=@" + file + " protocolVersion=2 version=2.4.0");
+        Assert.Contains("needs SubTotal 2.4.0 or later", newer);
+        Assert.DoesNotContain("lineItemName", newer);
         using var db = Db(data);
         Assert.Equal(0, db.Table<Invoice>().Count());
     }

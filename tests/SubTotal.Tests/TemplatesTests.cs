@@ -100,7 +100,8 @@ public sealed class TemplatesJobTests
     [Fact]
     public void DuplicateAndDeleteAskAndTheLastTemplateStays()
     {
-        var output = DeviceProcess.Run(DeviceProcess.NewDataDir(), "dialog positive", "tap addFloatingActionButton", "menu Invoice",
+        var data = DeviceProcess.NewDataDir();
+        var output = DeviceProcess.Run(data, "dialog positive", "tap addFloatingActionButton", "menu Invoice",
             "menu action_save", "nav nav_invoice_types",
             "long recyclerview 1", "menu duplicateItem", "long recyclerview 2", "menu deleteItem", "dialog positive",
             "long recyclerview 0", "menu deleteItem", "dialog positive", "dialog positive",
@@ -114,6 +115,9 @@ public sealed class TemplatesJobTests
         Assert.Equal(["Estimate"], Texts(steps[14], "invoiceTypeName"));
         Assert.Contains("The last template cannot be deleted.", steps[16]);
         Assert.Contains("recyclerview RecyclerView (0 rows)", steps[18]);
+        // The copy went last, so the second deletion took it and the first Estimate stays.
+        using var db = new SQLiteConnection(Path.Combine(data, "files", "data.db"));
+        Assert.Equal(2, db.Table<InvoiceType>().Single().InvoiceTypeId);
     }
 }
 
