@@ -81,6 +81,16 @@ static class Helper
 
 	public static void CheckBlockedBackgroundTask(Activity activity)
 	{
+		// The job runs every 15 minutes while sync is on; a last run more than a day ago means the
+		// system keeps it from running.
+		var lastRun = Settings.LastBackgroundTaskExecution;
+		if (Settings.SyncMode == SyncMode.Disabled || lastRun == default || DateTimeOffset.UtcNow - lastRun <= TimeSpan.FromDays(1))
+			return;
+		new MaterialAlertDialogBuilder(activity).SetTitle(Resource.String.backgroundSyncBlockedTitle)
+			.SetMessage(Resource.String.backgroundSyncBlockedBody)
+			.SetPositiveButton(Resource.String.backgroundSyncBlockedSettings, (s, e) => Tools.LaunchBatteryOptimizationIntent(activity))
+			.SetNegativeButton(Resource.String.cancel, (IDialogInterfaceOnClickListener)null)
+			.Show();
 	}
 
 	public static int ImageForInvoiceState(InvoiceState? state)

@@ -12,8 +12,6 @@ namespace SubTotal
 	[Service(Permission = "android.permission.BIND_JOB_SERVICE")]
 	sealed class JobSchedulerService : Android.App.Job.JobService
 	{
-		const int JobId = 123;
-
 		public override bool OnStartJob(JobParameters? param)
 		{
 			DoJob(param);
@@ -27,15 +25,8 @@ namespace SubTotal
 			// Stamped before the sync runs, so it records attempts, including ones that later
 			// fail.
 			Settings.LastBackgroundTaskExecution = DateTimeOffset.UtcNow;
-			try
-			{
-				// Automatic: no user is there to answer a sign-in or an error dialog.
-				await SyncManager.Sync(isAutomatic: true);
-			}
-			finally
-			{
-				JobFinished(param, false);
-			}
+			await SyncManager.Sync(false);
+			JobFinished(param, false);
 		}
 
 		public override bool OnStopJob(JobParameters? param)
@@ -43,20 +34,14 @@ namespace SubTotal
 			return false;
 		}
 
-		/// <summary>
-		/// Schedules the periodic job unless it is scheduled already (scheduling it again would
-		/// restart its period).
-		/// </summary>
 		public static void ScheduleJob()
 		{
-			var jobSheduler = (JobScheduler)Application.Context.GetSystemService(Context.JobSchedulerService)!;
-			if (jobSheduler.AllPendingJobs.Any(x => x.Id == JobId))
-				return;
-			var jobInfo = new JobInfo.Builder(JobId, new ComponentName(Application.Context, Class.FromType(typeof(JobSchedulerService))))
+			var jobInfo = new JobInfo.Builder(123, new ComponentName(Application.Context, Class.FromType(typeof(JobSchedulerService))))
 				.SetPeriodic(900000)
 				.SetRequiredNetworkType(NetworkType.Any)
 				.SetPersisted(true)
 				.Build();
+			var jobSheduler = (JobScheduler)Application.Context.GetSystemService(Context.JobSchedulerService)!;
 			jobSheduler.Schedule(jobInfo);
 		}
 	}

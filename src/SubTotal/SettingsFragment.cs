@@ -168,8 +168,8 @@ internal sealed class SettingsFragment : PreferenceFragmentCompat
 		{
 			SyncManager.ClearCachedAuthToken();
 			ShowToast(Resource.String.message_loginReset);
-			// Index 0 is taken to be the disabled mode here; the sync setting itself is left
-			// unchanged.
+			// Sync is off until a provider is chosen again; index 0 is the disabled mode.
+			Settings.SyncMode = SyncMode.Disabled;
 			syncPref.SetValueIndex(0);
 			TrySetCloudUser();
 		};

@@ -164,6 +164,7 @@ static class SyncManager
 	{
 		SyncMode.Disabled => false,
 		SyncMode.WebDAV => SecureStorage.Get("WebDAV") is not null,
+		SyncMode.iCloud => SecureStorage.Get("iCloud") is not null,
 		_ => Settings.CloudUser is not null,
 	};
 

@@ -63,9 +63,15 @@ public sealed class CloudTests(CloudServer cloud) : IClassFixture<CloudServer>
         Directory.CreateDirectory(Path.Combine(data, "shared_prefs"));
         File.WriteAllText(Path.Combine(data, "shared_prefs", "zenvafen.subtotal_preferences.json"), """{ "ntpServer": { "type": "string", "value": "" } }""");
 
-        var output = DeviceProcess.RunWith(["--cloud", cloud.Url], data, "dialog positive", "nav nav_settings", $"pref pref_sync_mode {mode}");
+        var output = DeviceProcess.RunWith(["--cloud", cloud.Url], data, "dialog positive", "nav nav_settings", $"pref pref_sync_mode {mode}",
+            "pref pref_resetLogin", $"pref pref_sync_mode {mode}");
 
-        Assert.Contains("browser: " + signIn, output);
+        var steps = output.Split("\n> ");
+        Assert.Contains("browser: " + signIn, steps[3]);
+        // Reset login turns sync off; choosing the provider again signs in again.
+        Assert.Contains("pref pref_sync_mode \"Sync with\" value=\"0\" (Off)", steps[4]);
+        Assert.DoesNotContain("pref_syncNow", steps[4]);
+        Assert.Contains("browser: " + signIn, steps[5]);
         Assert.Contains("toast: Sync complete: your data was uploaded", output);
         if (mode != 5) // the iCloud helper names no account
             Assert.Contains("summary=\"Signed in as standin@example.com\"", output);

@@ -3,6 +3,7 @@ using System.Net;
 using System.Net.Http.Headers;
 using System.Net.Sockets;
 using System.Text;
+using System.Text.Json.Nodes;
 
 namespace SubTotal.Tests;
 
@@ -225,16 +226,43 @@ public sealed class SyncTests(WebDavServer server) : IClassFixture<WebDavServer>
             .. ChooseWebDav(url, "wrong"), "dialog positive",
             .. ChooseWebDav(url + "no/folder/"), "dialog positive",
             "pref pref_sync_mode 4", "dialog negative",
-            .. ChooseWebDav(url), "pref pref_resetLogin", "pref pref_syncNow"]);
+            .. ChooseWebDav(url), "pref pref_resetLogin", "pref pref_sync_mode 4"]);
 
         Assert.Contains("The server returned error \\\"401: Unauthorized\\\"", output);
         Assert.Contains("The server returned error \\\"409: Conflict\\\"", output);
         Assert.Contains("pref pref_sync_mode \"Sync with\" value=\"0\" (Off)", After(output, "dialog negative"));
         Assert.Contains("Signed in as sub", After(output, "dialog positive"));
-        Assert.Contains("toast: Signed out", output);
+        var signedOut = After(output, "pref pref_resetLogin");
+        Assert.Contains("toast: Signed out", signedOut);
+        Assert.Contains("pref pref_sync_mode \"Sync with\" value=\"0\" (Off)", signedOut);
+        Assert.DoesNotContain("pref_syncNow", signedOut);
         Assert.DoesNotContain("WebDAV", File.ReadAllText(Path.Combine(data, "shared_prefs", "secure_storage.json")));
-        // The next sync asks for the login again.
-        Assert.Contains("dialog (WebDAVDialog)", After(output, "pref pref_syncNow"));
+        // Choosing WebDAV again asks for the login again.
+        Assert.Contains("dialog (WebDAVDialog)", After(output, "pref pref_sync_mode 4"));
+    }
+
+    [Fact]
+    public void AStartADayAfterTheLastBackgroundSyncOffersTheBatterySettings()
+    {
+        var data = NewDevice();
+        var first = DeviceProcess.Run(data, ["dialog positive", "nav nav_settings", .. ChooseWebDav(server.NewFolder())]);
+        var file = Path.Combine(data, "shared_prefs", "zenvafen.subtotal_preferences.json");
+        void Stamp(TimeSpan ago)
+        {
+            var prefs = JsonNode.Parse(File.ReadAllText(file))!;
+            prefs["lastBackgroundTaskExecution"] = new JsonObject { ["type"] = "long", ["value"] = DateTimeOffset.UtcNow.Subtract(ago).UtcTicks };
+            File.WriteAllText(file, prefs.ToJsonString());
+        }
+
+        Stamp(TimeSpan.FromDays(2));
+        var old = DeviceProcess.Run(data, "dialog positive");
+        Stamp(TimeSpan.FromHours(2));
+        var recent = DeviceProcess.Run(data);
+
+        Assert.DoesNotContain("Background sync blocked", first);
+        Assert.Contains("dialog: \"Background sync blocked\"", old);
+        Assert.Contains("browser: https://dontkillmyapp.com", After(old, "dialog positive"));
+        Assert.DoesNotContain("Background sync blocked", recent);
     }
 
     [Fact]
