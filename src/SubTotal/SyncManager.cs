@@ -31,7 +31,7 @@ static class SyncManager
 	/// </summary>
 	public static SyncFeedbackHost CurrentSync { get; private set; }
 
-	/// <param name="isAutomatic">Started by the scheduled background job.</param>
+	/// <param name="isAutomatic">Started without the user asking: nothing may ask the user.</param>
 	/// <param name="isExiting">Started as the app goes to the background.</param>
 	/// <param name="forced">Started by the user (settings): waits for a sync already running and reports the result.</param>
 	public static async Task Sync(bool isAutomatic = false, bool isExiting = false, bool forced = false)
@@ -51,8 +51,9 @@ static class SyncManager
 			// The mode may have been turned off while waiting.
 			if (Settings.SyncMode == SyncMode.Disabled) return;
 
-			// Without a user at hand nothing may ask: the background job, the sync as the app
-			// leaves the foreground, and any sync while no activity can show a dialog.
+			// Without a user at hand nothing may ask: an automatic sync, the sync as the app leaves
+			// the foreground, and any sync while no activity can show a dialog (the background job
+			// while the app is closed).
 			bool fromBackground = isAutomatic || isExiting || !Tools.IsAppOpen || Tools.RunningActivity is null;
 			var feedbackHost = new SyncFeedbackHost(fromBackground, forced);
 			CurrentSync = feedbackHost;
