@@ -723,6 +723,8 @@ namespace MeltaRo
 			else if (e.Action == NotifyCollectionChangedAction.Move) {
 				adapter.NotifyItemMoved(e.OldStartingIndex, e.NewStartingIndex);
 			}
+			else if (e.Action == NotifyCollectionChangedAction.Replace)
+				adapter.NotifyItemRangeChanged(e.NewStartingIndex, e.NewItems.Count);
 			else if (e.Action == NotifyCollectionChangedAction.Reset) {
 				adapter.NotifyDataSetChanged();
 			}
@@ -732,7 +734,10 @@ namespace MeltaRo
 
 		static string tempPath => Path.Combine(Application.Context.CacheDir.Path, "tmp");
 
-		public static void ClearTempFolder() => new Java.IO.File(Application.Context.CacheDir, "tmp").Delete();
+		public static void ClearTempFolder() {
+			if (Directory.Exists(tempPath))
+				Directory.Delete(tempPath, true);
+		}
 
 		public static string CreateTempFile(string fileName, byte[] data = null) {
 			if (!Directory.Exists(tempPath))

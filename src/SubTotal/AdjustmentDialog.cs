@@ -23,12 +23,14 @@ namespace SubTotal
         {
             base.OnCreate(savedInstanceState);
             // Adjustment is held only in memory, so a dialog recreated from saved state would have
-            // none; it is dismissed instead of being rebuilt.
+            // none; it is dismissed instead of being rebuilt, and OnCreateDialog gives it a plain
+            // dialog meanwhile.
             if (savedInstanceState != null) DismissAllowingStateLoss();
         }
 
         public override Dialog OnCreateDialog(Bundle savedInstanceState)
         {
+            if (Adjustment == null) return base.OnCreateDialog(savedInstanceState);
             View view = LayoutInflater.From(Activity).Inflate(Resource.Layout.layout_adjustment_edit, null);
             Invoice invoice = (Activity as InvoiceActivity).GetInvoice();
             TextInputEditText description = view.FindViewById<TextInputEditText>(Resource.Id.invoicename);

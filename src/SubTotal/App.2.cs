@@ -261,6 +261,10 @@ internal sealed class Invoice : ListEntry
         {
             item.CreateDuplicate(duplicate);
         }
+        foreach (var adjustment in Taxes.Concat(Discounts))
+        {
+            duplicate.AddAdjustment(adjustment.Name, adjustment.Value, adjustment.Type);
+        }
         
         return duplicate;
     }

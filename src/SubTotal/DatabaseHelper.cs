@@ -578,8 +578,11 @@ static class DatabaseHelper
                         AllInvoices.ForEach(DeleteInvoice);
                     });
                     App.MyCompanies.Remove(company);
-                    // Throws if the last company was removed, because the list is empty.
-                    App.SetActiveCompany(App.MyCompanies[0]);
+                    // The last company is replaced by a new one, because Init needs at least one.
+                    if (App.MyCompanies.Count == 0)
+                        AddCompany();
+                    else
+                        App.SetActiveCompany(App.MyCompanies[0]);
                     callback?.Invoke();
                 };
 
@@ -630,9 +633,10 @@ static class DatabaseHelper
             Db.RunInTransaction(() =>
             {
                 Db.Execute("DELETE FROM InvoiceTypes WHERE InvoiceTypeId=?", invoiceType.InvoiceTypeId);
-                // Invoice rows are deleted by template before DeleteInvoice runs. DeleteInvoice
-                // then removes their items and adjustments, but only for invoices loaded into this
-                // template, which means the active company's.
+                // Items and adjustments of every company's invoices of this template go first,
+                // since the loaded invoices are only the active company's; then the invoice rows.
+                Db.Execute("DELETE FROM InvoiceItems WHERE InvoiceId IN (SELECT InvoiceId FROM Invoices WHERE InvoiceTypeId=?)", invoiceType.InvoiceTypeId);
+                Db.Execute("DELETE FROM InvoiceAdjustments WHERE InvoiceId IN (SELECT InvoiceId FROM Invoices WHERE InvoiceTypeId=?)", invoiceType.InvoiceTypeId);
                 Db.Execute("DELETE FROM Invoices WHERE InvoiceTypeId=?", invoiceType.InvoiceTypeId);
                 invoiceType.Invoices.ForEach(DeleteInvoice);
             });

@@ -92,10 +92,10 @@ namespace SubTotal
 					var dbData = DatabaseHelper.GetCompressedDatabaseData();
 					string safeDateString = localSyncStatus.AdjustedDbLastWriteTime.ToString(ModifiedDateTimeFormat, CultureInfo.InvariantCulture);
 
-					await Task.WhenAll(
+					Array.ForEach(await Task.WhenAll(
 						UpdateFile(accessToken,
 							localSyncStatus.RemoteFile, new Dictionary<string, string>{ { ModifiedDateCustomProperty, safeDateString } }, dbData, FileName, localSyncStatus.FolderId, cancelToken),
-						UpdateFile(accessToken, localSyncStatus.RemoteBackupFile, null, dbData, BackupFileName, localSyncStatus.FolderId, cancelToken));
+						UpdateFile(accessToken, localSyncStatus.RemoteBackupFile, null, dbData, BackupFileName, localSyncStatus.FolderId, cancelToken)), x => x.Dispose());
 
 					// These two keys are handed to the feedback host; their meaning depends on
 					// code in the host.
@@ -329,6 +329,7 @@ namespace SubTotal
 				return response;
 
 			var responseStr = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
+			response.Dispose();
 			try
 			{
 				// An error body that parses as a Google error is thrown as GoogleException, so

@@ -20,7 +20,7 @@ namespace SubTotal;
 /// These configuration changes are handled in place, so rotating or toggling the keyboard does not
 /// recreate the activity and lose unsaved edits.
 /// </summary>
-[Activity(ConfigurationChanges = ConfigChanges.Keyboard | ConfigChanges.Orientation | ConfigChanges.ScreenSize)]
+[Activity(ConfigurationChanges = ConfigChanges.Keyboard | ConfigChanges.KeyboardHidden | ConfigChanges.Orientation | ConfigChanges.ScreenSize)]
 internal sealed class InvoiceTypeActivity : AppCompatActivity, IOnColorSelectedListener, MeltaRo.IHandleOnBackPressed
 {
     /// <summary>

@@ -242,7 +242,7 @@ sealed class MyCompanyFragment : AndroidX.Fragment.App.Fragment, IOnColorSelecte
     {
         try
         {
-            var afd = Android.App.Application.Context.ContentResolver.OpenAssetFileDescriptor(uri, "r");
+            using var afd = Android.App.Application.Context.ContentResolver.OpenAssetFileDescriptor(uri, "r");
             var fd = afd.FileDescriptor;
 
             // First pass reads only the dimensions, so no pixels are allocated for a large image.
@@ -283,7 +283,7 @@ sealed class MyCompanyFragment : AndroidX.Fragment.App.Fragment, IOnColorSelecte
             {
                 await bitmap.CompressAsync(Bitmap.CompressFormat.Png, 60, stream);
 
-                // Closes the descriptor only on success; it stays open if decoding throws.
+                // Closes the descriptor as soon as it is read; the using closes it if decoding throws.
                 afd.Close();
                 afd.Dispose();
                 return stream.ToArray();

@@ -184,9 +184,9 @@ static class OneDriveHelper
 		// session, so the synced data file always goes through one.
 		if (fileInfo == null && data.Length < 4 * 1024 * 1024)
 		{
-			_ = await SendRequest(HttpMethod.Put, $"{base_url}:/{Folder}{filePath}:/content?select=id", accessToken, cancelToken,
+			(await SendRequest(HttpMethod.Put, $"{base_url}:/{Folder}{filePath}:/content?select=id", accessToken, cancelToken,
 				() => new ByteArrayContent(data))
-				.ConfigureAwait(false);
+				.ConfigureAwait(false)).Dispose();
 		}
 		else
 		{
@@ -208,14 +208,14 @@ static class OneDriveHelper
 				for (int offset = 0; offset < data.Length; offset += length)
 				{
 					length = Math.Min(bufferSize, data.Length - offset);
-					_ = await SendRequest(HttpMethod.Put, session!.uploadUrl!, null, cancelToken, () => new ByteArrayContent(data, offset, length)
+					(await SendRequest(HttpMethod.Put, session!.uploadUrl!, null, cancelToken, () => new ByteArrayContent(data, offset, length)
 					{
 						Headers =
 						{
 							ContentRange = new(offset, offset + length - 1, data.Length),
 							ContentLength = length
 						}
-					}).ConfigureAwait(false);
+					}).ConfigureAwait(false)).Dispose();
 				}
 			}
 		}
@@ -240,6 +240,7 @@ static class OneDriveHelper
 				{
 					// Backoff grows quadratically, 2 s then 8 s, and at most three attempts are
 					// made in total.
+					response.Dispose();
 					await Task.Delay(2000 * attempt * attempt, cancelToken).ConfigureAwait(false);
 					// The content factory is called again because a disposed request's content
 					// cannot be resent.
@@ -258,12 +259,16 @@ static class OneDriveHelper
 				{
 					response.EnsureSuccessStatusCode();
 				}
+				finally
+				{
+					response.Dispose();
+				}
 			}
 			return response;
 		}
 		finally
 		{
-			// Only the request is disposed; the response is returned and the caller owns it.
+			// Only the request is disposed here; a returned response is the caller's to dispose.
 			requestMessage.Dispose();
 		}
 	}

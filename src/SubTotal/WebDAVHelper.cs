@@ -62,12 +62,12 @@ static class WebDAVHelper
 			SyncManager.TrySetCloudUser(feedbackHost, cred.Username);
 			UnifiedAuth.SetLastWebDAVCredentials(cred);
 
-			// Create URL with http prefix and '/' suffix
+			// Create URL with https prefix and '/' suffix
 			var url = cred.URL.Trim();
 			// Any URL already starting with "http" keeps its scheme, so both http and https pass
 			// through unchanged.
 			if (!url.StartsWith("http"))
-				url = "http://" + url;
+				url = "https://" + url;
 
 			// The trailing slash makes the relative file paths resolve below the given folder
 			// rather than replacing its last segment.

@@ -133,6 +133,7 @@ namespace SubTotal
 					// changes, so the download has to be merged rather than replace the database.
 					merge = merge || (status.DbLastWriteTime - Settings.SyncedTimestamp_iCloud).Duration() > TimeSpan.FromSeconds(2);
 					using var response = await Tools.HttpClient.SendAsync(new HttpRequestMessage(HttpMethod.Get, status.DownloadUrl), cancelToken);
+					response.EnsureSuccessStatusCode();
 					using var stream = await response.Content.ReadAsStreamAsync();
 					// A true result means the merge changed the local database, so the result is
 					// uploaded back. The recursion passes merge=true, so it does not download

@@ -137,6 +137,10 @@ public sealed class InvoicesTests
 
         Assert.Contains("recyclerview RecyclerView (1 rows)", After(output, "tap recyclerview 0"));
         Assert.Contains("recyclerview RecyclerView (2 rows)", After(output, "tap recyclerview 0", 1));
+        // The copy keeps the extra tax and the discount, so both show the same total.
+        var totals = TemplatesJobTests.Texts(After(output, "menu Duplicate"), "invoiceTotal");
+        Assert.Equal(2, totals.Count);
+        Assert.Equal(totals[0], totals[1]);
         var changed = After(output, "menu Estimate");
         Assert.Contains("recyclerview RecyclerView (3 rows)", changed);
         Assert.Contains("invoiceNumber TextView \"Estimate #A-2\"", changed);

@@ -225,11 +225,14 @@ public sealed class SyncTests(WebDavServer server) : IClassFixture<WebDavServer>
         var output = DeviceProcess.Run(data, ["dialog positive", "nav nav_settings",
             .. ChooseWebDav(url, "wrong"), "dialog positive",
             .. ChooseWebDav(url + "no/folder/"), "dialog positive",
+            .. ChooseWebDav(url["http://".Length..]), "dialog positive",
             "pref pref_sync_mode 4", "dialog negative",
             .. ChooseWebDav(url), "pref pref_resetLogin", "pref pref_sync_mode 4"]);
 
         Assert.Contains("The server returned error \\\"401: Unauthorized\\\"", output);
         Assert.Contains("The server returned error \\\"409: Conflict\\\"", output);
+        // An address without a scheme goes out as https, which this http server cannot answer.
+        Assert.Contains("The SSL connection could not be established", output);
         Assert.Contains("pref pref_sync_mode \"Sync with\" value=\"0\" (Off)", After(output, "dialog negative"));
         Assert.Contains("Signed in as sub", After(output, "dialog positive"));
         var signedOut = After(output, "pref pref_resetLogin");

@@ -119,6 +119,27 @@ public sealed class TemplatesJobTests
         using var db = new SQLiteConnection(Path.Combine(data, "files", "data.db"));
         Assert.Equal(2, db.Table<InvoiceType>().Single().InvoiceTypeId);
     }
+
+    [Fact]
+    public void DeletingATemplateDeletesTheLinesOfEveryProfilesInvoices()
+    {
+        var data = DeviceProcess.NewDataDir();
+        DeviceProcess.Run(data, "dialog positive");
+        var file = Path.Combine(data, "files", "data.db");
+        using (var db = new SQLiteConnection(file))
+        {
+            db.Insert(new Company { Name = "Other" });
+            var invoice = new Invoice { InvoiceTypeId = 1, CompanyId = 2, InvoiceNo = "9", Currency = "EUR", InvoiceDate = DateTime.Today };
+            db.Insert(invoice);
+            db.Insert(new InvoiceItem { InvoiceId = invoice.InvoiceId, Name = "Work", UnitPrice = 5 });
+            db.Insert(new InvoiceAdjustment { InvoiceId = invoice.InvoiceId, Type = AdjustmentType.DISCOUNT, Value = 10 });
+        }
+
+        DeviceProcess.Run(data, "nav nav_invoice_types", "long recyclerview 0", "menu deleteItem", "dialog positive", "dialog positive");
+
+        using var after = new SQLiteConnection(file);
+        Assert.Equal([0, 0, 0], [after.Table<Invoice>().Count(), after.Table<InvoiceItem>().Count(), after.Table<InvoiceAdjustment>().Count()]);
+    }
 }
 
 [Collection("app")]
