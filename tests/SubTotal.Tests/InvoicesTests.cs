@@ -7,15 +7,7 @@ namespace SubTotal.Tests;
 public sealed class InvoicesTests
 {
     /// <summary>The screen printed after the n-th (from 0) run of this command.</summary>
-    static string After(string output, string command, int n = 0)
-    {
-        var start = -1;
-        for (var i = 0; i <= n; i++)
-            start = output.IndexOf("> " + command + "\n", start + 1, StringComparison.Ordinal);
-        Assert.True(start >= 0, "no command " + command);
-        var end = output.IndexOf("\n> ", start + 1, StringComparison.Ordinal);
-        return end < 0 ? output[start..] : output[start..end];
-    }
+    static string After(string output, string command, int n = 0) => SettingsJobTests.After(output, command, n);
 
     static SQLiteConnection Db(string data) => new(Path.Combine(data, "files", "data.db"));
 
