@@ -1,5 +1,3 @@
-using SubTotal;
-
 namespace SubTotal;
 
 /// <summary>

@@ -14,7 +14,7 @@ sealed class InvoiceTotals {
     public List<InvoiceTotalLine> Lines { get; } = new();
     public InvoiceTotals(Invoice invoice) {
         // Any TaxMode other than 0 is treated as tax-inclusive pricing.
-        if (invoice.InvoiceType.TaxMode == 0) {
+        if (invoice.InvoiceType.TaxMode == InvoiceType.TaxModeType.EXCLUSIVE) {
             InitNetInvoice(invoice);
         } else {
             InitGrossInvoice(invoice);

@@ -204,7 +204,7 @@ internal sealed class InvoiceTypeActivity : AppCompatActivity, IOnColorSelectedL
         // TaxMode 0 means net prices (tax exclusive) and any other value gross (tax inclusive).
         // Only the inclusive button is observed, since switching within the toggle group always
         // changes its checked state.
-        FindViewById<MaterialButtonToggleGroup>(Resource.Id.taxGroup)!.Check(invoiceType.TaxMode == 0 ? Resource.Id.taxExclusive : Resource.Id.taxInclusive);
+        FindViewById<MaterialButtonToggleGroup>(Resource.Id.taxGroup)!.Check(invoiceType.TaxMode == InvoiceType.TaxModeType.EXCLUSIVE ? Resource.Id.taxExclusive : Resource.Id.taxInclusive);
         FindViewById<MaterialButton>(Resource.Id.taxInclusive)!.CheckedChange += (_, e) =>
         {
             DatabaseHelper.ChangeTaxMode(invoiceType, !e.P1);

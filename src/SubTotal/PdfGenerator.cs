@@ -18,8 +18,7 @@ namespace SubTotal
 	{
 		public static void SharePdf( Invoice invoice )
 		{
-			byte[] pdfBytes = GetBytes( invoice );
-			Tools.ShareFile( pdfBytes, invoice.FileName.Replace( "#", "" ) );
+			Tools.ShareFile( GetBytes( invoice ), invoice.FileName.Replace( "#", "" ) );
 		}
 
 		/// <summary>
@@ -47,8 +46,7 @@ namespace SubTotal
 
 		public static void ViewPdf( Invoice invoice )
 		{
-			byte[] invoiceBytes = GetBytes( invoice );
-			Tools.OpenFile( invoiceBytes, invoice.FileName );
+			Tools.OpenFile( GetBytes( invoice ), invoice.FileName );
 		}
 
 		public static readonly string[] Fonts = new[]
@@ -434,7 +432,7 @@ namespace SubTotal
 				return new MemoryStream( customFont );
 			}
 
-			using System.IO.Stream stream = Android.App.Application.Context.Assets.Open( fontName + ".ttf" );
+			using Stream stream = Android.App.Application.Context.Assets.Open( fontName + ".ttf" );
 			// The asset stream is copied into memory because it is disposed on return, while the
 			// fonts are created from the returned stream later.
 			MemoryStream ms = new MemoryStream();
@@ -486,9 +484,9 @@ namespace SubTotal
 			PdfPage page = document.Pages.Add();
 			// Measured after the margin change, so the client area ends where the footer begins.
 			float clientHeight = page.GetClientSize().Height;
-			PdfLayoutResult layoutPagina2_2023 = new PdfTextElement( invoice.InvoiceType.Heading.ToUpper(), bigFont, accentColorBrush ).Draw( page,
+			PdfLayoutResult layoutResult = new PdfTextElement( invoice.InvoiceType.Heading.ToUpper(), bigFont, accentColorBrush ).Draw( page,
 				new PointF( 0, 20 ) );
-			layoutPagina2_2023 = InsertLogo( page, layoutPagina2_2023 );
+			layoutResult = InsertLogo( page, layoutResult );
 
 			// Invoice info grid
 			var grid = new PdfGrid();
@@ -524,16 +522,16 @@ namespace SubTotal
 
 			// The info grid is right-aligned, starting at least 100 points from the top or 20
 			// below the heading and logo, whichever is lower.
-			layoutPagina2_2023 = grid.Draw( layoutPagina2_2023.Page, new PointF( width - MeasureWidth( grid ), Math.Max( 100, layoutPagina2_2023.Bounds.Bottom ) + 20 ) );
+			layoutResult = grid.Draw( layoutResult.Page, new PointF( width - MeasureWidth( grid ), Math.Max( 100, layoutResult.Bounds.Bottom ) + 20 ) );
 
 			// Buyer information
 
-			PdfLayoutResult buyerLayoutResult = new PdfTextElement( $"{invoice.BuyerName}\n{invoice.BuyerAddress}", regularFont ).Draw( layoutPagina2_2023.Page,
-				new PointF( 0, layoutPagina2_2023.Bounds.Top ) );
+			PdfLayoutResult buyerLayoutResult = new PdfTextElement( $"{invoice.BuyerName}\n{invoice.BuyerAddress}", regularFont ).Draw( layoutResult.Page,
+				new PointF( 0, layoutResult.Bounds.Top ) );
 			// The salutation starts 25 points below whichever of the buyer block and the info grid
 			// ends lower.
-			layoutPagina2_2023 = new PdfTextElement( invoice.SalutationFinal, regularFont ).Draw( layoutPagina2_2023.Page,
-				new RectangleF( 0, Math.Max( buyerLayoutResult.Bounds.Bottom, layoutPagina2_2023.Bounds.Bottom ) + 25, width, 0 ) );
+			layoutResult = new PdfTextElement( invoice.SalutationFinal, regularFont ).Draw( layoutResult.Page,
+				new RectangleF( 0, Math.Max( buyerLayoutResult.Bounds.Bottom, layoutResult.Bounds.Bottom ) + 25, width, 0 ) );
 
 			// Print line items and totals
 			PdfGrid pdfGrid = new PdfGrid { Style = { Font = regularFont } };
@@ -565,7 +563,7 @@ namespace SubTotal
 			// When every line item column is hidden, the grid is not drawn and the layout result
 			// stays where it was.
 			if( pdfGrid.Columns.Count > 0 )
-				layoutPagina2_2023 = pdfGrid.Draw( layoutPagina2_2023.Page, new PointF( 0, layoutPagina2_2023.Bounds.Bottom + 15 ) );
+				layoutResult = pdfGrid.Draw( layoutResult.Page, new PointF( 0, layoutResult.Bounds.Bottom + 15 ) );
 
 			// Print totals
 			PdfGrid totalsGrid = new PdfGrid { Style = { CellPadding = { Left = 8, Right = pdfGrid.Style.CellPadding.Right }, Font = regularFont } };
@@ -591,14 +589,14 @@ namespace SubTotal
 
 			// The half point offset keeps the right border of the totals grid inside the client
 			// width.
-			layoutPagina2_2023 = totalsGrid.Draw( layoutPagina2_2023.Page,
-				new PointF( width - MeasureWidth( totalsGrid ) - 0.5f, layoutPagina2_2023.Bounds.Bottom + 20 ) );
+			layoutResult = totalsGrid.Draw( layoutResult.Page,
+				new PointF( width - MeasureWidth( totalsGrid ) - 0.5f, layoutResult.Bounds.Bottom + 20 ) );
 
 			// Print payment terms
 			if( !string.IsNullOrWhiteSpace( invoice.PaymentTermsFinal ) )
 			{
-				layoutPagina2_2023 = new PdfTextElement( invoice.PaymentTermsFinal, regularFont ).Draw( layoutPagina2_2023.Page,
-					new RectangleF( 0, layoutPagina2_2023.Bounds.Bottom + 20, width, 0 ) );
+				layoutResult = new PdfTextElement( invoice.PaymentTermsFinal, regularFont ).Draw( layoutResult.Page,
+					new RectangleF( 0, layoutResult.Bounds.Bottom + 20, width, 0 ) );
 			}
 
 			PdfTemplate footerTemplate = new PdfTemplate( width, footerHeight );
@@ -621,16 +619,15 @@ namespace SubTotal
 
 			if( Settings.PageNumbering == PageNumbering.Plain )
 			{
-				var textSize = regularFont.MeasureString( pageNoText );
-				float pageHeight = textSize.Height;
+				float textHeight = regularFont.MeasureString( pageNoText ).Height;
 				// The composite field is resolved per page when the template is drawn, giving the
 				// current page number and the total count.
 				var pageNumbering = new PdfCompositeField( regularFont, pageNoText, new PdfPageNumberField( regularFont ), new PdfPageCountField( regularFont ) )
 				{
-					Bounds = new RectangleF( 0, 0, footerTemplate.GetBounds().Width, pageHeight ),
+					Bounds = new RectangleF( 0, 0, footerTemplate.GetBounds().Width, textHeight ),
 					StringFormat = new PdfStringFormat { Alignment = PdfTextAlignment.Center }
 				};
-				pageNumbering.Draw( footerTemplate.Graphics, document.PageSettings.Margins.Left, document.PageSettings.Margins.Top + clientHeight + footerHeight - pageHeight );
+				pageNumbering.Draw( footerTemplate.Graphics, document.PageSettings.Margins.Left, document.PageSettings.Margins.Top + clientHeight + footerHeight - textHeight );
 			}
 
 			// Create new document with proper size and move pages to it to account for spacing between pages
@@ -720,7 +717,7 @@ namespace SubTotal
 			byte[] footerLogo = MyCompany.Logo;
 			if( footerLogo != null )
 			{
-				footerBitmap = new PdfBitmap( new System.IO.MemoryStream( footerLogo ) );
+				footerBitmap = new PdfBitmap( new MemoryStream( footerLogo ) );
 				// The factor 2.5 limits the footer logo to a box 100 wide by 40 high.
 				double downscaling = Math.Max( 2.5 * footerBitmap.Height / LOGO_SIZE_SMALL, footerBitmap.Width / LOGO_SIZE_SMALL );
 				logoHeight = ( uint ) ( footerBitmap.Height / downscaling );

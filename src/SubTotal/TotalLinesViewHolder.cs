@@ -22,8 +22,8 @@ sealed class TotalLinesViewHolder : RecyclerView.ViewHolder
 	{
 		title.Text = totalLine.Title;
 		value.Text = totalLine.Value_Formatted;
-		// Both views are always set, so a recycled header row doesn't keep bold text when rebound
+		// Both views are always set, so a recycled grand total row doesn't keep bold text when rebound
 		// to a normal line.
-		value.Typeface = title.Typeface = (totalLine.Type == InvoiceTotalLineType.GrandTotal ? Android.Graphics.Typeface.DefaultBold : Android.Graphics.Typeface.Default)!;
+		value.Typeface = title.Typeface = totalLine.Type == InvoiceTotalLineType.GrandTotal ? Android.Graphics.Typeface.DefaultBold : Android.Graphics.Typeface.Default;
 	}
 }
