@@ -28,7 +28,7 @@ namespace MeltaRo
         {
             // Runs on every dismissal, including cancellation; if a button already set the result
             // this does nothing.
-            _ = (tcs?.TrySetResult(DialogResult.Canceled));
+            tcs?.TrySetResult(DialogResult.Canceled);
             base.OnDismiss(dialog);
         }
 

@@ -90,7 +90,7 @@ namespace MeltaRo
 			if (Activity is IOnColorSelectedListener l)
 				listener = l;
 
-			var dialog = new Google.Android.Material.Dialog.MaterialAlertDialogBuilder(Activity)
+			return new Google.Android.Material.Dialog.MaterialAlertDialogBuilder(Activity)
 				.SetTitle(Arguments.GetInt(TITLE_RESOURCE_ID))
 				.SetView(parentLayout)
 				.SetNegativeButton(Resource.String.cancel)
@@ -100,8 +100,6 @@ namespace MeltaRo
 					listener?.OnColorSelected(ColorConverters.ToSystemColor(color).ToHex(), Arguments.GetString(MODE_KEY), false);
 				})
 				.Create();
-
-			return dialog;
 		}
 
 		/// <summary>

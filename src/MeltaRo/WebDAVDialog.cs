@@ -40,7 +40,7 @@ namespace MeltaRo
 			}
 			var frame = new LinearLayout(Activity)
 			{
-				LayoutParameters = new ViewGroup.LayoutParams(-2, -2),
+				LayoutParameters = new ViewGroup.LayoutParams(ViewGroup.LayoutParams.WrapContent, ViewGroup.LayoutParams.WrapContent),
 				Orientation = Orientation.Vertical
 			};
 			// Padding of 24dp at the sides and 8dp below, converted to pixels for this screen.
@@ -81,7 +81,7 @@ namespace MeltaRo
 				TransformationMethod = PasswordTransformationMethod.Instance
 			};
 			// Visual Layout of the text fields
-			var lparams = new LinearLayout.LayoutParams(-1, -2);
+			var lparams = new LinearLayout.LayoutParams(ViewGroup.LayoutParams.MatchParent, ViewGroup.LayoutParams.WrapContent);
 			// Each field layout gets its own copy of these params, so changing lparams later does
 			// not move views already added.
 			lparams.SetMargins(0, Tools.DpToPxRounded(8f), 0, 0);
