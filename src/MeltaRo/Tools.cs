@@ -510,7 +510,7 @@ namespace MeltaRo
 
 		public static void ShowToast(Java.Lang.ICharSequence msg, ToastLength toastLength = ToastLength.Short) => Toast.MakeText(Application.Context, msg, toastLength).Show();
 
-		public static bool EnterClicked(TextView.EditorActionEventArgs e) => e.ActionId == Android.Views.InputMethods.ImeAction.Done || e.Event?.KeyCode == Android.Views.Keycode.Enter || (int?)e.Event?.KeyCode == 160;
+		public static bool EnterClicked(TextView.EditorActionEventArgs e) => e.ActionId == Android.Views.InputMethods.ImeAction.Done || e.Event?.KeyCode == Android.Views.Keycode.Enter || e.Event?.KeyCode == Android.Views.Keycode.NumpadEnter;
 
 		public static void LaunchBatteryOptimizationIntent(Activity act) {
 			PowerManager power = (PowerManager)Application.Context.GetSystemService(Context.PowerService);
@@ -526,7 +526,7 @@ namespace MeltaRo
 		}
 
 		public static MaterialButton GetColorButton(Context c, string color, int theme) {
-			Google.Android.Material.Color.ColorRoles roles;
+			ColorRoles roles;
 			Color background, target;
 			if (theme != -1) {
 				Android.Views.ContextThemeWrapper context = new(c, theme);
@@ -612,10 +612,10 @@ namespace MeltaRo
 		public static void AddOnChangeListener<T>(this Slider slider, T listener) where T: Java.Lang.Object, IBaseOnChangeListener {
 			// addOnChangeListener is looked up by name on BaseSlider and called through
 			// reflection. If it is not found, nothing is registered.
-			var method1 = Java.Lang.Class.ForName("com.google.android.material.slider.BaseSlider").GetDeclaredMethods()
+			var addOnChangeListener = Java.Lang.Class.ForName("com.google.android.material.slider.BaseSlider").GetDeclaredMethods()
 				.FirstOrDefault(x => x.Name == "addOnChangeListener");
 
-			method1?.Invoke(slider, listener);
+			addOnChangeListener?.Invoke(slider, listener);
 		}
 
 		public static bool Is24hFormat => Android.Text.Format.DateFormat.Is24HourFormat(Application.Context);
@@ -757,7 +757,7 @@ namespace MeltaRo
         public static bool OpenFile(byte[] data, string fileName) {
 			try {
 				Uri uri = MyFileProvider.GetUriForData(data, fileName);
-				Android.App.Application.Context.StartActivity(new Intent(Intent.ActionView)
+				Application.Context.StartActivity(new Intent(Intent.ActionView)
 					.SetDataAndType(uri, GetMimeType(uri))
 					.AddFlags(ActivityFlags.NewTask | ActivityFlags.GrantReadUriPermission));
 				return true;
@@ -768,7 +768,7 @@ namespace MeltaRo
 			return false;
 		}
 
-		static string GetMimeType(Android.Net.Uri uri) => Application.Context.ContentResolver.GetType(uri) ?? "*/*";
+		static string GetMimeType(Uri uri) => Application.Context.ContentResolver.GetType(uri) ?? "*/*";
 
 		#endregion
 

@@ -172,7 +172,6 @@ static class SettingsHelper
 		SetSetting(key, value);
 	}
 }
-#nullable enable
 static class UnifiedAuth
 {
 	public static async Task<AuthResult?> AuthenticateAsync(string url, string callbackUrl, CancellationToken cancelToken = default) {
@@ -220,14 +219,12 @@ static class UnifiedAuth
 	}
 }
 
-#nullable enable
 internal sealed class WebDavCredentials
 {
 	public string URL { get; set; } = null!;
 	public string Username { get; set; } = null!;
 	public string Password { get; set; } = null!;
 }
-#nullable enable
 sealed class AuthResult
 {
 	Dictionary<string, string> properties = [];

@@ -285,7 +285,7 @@ public sealed class WebDavProperty
 	private readonly XName name;
 	private readonly string? value;
 
-	internal WebDavProperty(in XName name, string? value)
+	internal WebDavProperty(XName name, string? value)
 	{
 		this.name = name;
 		this.value = value;
@@ -314,7 +314,7 @@ public sealed class WebDavPropertyStatus
 	private readonly XName name;
 	private readonly int statusCode;
 
-	internal WebDavPropertyStatus(in XName name, int statusCode)
+	internal WebDavPropertyStatus(XName name, int statusCode)
 	{
 		this.name = name;
 		this.statusCode = statusCode;

@@ -120,7 +120,7 @@ namespace Android.Views
 		public float GetY() => y;
 	}
 
-	public enum Keycode { Back = 4, Enter = 66, Del = 67 }
+	public enum Keycode { Back = 4, Enter = 66, Del = 67, NumpadEnter = 160 }
 
 	public enum KeyEventActions { Down = 0, Up = 1 }
 
