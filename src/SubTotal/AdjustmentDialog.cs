@@ -40,14 +40,14 @@ namespace SubTotal
                 Adjustment.Name = description.Text;
                 invoice.RaisePropertyChanged("TotalLines");
             };
-            if (string.IsNullOrEmpty(Adjustment.Name)) MeltaRo.Tools.FocusTextView(description);
+            if (string.IsNullOrEmpty(Adjustment.Name)) Tools.FocusTextView(description);
             TextInputEditText percentage_input = view.FindViewById<TextInputEditText>(Resource.Id.editTextPercentage);
             percentage_input.Text = Adjustment.ValueString;
             percentage_input.TextChanged += (s, e) =>
             {
                 // Unparsable text leaves the previous Value in place and only flags the field, so
                 // the invoice totals never see a half-typed number.
-                if (MeltaRo.Tools.TryParse(e.Text.ToString(), false, out decimal value))
+                if (Tools.TryParse(e.Text.ToString(), false, out decimal value))
                 {
                     Adjustment.Value = value;
                     // Totals are invalidated before the change notification so listeners reading
@@ -55,11 +55,11 @@ namespace SubTotal
                     invoice.InvalidateTotals();
                     invoice.RaisePropertyChanged("TotalLines");
                 }
-                else percentage_input.Error = MeltaRo.Tools.GetString(Resource.String.errorInvalidNumber);
+                else percentage_input.Error = Tools.GetString(Resource.String.errorInvalidNumber);
             };
-            return ((MaterialAlertDialogBuilder)new MaterialAlertDialogBuilder(Activity)
-                .SetTitle(MeltaRo.Tools.GetString(Adjustment.Type == AdjustmentType.DISCOUNT ? Resource.String.discount : Resource.String.fee))
-                .SetView(view)).SetNegativeButton(Resource.String.deleteItem, (se, ev) => DatabaseHelper.DeleteAdjustment(Adjustment, invoice))
+            return new MaterialAlertDialogBuilder(Activity)
+                .SetTitle(Tools.GetString(Adjustment.Type == AdjustmentType.DISCOUNT ? Resource.String.discount : Resource.String.fee))
+                .SetView(view).SetNegativeButton(Resource.String.deleteItem, (se, ev) => DatabaseHelper.DeleteAdjustment(Adjustment, invoice))
                 .SetPositiveButton(Resource.String.dialogDone)
                 .Create();
         }

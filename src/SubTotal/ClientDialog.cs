@@ -44,18 +44,18 @@ namespace SubTotal
                 clientAddress.Text = clients.First(x => x.Name == txt).Address;
             };
 
-            if (string.IsNullOrEmpty(invoice.BuyerName)) MeltaRo.Tools.FocusTextView(clientName);
-            return ((MaterialAlertDialogBuilder)((MaterialAlertDialogBuilder)new MaterialAlertDialogBuilder(Activity)
+            if (string.IsNullOrEmpty(invoice.BuyerName)) Tools.FocusTextView(clientName);
+            return new MaterialAlertDialogBuilder(Activity)
                 .SetTitle(Resource.String.client_details)
-                .SetView(view)).SetNegativeButton(Resource.String.cancel))
-                .SetPositiveButton(Resource.String.dialogDone, (EventHandler<DialogClickEventArgs>)((sw, ev) => activity.SetClient(clientName.Text, clientAddress.Text)))
+                .SetView(view).SetNegativeButton(Resource.String.cancel)
+                .SetPositiveButton(Resource.String.dialogDone, (sw, ev) => activity.SetClient(clientName.Text, clientAddress.Text))
                 .Create();
         }
 
         public override void OnResume()
         {
             base.OnResume();
-            MeltaRo.Tools.RegisterDialogPaddingListener(Dialog);
+            Tools.RegisterDialogPaddingListener(Dialog);
         }
     }
 }

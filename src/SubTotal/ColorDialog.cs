@@ -24,7 +24,7 @@ namespace SubTotal
 			return new ColorDialog { Arguments = args };
 		}
 
-		public override Android.App.Dialog OnCreateDialog(Bundle? savedInstanceState)
+		public override Dialog OnCreateDialog(Bundle? savedInstanceState)
 		{
 			// Inflated with no parent, so the dialog builder supplies the layout parameters.
 			var view = LayoutInflater.From(Activity)!.Inflate(Resource.Layout.colorpickerpalette, null)!;
@@ -36,7 +36,7 @@ namespace SubTotal
 			// implements the interface.
 			if (Activity is IOnColorSelectedListener l)
 				listener = l;
-			foreach (string color in MeltaRo.Tools.ColorPickerPalette)
+			foreach (string color in Tools.ColorPickerPalette)
 			{
 				var button = Tools.GetColorButton(Activity!, color, -1);
 				if (color == selectedColorValue)

@@ -88,10 +88,10 @@ namespace SubTotal
 			productDetails = await GoogleBillingHelper.Instance.LoadIaps(DurableSku, BillingClient.SkuType.Inapp);
 			// The formatted price is null when loading failed, and the button then keeps its
 			// previous text.
-			var offerTags = productDetails?.GetOneTimePurchaseOfferDetails()?.FormattedPrice;
-			if (offerTags != null)
+			var formattedPrice = productDetails?.GetOneTimePurchaseOfferDetails()?.FormattedPrice;
+			if (formattedPrice != null)
 			{
-				buy_pro_version_btn.Text = offerTags;
+				buy_pro_version_btn.Text = formattedPrice;
 			}
 			// The button is enabled even after a failed load so that a tap can retry.
 			buy_pro_version_btn.Enabled = true;

@@ -151,9 +151,9 @@ namespace SubTotal
             {
                 // At most 60 line items; the limit is checked before a new line is added, so the
                 // invoice never goes past it from this button.
-                if (invoice.Items.Count >= 60)
+                if (invoice.Items.Count >= Invoice.MAX_ROWS)
                 {
-                    Tools.ShowToast(string.Format(Tools.GetString(Resource.String.maximum_lines), 60), ToastLength.Short);
+                    Tools.ShowToast(string.Format(Tools.GetString(Resource.String.maximum_lines), Invoice.MAX_ROWS), ToastLength.Short);
                     return;
                 }
                 // The line is added to the invoice before the dialog opens, so the collection
@@ -163,8 +163,8 @@ namespace SubTotal
             FindViewById<Button>(Resource.Id.addAdjustment).Click += (s, e) =>
             {
                 PopupMenu popup = new PopupMenu(this, s as Button);
-                popup.Menu.Add(0, 0, 0, Resource.String.surcharge);
-                popup.Menu.Add(0, 1, 0, Resource.String.discount);
+                popup.Menu.Add(0, AdjustmentType.TAX, 0, Resource.String.surcharge);
+                popup.Menu.Add(0, AdjustmentType.DISCOUNT, 0, Resource.String.discount);
                 // The menu item id, 0 for surcharge and 1 for discount, is passed through as the
                 // adjustment kind.
                 popup.MenuItemClick += (se, ev) => Tools.ShowAllowStateLoss(new AdjustmentDialog() { Adjustment = invoice.AddAdjustment("", decimal.Zero, ev.Item.ItemId) }, SupportFragmentManager, "adjustment");

@@ -164,9 +164,9 @@ namespace SubTotal
 
             delayer = new Delayer(250, Timer_Elapsed);
 
-            return ((MaterialAlertDialogBuilder)((MaterialAlertDialogBuilder)new MaterialAlertDialogBuilder(Activity)
+            return new MaterialAlertDialogBuilder(Activity)
                 .SetTitle(Tools.GetString(Resource.String.invoiceline) + " " + (invoiceItem.OrderIndex + 1))
-                .SetView(view)).SetNegativeButton(Resource.String.deleteItem, (se, ev) => DatabaseHelper.DeleteLineItem(invoiceItem)))
+                .SetView(view).SetNegativeButton(Resource.String.deleteItem, (se, ev) => DatabaseHelper.DeleteLineItem(invoiceItem))
                 .SetPositiveButton(Resource.String.dialogDone)
                 .Create();
         }

@@ -21,7 +21,7 @@ namespace SubTotal;
 /// recreate the activity and lose unsaved edits.
 /// </summary>
 [Activity(ConfigurationChanges = ConfigChanges.Keyboard | ConfigChanges.KeyboardHidden | ConfigChanges.Orientation | ConfigChanges.ScreenSize)]
-internal sealed class InvoiceTypeActivity : AppCompatActivity, IOnColorSelectedListener, MeltaRo.IHandleOnBackPressed
+internal sealed class InvoiceTypeActivity : AppCompatActivity, IOnColorSelectedListener, IHandleOnBackPressed
 {
     /// <summary>
     /// The order is significant: the Show* properties store a position in this list, and
@@ -169,7 +169,7 @@ internal sealed class InvoiceTypeActivity : AppCompatActivity, IOnColorSelectedL
         }
 
         var layoutPicker = FindViewById<MaterialAutoCompleteTextView>(Resource.Id.layoutPicker)!;
-        layoutPicker.Adapter = new NoFilterArrayAdapter(this, Enumerable.Range(1, 4).Select(x => "#" + x).ToList());
+        layoutPicker.Adapter = new NoFilterArrayAdapter(this, Enumerable.Range(1, PdfGenerator.AMOUNT_LAYOUTS).Select(x => "#" + x).ToList());
         // Layout is zero-based while the labels are one-based: Layout 2 shows as "#3".
         layoutPicker.Text = "#" + (invoiceType.Layout + 1);
         layoutPicker.ItemClick += (_, e) =>
@@ -178,9 +178,9 @@ internal sealed class InvoiceTypeActivity : AppCompatActivity, IOnColorSelectedL
 
             // Free users may keep only the first layout; any other choice is reverted and the
             // upgrade prompt is shown.
-            if (!App.IsProVersion && e.Position != 0)
+            if (!App.IsProVersion && e.Position != InvoiceType.LayoutType.DEFAULT)
             {
-                invoiceType.Layout = 0;
+                invoiceType.Layout = InvoiceType.LayoutType.DEFAULT;
                 layoutPicker.Text = "#" + (invoiceType.Layout + 1);
                 Helper.ShowProFeaturePrompt();
             }
@@ -197,9 +197,9 @@ internal sealed class InvoiceTypeActivity : AppCompatActivity, IOnColorSelectedL
         colorPickerWrapper = FindViewById<TextInputLayout>(Resource.Id.colorPickerWrapper)!;
         colorPickerWrapper.SetStartIconTintList(Android.Content.Res.ColorStateList.ValueOf(invoiceType.ColorStruct));
         colorPickerWrapper.EndIconVisible = false;
-        // Shown as hex text; the second argument is passed as false.
-        colorPicker.Text = MeltaRo.Tools.ToHex(invoiceType.ColorObject, false);
-        colorPicker.Click += (_, _) => MeltaRo.Tools.ShowAllowStateLoss(ColorDialog.NewInstance(invoiceType.Color, Resource.String.accent_color), SupportFragmentManager, "picker");
+        // Shown as hex text.
+        colorPicker.Text = Tools.ToHex(invoiceType.ColorObject);
+        colorPicker.Click += (_, _) => Tools.ShowAllowStateLoss(ColorDialog.NewInstance(invoiceType.Color, Resource.String.accent_color), SupportFragmentManager, "picker");
 
         // TaxMode 0 means net prices (tax exclusive) and any other value gross (tax inclusive).
         // Only the inclusive button is observed, since switching within the toggle group always
@@ -287,10 +287,10 @@ internal sealed class InvoiceTypeActivity : AppCompatActivity, IOnColorSelectedL
 
         // Routes every back path, including the toolbar navigation and Save, through
         // HandleOnBackPressed so saving is decided in one place.
-        OnBackPressedDispatcher.AddCallback(this, new MeltaRo.MyOnBackPressedCallback(this));
+        OnBackPressedDispatcher.AddCallback(this, new MyOnBackPressedCallback(this));
     }
 
-    public void HandleOnBackPressed(MeltaRo.MyOnBackPressedCallback sender)
+    public void HandleOnBackPressed(MyOnBackPressedCallback sender)
     {
         // Saves when Save was tapped or when the template is already stored, so edits to a stored
         // template persist on any back navigation. A new template left through the close icon is
@@ -364,6 +364,6 @@ internal sealed class InvoiceTypeActivity : AppCompatActivity, IOnColorSelectedL
         // color back from it.
         invoiceType.Color = newColor;
         colorPickerWrapper.SetStartIconTintList(Android.Content.Res.ColorStateList.ValueOf(invoiceType.ColorStruct));
-        colorPicker.Text = MeltaRo.Tools.ToHex(invoiceType.ColorObject, false);
+        colorPicker.Text = Tools.ToHex(invoiceType.ColorObject);
     }
 }

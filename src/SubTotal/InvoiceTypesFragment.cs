@@ -37,7 +37,7 @@ namespace SubTotal
 
             // Touch gestures on rows are handled by the callback, which acts through the adapter
             // on the shared list.
-            new AndroidX.RecyclerView.Widget.ItemTouchHelper(new SimpleItemTouchHelperCallback(adapter)).AttachToRecyclerView(recyclerView);
+            new ItemTouchHelper(new SimpleItemTouchHelperCallback(adapter)).AttachToRecyclerView(recyclerView);
 
             ExtendedFloatingActionButton fab = view.FindViewById<ExtendedFloatingActionButton>(Resource.Id.addFloatingActionButton);
             fab.Click += (s, e) => StartActivity(new Intent(Activity, typeof(InvoiceTypeActivity)));

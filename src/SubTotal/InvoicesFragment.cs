@@ -83,7 +83,7 @@ namespace SubTotal
         {
             // A position of -1 means no current adapter position, for example while the item is
             // being removed.
-            if (position == -1) return;
+            if (position == RecyclerView.NoPosition) return;
             // Only invoices have a context menu; group headers are ignored here.
             if (!(mainList[position] is Invoice invoice)) return;
 
@@ -111,7 +111,7 @@ namespace SubTotal
 
         private void Element_Clicked(View view, int position)
         {
-            if (position == -1) return;
+            if (position == RecyclerView.NoPosition) return;
 
             ListEntry clickedItem = mainList[position];
 

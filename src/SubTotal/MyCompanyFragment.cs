@@ -251,7 +251,7 @@ sealed class MyCompanyFragment : AndroidX.Fragment.App.Fragment, IOnColorSelecte
 
             // Scales the longer side down to 700 px; a 2800x1400 image gives ratio 4 and a 700x350
             // target, while images already within 700 px keep their size.
-            var ratio = Math.Max(options.OutHeight, options.OutWidth) / 700.0;
+            var ratio = Math.Max(options.OutHeight, options.OutWidth) / Helper.LogoMaxLongestEdge;
             var newWidth = ratio > 1 ? (int)(options.OutWidth / ratio) : options.OutWidth;
             var newHeight = ratio > 1 ? (int)(options.OutHeight / ratio) : options.OutHeight;
 

@@ -89,8 +89,8 @@ internal sealed class SettingsFragment : PreferenceFragmentCompat
 		currencyFormat.PreferenceChange += (s, e) => Settings.CurrencyFormat = int.Parse((string)e.NewValue);
 
 		SwitchPreferenceCompat pageNumbering = FindPreference("pref_pagenumbering") as SwitchPreferenceCompat;
-		pageNumbering.Checked = Settings.PageNumbering == 1;
-		pageNumbering.PreferenceChange += (s, e) => Settings.PageNumbering = ((bool)e.NewValue) ? 1 : 0;
+		pageNumbering.Checked = Settings.PageNumbering == PageNumbering.Plain;
+		pageNumbering.PreferenceChange += (s, e) => Settings.PageNumbering = ((bool)e.NewValue) ? PageNumbering.Plain : 0;
 		
 		var syncPref = FindPreference("pref_sync_mode") as ListPreference;
 		syncPref.SetValueIndex((int)Settings.SyncMode);
@@ -170,7 +170,7 @@ internal sealed class SettingsFragment : PreferenceFragmentCompat
 			ShowToast(Resource.String.message_loginReset);
 			// Sync is off until a provider is chosen again; index 0 is the disabled mode.
 			Settings.SyncMode = SyncMode.Disabled;
-			syncPref.SetValueIndex(0);
+			syncPref.SetValueIndex((int)SyncMode.Disabled);
 			TrySetCloudUser();
 		};
 
