@@ -137,7 +137,7 @@ static class DatabaseHelper
                     int orderIndex = 0;
                     foreach (InvoiceType invoiceType in db.Table<InvoiceType>())
                     {
-                        db.Execute("UPDATE InvoiceTypes SET LineItemSum=?,OrderIndex=?,TaxMode=?,Unit=?,ShowUnit=? WHERE InvoiceTypeId=?", Helper.LocalizedString("LineItemSum", invoiceType.Language), orderIndex++, 0, Helper.LocalizedString("Unit", invoiceType.Language), 1, invoiceType.InvoiceTypeId);
+                        db.Execute("UPDATE InvoiceTypes SET LineItemSum=?,OrderIndex=?,TaxMode=?,Unit=?,ShowUnit=? WHERE InvoiceTypeId=?", Helper.LocalizedString("LineItemSum", invoiceType.Language), orderIndex++, InvoiceType.TaxModeType.EXCLUSIVE, Helper.LocalizedString("Unit", invoiceType.Language), 1, invoiceType.InvoiceTypeId);
                     }
                 }
                 
@@ -176,34 +176,34 @@ static class DatabaseHelper
             invoice.InvoiceType = idToInvoiceType[invoice.InvoiceTypeId];
             invoice.InvoiceType.Invoices.Add(invoice);
         }
-        foreach (IGrouping<int, InvoiceItem> item in allItems)
+        foreach (IGrouping<int, InvoiceItem> invoiceItems in allItems)
         {
             // Items and adjustments belonging to other companies' invoices are skipped, since only
             // the active company's invoices are loaded.
-            if (idToInvoice.TryGetValue(item.Key, out Invoice invoice))
+            if (idToInvoice.TryGetValue(invoiceItems.Key, out Invoice invoice))
             {
-                foreach (var thisItem in item)
+                foreach (var item in invoiceItems)
                 {
-                    thisItem.Invoice = invoice;
+                    item.Invoice = invoice;
                 }
-                invoice.Items.AddRange(item);
+                invoice.Items.AddRange(invoiceItems);
             }
         }
-        foreach (IGrouping<int, InvoiceAdjustment> adjustment in allAdjustments)
+        foreach (IGrouping<int, InvoiceAdjustment> invoiceAdjustments in allAdjustments)
         {
-            if (idToInvoice.TryGetValue(adjustment.Key, out Invoice invoice))
+            if (idToInvoice.TryGetValue(invoiceAdjustments.Key, out Invoice invoice))
             {
-                foreach (var thisAdjustment in adjustment)
+                foreach (var adjustment in invoiceAdjustments)
                 {
                     // Adjustment types other than TAX and DISCOUNT are loaded but attached to
                     // neither list.
-                    switch (thisAdjustment.Type)
+                    switch (adjustment.Type)
                     {
                         case AdjustmentType.TAX:
-                            invoice.Taxes.Add(thisAdjustment);
+                            invoice.Taxes.Add(adjustment);
                             break;
                         case AdjustmentType.DISCOUNT:
-                            invoice.Discounts.Add(thisAdjustment);
+                            invoice.Discounts.Add(adjustment);
                             break;
                     }
                 }
@@ -283,10 +283,10 @@ static class DatabaseHelper
             // but it is easier to check for invalid DB versions.
             
             using var newDb = new SQLiteConnection("file::memory:", SQLiteOpenFlags.ReadWrite | SQLiteOpenFlags.Uri | SQLiteOpenFlags.SharedCache, true);
-            // Flag 3 is passed so SQLite takes ownership of the sqlite3_malloc64 buffer and may
-            // resize it, since the buffer from line 250 is never freed here. Size and buffer size
+            // FREEONCLOSE and RESIZEABLE let SQLite take ownership of the sqlite3_malloc64 buffer and
+            // resize it, since the buffer from sqlite3_malloc64 above is never freed here. Size and buffer size
             // are both the decompressed length.
-            var deserializeResult = (SQLite3.Result)raw.sqlite3_deserialize(newDb.Handle, "main", ptr, length, length, 3);
+            var deserializeResult = (SQLite3.Result)raw.sqlite3_deserialize(newDb.Handle, "main", ptr, length, length, raw.SQLITE_DESERIALIZE_FREEONCLOSE | raw.SQLITE_DESERIALIZE_RESIZEABLE);
             if (deserializeResult != SQLite3.Result.OK)
             {
                 throw SQLiteException.New(deserializeResult, SQLite3.GetErrmsg(newDb.Handle));
@@ -331,7 +331,7 @@ static class DatabaseHelper
                         // loaded either.
                         bool needsNewInvoiceType = newDb.Find<InvoiceType>(oldInvoice.InvoiceTypeId) == null;
 
-                        if (needsNewInvoiceType == true)
+                        if (needsNewInvoiceType)
                         {
                             InvoiceType oldInvoiceType = AllInvoiceTypes.First(x => x.InvoiceTypeId == oldInvoice.InvoiceTypeId);
                             newDb.Execute("INSERT INTO InvoiceTypes(InvoiceTypeId,Name,Heading,Color,Language,Layout,Font,InvoiceNo,InvoiceDate,DueDate,_From,Client,PaymentTerms,PaymentInformation,ContactInformation,SubTotal,TotalSum,LineItemNo,Description,Quantity,Unit,UnitPrice,Tax,LineTotal,ShowLineItemNo,ShowDescription,ShowQuantity,ShowUnit,ShowUnitPrice,ShowTax,ShowLineTotal,TaxMode,LineItemSum,OrderIndex) VALUES (?,?,?,?,?,?,?,?,?,?,?,?,?,?,?,?,?,?,?,?,?,?,?,?,?,?,?,?,?,?,?,?,?,?)", oldInvoiceType.InvoiceTypeId, oldInvoiceType.Name, oldInvoiceType.Heading, oldInvoiceType.Color, oldInvoiceType.Language, oldInvoiceType.Layout, oldInvoiceType.Font, oldInvoiceType.InvoiceNo, oldInvoiceType.InvoiceDate, oldInvoiceType.DueDate, oldInvoiceType._From, oldInvoiceType.Client, oldInvoiceType.PaymentTerms, oldInvoiceType.PaymentInformation, oldInvoiceType.ContactInformation, oldInvoiceType.SubTotal, oldInvoiceType.TotalSum, oldInvoiceType.LineItemNo, oldInvoiceType.Description, oldInvoiceType.Quantity, oldInvoiceType.Unit, oldInvoiceType.UnitPrice, oldInvoiceType.Tax, oldInvoiceType.LineTotal, oldInvoiceType.ShowLineItemNo, oldInvoiceType.ShowDescription, oldInvoiceType.ShowQuantity, oldInvoiceType.ShowUnit, oldInvoiceType.ShowUnitPrice, oldInvoiceType.ShowTax, oldInvoiceType.ShowLineTotal, oldInvoiceType.TaxMode, oldInvoiceType.LineItemSum, oldInvoiceType.OrderIndex);

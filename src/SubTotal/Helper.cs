@@ -140,7 +140,7 @@ static class Helper
 	static void SetCircleIcon(this IMenuItem menuItem, Color color)
 	{
 		var menuItemImpl = menuItem.SetIcon(Resource.Drawable.ic_circle)! as AndroidX.AppCompat.View.Menu.MenuItemImpl;
-		menuItemImpl!.SetIconTintList(Android.Content.Res.ColorStateList.ValueOf(color));
+		menuItemImpl!.SetIconTintList(ColorStateList.ValueOf(color));
 	}
 	
 	public static void AddPdfFlyout(IMenu subMenu)
@@ -375,7 +375,7 @@ static class Helper
 	public static void ShowBackupPromptIfNeeded()
 	{
 		// Shown at most once every 30 days, and only while sync is off.
-		if (DateTimeOffset.UtcNow - Settings.LastBackupPromptShown < System.TimeSpan.FromDays(30) || Settings.SyncMode != SyncMode.Disabled) return;
+		if (DateTimeOffset.UtcNow - Settings.LastBackupPromptShown < TimeSpan.FromDays(30) || Settings.SyncMode != SyncMode.Disabled) return;
 		Settings.LastBackupPromptShown = DateTimeOffset.UtcNow;
 		Tools.ShowInfoDialog(Tools.GetString("BackupPromptMessage"), Tools.GetString("Attention"));
 	}
@@ -417,17 +417,13 @@ static class Helper
 		}
 		
 		var decodedInvoice = JsonSerializer.Deserialize<WorkingHoursInvoice>(invoiceJson, WorkingHoursJsonContext.Default.WorkingHoursInvoice);
-		var invoice = Invoice.CreateNew(null, -1);
-		switch (decodedInvoice.Currency)
+		var invoice = Invoice.CreateNew();
+		// A currency is taken only when exactly one known currency matches by name or symbol,
+		// since symbols such as "$" can be shared.
+		if (decodedInvoice.Currency is { } currency)
 		{
-			// A currency is taken only when exactly one known currency matches by name or symbol,
-			// since symbols such as "$" can be shared.
-			case var currency when currency != null:
-			{
-				var currencies = Currency.All.Where(x => x.Name == currency || x.Symbol == currency).ToList();
-				if (currencies.Count == 1) invoice.Currency = currencies[0].Name;
-				break;
-			}
+			var currencies = Currency.All.Where(x => x.Name == currency || x.Symbol == currency).ToList();
+			if (currencies.Count == 1) invoice.Currency = currencies[0].Name;
 		}
 
 		foreach (var workingHoursInvoiceItem in decodedInvoice.Items)
@@ -463,9 +459,9 @@ static class Helper
 		});
 	}
 
-	public static async System.Threading.Tasks.Task ImportDatabase(Stream inputStream)
+	public static async Task ImportDatabase(Stream inputStream)
 	{
-		await DatabaseHelper.ApplyNewDatabase(inputStream, false);
+		await DatabaseHelper.ApplyNewDatabase(inputStream);
 		ShowToast(Tools.GetString("ImportSuccess"));
 		App.Restart();
 	}
@@ -509,19 +505,19 @@ static class Helper
 		{
 			for (var i = fromPosition; i < toPosition; i++)
 			{
-				SwapTasks(i, i + 1, items);
+				SwapInvoiceTypes(i, i + 1, items);
 			}
 		}
 		else
 		{
 			for (var i = fromPosition; i > toPosition; i--)
 			{
-				SwapTasks(i, i - 1, items);
+				SwapInvoiceTypes(i, i - 1, items);
 			}
 		}
 	}
 
-	static void SwapTasks(int fromPosition, int toPosition, SortedObservableCollection<InvoiceType> items)
+	static void SwapInvoiceTypes(int fromPosition, int toPosition, SortedObservableCollection<InvoiceType> items)
 	{
 		var item1 = items[fromPosition];
 		var item2 = items[toPosition];

@@ -6,7 +6,7 @@ using Android.OS;
 using Android.Text.Format;
 using Android.Runtime;
 using AndroidX.Core.Content;
-using Com.Android.Billingclient.Api;
+using Android.BillingClient.Api;
 using Java.Lang;
 using Microsoft.AppCenter;
 using Microsoft.AppCenter.Analytics;
@@ -24,17 +24,17 @@ internal class ListEntry : ObservableBase, IComparable<ListEntry>
     {
         // Two invoices compare by group first, then newest date first, then invoice number
         // descending; the number compare is ordinal on the string, so "10" sorts before "9".
-        if (this is Invoice instI && other is Invoice instO)
+        if (this is Invoice thisInvoice && other is Invoice otherInvoice)
         {
             // Groups are compared by reference here; a different group instance delegates to the
             // GroupingItem comparison below.
-            if (instI.Grouping != instO.Grouping)
-                return instI.Grouping!.CompareTo(instO.Grouping);
+            if (thisInvoice.Grouping != otherInvoice.Grouping)
+                return thisInvoice.Grouping!.CompareTo(otherInvoice.Grouping);
 
-            if (DateTime.Compare(instI.InvoiceDate, instO.InvoiceDate) != 0)
-                return DateTime.Compare(instO.InvoiceDate, instI.InvoiceDate);
+            if (DateTime.Compare(thisInvoice.InvoiceDate, otherInvoice.InvoiceDate) != 0)
+                return DateTime.Compare(otherInvoice.InvoiceDate, thisInvoice.InvoiceDate);
 
-            return instO.InvoiceNo.CompareTo(instI.InvoiceNo);
+            return otherInvoice.InvoiceNo.CompareTo(thisInvoice.InvoiceNo);
         }
 
         // An invoice always sorts after its own group header (1) and the header before it (-1), so
@@ -200,7 +200,7 @@ internal sealed class Invoice : ListEntry
     [NotNull]
     public string              Salutation    { get; set; } = string.Empty;
 
-    internal MeltaRo.SortedObservableCollection<InvoiceItem> Items    { get; } = new();
+    internal SortedObservableCollection<InvoiceItem> Items    { get; } = new();
     internal List<InvoiceAdjustment> Discounts { get; } = new();
     internal List<InvoiceAdjustment> Taxes     { get; } = new();
 
@@ -410,7 +410,7 @@ internal sealed class Invoice : ListEntry
             Type = type
         };
         // Type 0 is a tax; every other value is a discount.
-        if (type == 0)
+        if (type == AdjustmentType.TAX)
             Taxes.Add(adjustment);
         else
             Discounts.Add(adjustment);

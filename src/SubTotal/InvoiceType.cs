@@ -7,7 +7,7 @@ namespace SubTotal;
 
 [Table("InvoiceTypes")]
 [Preserve(AllMembers = true)]
-sealed class InvoiceType : ObservableBase, System.IComparable<InvoiceType> {
+sealed class InvoiceType : ObservableBase, IComparable<InvoiceType> {
     public int CompareTo(InvoiceType other) {
         // Ordering by subtraction; OrderIndex values are small positive counters, so this does not
         // overflow.
@@ -29,17 +29,17 @@ sealed class InvoiceType : ObservableBase, System.IComparable<InvoiceType> {
             }
         }
 
-        var invoice = new InvoiceType {
+        var invoiceType = new InvoiceType {
             Name = Helper.LocalizedString("Invoice", lng),
             Color = Tools.ToHex(Tools.GetRandomColor(), true)
         };
 
         // The new type goes after all existing ones; the first one gets index 0.
-        invoice.OrderIndex = (DatabaseHelper.AllInvoiceTypes.Select(x => x.OrderIndex).DefaultIfEmpty(-1).Max()) + 1;
+        invoiceType.OrderIndex = (DatabaseHelper.AllInvoiceTypes.Select(x => x.OrderIndex).DefaultIfEmpty(-1).Max()) + 1;
         // Sets Language and all labels; Culture and CurrencyCode depend on Language being set
         // here.
-        invoice.ResetWithLanguage(lng);
-        return invoice;
+        invoiceType.ResetWithLanguage(lng);
+        return invoiceType;
     }
     [PrimaryKey, NotNull, AutoIncrement]
     public int InvoiceTypeId { get; set; }
@@ -48,7 +48,7 @@ sealed class InvoiceType : ObservableBase, System.IComparable<InvoiceType> {
     public string Color { get; set; } = null;
     public string Font { get; set; } = "Roboto";
     public string Language { get; set; } = null;
-    public int Layout { get; set; } = 0;
+    public int Layout { get; set; } = LayoutType.DEFAULT;
     public string InvoiceNo { get; set; } = null;
     public string InvoiceDate { get; set; } = null;
     public string DueDate { get; set; } = null;
@@ -101,8 +101,7 @@ sealed class InvoiceType : ObservableBase, System.IComparable<InvoiceType> {
         get {
             // The region is taken from the culture's LCID, so the culture must be specific, such
             // as "de-DE", and not neutral.
-            var r = new System.Globalization.RegionInfo(Culture.LCID);
-            return r.ISOCurrencySymbol;
+            return new System.Globalization.RegionInfo(Culture.LCID).ISOCurrencySymbol;
         }
     }
     public System.Drawing.Color ColorObject => ColorConverters.FromHex(Color);

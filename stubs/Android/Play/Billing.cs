@@ -320,9 +320,3 @@ namespace Android.BillingClient.Api
 		}
 	}
 }
-
-namespace Com.Android.Billingclient.Api
-{
-	// The app imports this namespace and uses nothing from it.
-	static class ImportedNamespace { }
-}
