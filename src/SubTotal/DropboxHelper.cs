@@ -77,7 +77,7 @@ static class DropboxHelper
 					// The remote file changed since our last sync (more than 2 s off the stored
 					// cloud time), so uploading now would overwrite another device's changes;
 					// download and merge first, which then uploads the merged result.
-					if ((status.RemoteFile.client_modified - Settings.SyncedTimestampCloud_Dropbox).Duration() > TimeSpan.FromSeconds(2))
+					if ((status.RemoteFile.client_modified - Settings.SyncedTimestampCloud_Dropbox).Duration() > SyncManager.Tolerance)
 						return await Sync(feedbackHost, SyncAction.Download, true, status, retry: false);
 				}
 
@@ -96,7 +96,7 @@ static class DropboxHelper
 			{
 				// A local write time more than 2 s away from the last synced one means local edits
 				// exist since the last sync, so the download is merged instead of replacing them.
-				if ((status.DbLastWriteTime - Settings.SyncedTimestamp_Dropbox).Duration() > TimeSpan.FromSeconds(2))
+				if ((status.DbLastWriteTime - Settings.SyncedTimestamp_Dropbox).Duration() > SyncManager.Tolerance)
 					merge = true; // If we don't merge, we could overwrite the user's unsynced changes
 
 				var args = JsonSerializer.Serialize(new DropboxArgs { path = FileName }, DropboxJsonContext.Default.DropboxArgs);
@@ -189,8 +189,7 @@ static class DropboxHelper
 		// text.
 		try
 		{
-			var dropboxException = JsonSerializer.Deserialize(responseText, DropboxJsonContext.Default.DropboxException);
-			throw dropboxException;
+			throw JsonSerializer.Deserialize(responseText, DropboxJsonContext.Default.DropboxException);
 		}
 		catch (JsonException)
 		{
@@ -287,8 +286,7 @@ static class DropboxHelper
 		{
 			var content = JsonContent.Create(new DropboxArgs { path = FileName }, DropboxJsonContext.Default.DropboxArgs);
 			using var response = await SendRequest("https://api.dropboxapi.com/2/files/get_metadata", accessToken, cancelToken, content).ConfigureAwait(false);
-			var fileMetadata = await response.Content.ReadFromJsonAsync(DropboxJsonContext.Default.DropboxMetadata, cancelToken).ConfigureAwait(false);
-			return fileMetadata;
+			return await response.Content.ReadFromJsonAsync(DropboxJsonContext.Default.DropboxMetadata, cancelToken).ConfigureAwait(false);
 		}
 		catch (DropboxException ex) when (ex.error_summary.StartsWith("path/not_found"))
 		{

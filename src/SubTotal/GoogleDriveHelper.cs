@@ -11,12 +11,12 @@ namespace SubTotal
 {
 	internal static class GoogleDriveHelper
 	{
-		static string FileName = $"data_v{1}.st";
+		static string FileName = $"data_v{App.DbVersion}.st";
 		/// <summary>
 		/// Built from today's local date on every access, so a sync that crosses midnight can use
 		/// two different backup names.
 		/// </summary>
-		static string BackupFileName => $"backup_{DateTime.Today:yyyy-MM-dd}_v{1}.st";
+		static string BackupFileName => $"backup_{DateTime.Today:yyyy-MM-dd}_v{App.DbVersion}.st";
 
 		public static string RedirectUri = "com.googleusercontent.apps.YOUR_CLIENT_ID:/oauth2redirect";
 
@@ -83,7 +83,7 @@ namespace SubTotal
 					// Only when not already merging: a remote change more than 2 seconds away from
 					// the last synced cloud time triggers a download-and-merge pass first, which
 					// then comes back here with merge set, so this check cannot loop.
-					if (!merge && localSyncStatus.RemoteFile != null && (localSyncStatus.RemoteModified.Value - Settings.SyncedTimestampCloud_GoogleDrive).Duration() > TimeSpan.FromSeconds(2))
+					if (!merge && localSyncStatus.RemoteFile != null && (localSyncStatus.RemoteModified.Value - Settings.SyncedTimestampCloud_GoogleDrive).Duration() > SyncManager.Tolerance)
 					{
 						// Remote file appears to be modified since our last download or upload. Is there a conflict that we need to merge?
 						return await Sync(feedbackHost, SyncAction.Download, true, localSyncStatus, false);
@@ -106,7 +106,7 @@ namespace SubTotal
 					// A local write time more than 2 seconds away from the last synced time means
 					// local edits exist, so the download is merged into them instead of replacing
 					// them.
-					if (!merge && (localSyncStatus.DbLastWriteTime - Settings.SyncedTimestamp_GoogleDrive).Duration() > TimeSpan.FromSeconds(2))
+					if (!merge && (localSyncStatus.DbLastWriteTime - Settings.SyncedTimestamp_GoogleDrive).Duration() > SyncManager.Tolerance)
 					{
 						// We have unsaved modifications. Want to merge them with new file.
 						merge = true;
@@ -170,7 +170,7 @@ namespace SubTotal
 					return false;
 				}
 
-				if (MeltaRo.Tools.IsSyncInternetProblem(e))
+				if (Tools.IsSyncInternetProblem(e))
 				{
 					SyncManager.ShowInternetConnectionDialog(feedbackHost, e);
 					return false;
@@ -219,8 +219,7 @@ namespace SubTotal
 			if (!isRefresh)
 				data["redirect_uri"] = RedirectUri;
 
-			HttpResponseMessage response = await MeltaRo.Tools.HttpClient.PostAsync("https://oauth2.googleapis.com/token", new FormUrlEncodedContent(data), cancelToken).ConfigureAwait(false);
-			using (response)
+			using (HttpResponseMessage response = await Tools.HttpClient.PostAsync("https://oauth2.googleapis.com/token", new FormUrlEncodedContent(data), cancelToken).ConfigureAwait(false))
 			{
 				var googleOAuthResponse = await response.Content.ReadFromJsonAsync(GoogleJsonContext.Default.GoogleOAuthResponse, cancelToken).ConfigureAwait(false);
 				if (googleOAuthResponse.access_token == null)
@@ -253,7 +252,7 @@ namespace SubTotal
 
 		static Task<HttpResponseMessage> UpdateFile(string accessToken, GFile? file, Dictionary<string, string>? props, byte[] data, string fileName, string parentId, CancellationToken cancelToken)
 		{
-			var content = (HttpContent)new ByteArrayContent(data);
+			HttpContent content = new ByteArrayContent(data);
 			// Metadata can only be sent as multipart. A plain media upload is used only when an
 			// existing file is replaced without new properties, which is the case for the backup
 			// once it exists.
@@ -324,7 +323,7 @@ namespace SubTotal
 				Content = content
 			};
 			requestMessage.Headers.Authorization = new AuthenticationHeaderValue("Bearer", accessToken);
-			var response = await MeltaRo.Tools.HttpClient.SendAsync(requestMessage, cancelToken).ConfigureAwait(false);
+			var response = await Tools.HttpClient.SendAsync(requestMessage, cancelToken).ConfigureAwait(false);
 			if (response.IsSuccessStatusCode)
 				return response;
 

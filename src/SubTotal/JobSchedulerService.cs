@@ -10,7 +10,7 @@ namespace SubTotal
 	/// The background job that syncs every 15 minutes while sync is on (scheduled by SyncManager.Sync).
 	/// </summary>
 	[Service(Permission = "android.permission.BIND_JOB_SERVICE")]
-	sealed class JobSchedulerService : Android.App.Job.JobService
+	sealed class JobSchedulerService : JobService
 	{
 		public override bool OnStartJob(JobParameters? param)
 		{

@@ -49,8 +49,7 @@ static class OneDriveHelper
 					if (error == null) throw new Exception($"Missing code in URL: {authUrl}");
 					// Declining consent is treated as the user cancelling, which disables syncing
 					// below.
-					bool cancel = error is "access_denied" or "consent_required";
-					if (cancel) throw new SyncUserCancelException();
+					if (error is "access_denied" or "consent_required") throw new SyncUserCancelException();
 					throw new Exception(authResult.Get("error_description") ?? error);
 				}
 			}
@@ -70,7 +69,7 @@ static class OneDriveHelper
 				// seconds means another device uploaded since; download and merge first instead of
 				// overwriting it.
 				if (!merge && status.RemoteFile != null &&
-					(status.RemoteFile.fileSystemInfo!.lastModifiedDateTime!.Value - Settings.SyncedTimestampCloud_OneDrive).Duration() > TimeSpan.FromSeconds(2))
+					(status.RemoteFile.fileSystemInfo!.lastModifiedDateTime!.Value - Settings.SyncedTimestampCloud_OneDrive).Duration() > SyncManager.Tolerance)
 				{
 					// sync changed in the meantime -> merge remote changes
 					return await Sync(feedbackHost, SyncAction.Download, true, status);
@@ -91,7 +90,7 @@ static class OneDriveHelper
 			{
 				// A local write more than 2 seconds away from the last synced local time means
 				// local edits exist, so the download must merge rather than replace.
-				merge = merge || (status.DbLastWriteTime - Settings.SyncedTimestamp_OneDrive).Duration() > TimeSpan.FromSeconds(2);
+				merge = merge || (status.DbLastWriteTime - Settings.SyncedTimestamp_OneDrive).Duration() > SyncManager.Tolerance;
 				using var response = await SendRequest(HttpMethod.Get, $"{base_url}:/{Folder}{FileName}:/content", accessToken, cancelToken);
 				using var stream = await response.Content.ReadAsStreamAsync();
 				// True means the merge produced changes the remote copy lacks, so the merged

@@ -90,7 +90,7 @@ static class WebDAVHelper
 			{
 				// If the local database is newer than the synced timestamp, check if the remote database has been modified too
 				// If the remote database has been modified since the last sync, switch to merge mode and first download, then upload the merged database
-				if (!merge && syncStat.RemoteFile is not null && syncStat.RemoteModified is { } remoteModified && (remoteModified - Settings.SyncedTimestampCloud_WebDav).Duration() > TimeSpan.FromSeconds(2))
+				if (!merge && syncStat.RemoteFile is not null && syncStat.RemoteModified is { } remoteModified && (remoteModified - Settings.SyncedTimestampCloud_WebDav).Duration() > SyncManager.Tolerance)
 				{
 					// The forced Download action skips the upload branch on re-entry.
 					return await Sync(feedbackHost, SyncAction.Download, true, syncStat);
@@ -146,7 +146,7 @@ static class WebDAVHelper
 			else if (syncAction is SyncAction.Download || syncStat.SyncAction is SyncAction.Download)
 			{
 				// Merge if the local database has been modified since the last sync
-				merge = merge || (Settings.SyncedTimestamp_WebDav - (DateTimeOffset)syncStat.DbLastWriteTime).Duration() > TimeSpan.FromSeconds(2);
+				merge = merge || (Settings.SyncedTimestamp_WebDav - (DateTimeOffset)syncStat.DbLastWriteTime).Duration() > SyncManager.Tolerance;
 
 				// Download remote database and overwrite local one
 				using var response = await client.GetRawFile(FileName, new GetFileParameters { CancellationToken = cancelToken });

@@ -54,8 +54,6 @@ namespace SubTotal
 		/// </summary>
 		public static async Task<bool> Sync(SyncFeedbackHost feedbackHost, SyncAction syncAction = SyncAction.None, bool merge = false, ICloudSyncStatus syncStatus = null, string loginUrl = null)
 		{
-			string ckWebAuthToken = null;
-			DateTimeOffset? myModifiedDate = null;
 			try
 			{
 				CancellationToken cancelToken = feedbackHost.CancelToken;
@@ -64,9 +62,8 @@ namespace SubTotal
 					// Interactive sign-in is never started from a background sync.
 					if (feedbackHost.FromBackground)
 						return false;
-					var authenticationResult = await MeltaRo.UnifiedAuth.AuthenticateAsync(loginUrl, CallbackUrl, cancelToken);
-					ckWebAuthToken = authenticationResult.Get("ckWebAuthToken");
-					SecureStorage.Set("iCloud", ckWebAuthToken);
+					var authenticationResult = await UnifiedAuth.AuthenticateAsync(loginUrl, CallbackUrl, cancelToken);
+					SecureStorage.Set("iCloud", authenticationResult.Get("ckWebAuthToken"));
 				}
 				// The token ends up in query strings, so it has to be URL-encoded.
 				string webAuthToken = WebUtility.UrlEncode(SecureStorage.Get("iCloud"));
@@ -77,11 +74,10 @@ namespace SubTotal
 					// Always download again if remote has been modified in the meantime.
 					if (!merge)
 					{
-						myModifiedDate = status.MyModifiedDate;
 						// A gap of more than 2 seconds between the remote record date and the last
 						// synced cloud date means another device has uploaded since. That change
 						// is merged in first so it is not overwritten.
-						if (myModifiedDate is DateTimeOffset y && (y - Settings.SyncedTimestampCloud_iCloud).Duration() > TimeSpan.FromSeconds(2))
+						if (status.MyModifiedDate is DateTimeOffset remoteModified && (remoteModified - Settings.SyncedTimestampCloud_iCloud).Duration() > SyncManager.Tolerance)
 						{
 							return await Sync(feedbackHost, SyncAction.Download, true, status);
 						}
@@ -131,7 +127,7 @@ namespace SubTotal
 				{
 					// A local write more than 2 seconds after the last sync means there are local
 					// changes, so the download has to be merged rather than replace the database.
-					merge = merge || (status.DbLastWriteTime - Settings.SyncedTimestamp_iCloud).Duration() > TimeSpan.FromSeconds(2);
+					merge = merge || (status.DbLastWriteTime - Settings.SyncedTimestamp_iCloud).Duration() > SyncManager.Tolerance;
 					using var response = await Tools.HttpClient.SendAsync(new HttpRequestMessage(HttpMethod.Get, status.DownloadUrl), cancelToken);
 					response.EnsureSuccessStatusCode();
 					using var stream = await response.Content.ReadAsStreamAsync();
@@ -180,7 +176,7 @@ namespace SubTotal
 					Settings.SyncMode = SyncMode.Disabled;
 					return false;
 				}
-				if (e is SQLiteException t2 && t2.Result == SQLite3.Result.SchemaChngd)
+				if (e is SQLiteException sqliteException && sqliteException.Result == SQLite3.Result.SchemaChngd)
 				{
 					SyncManager.ShowSyncErrorPopup(feedbackHost, e.Message, true);
 					return false;
