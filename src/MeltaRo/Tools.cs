@@ -71,7 +71,7 @@ namespace MeltaRo
 			Random = new Random();
 			ColorPickerPalette = ["#F44336", "#E91E63", "#9C27B0", "#673AB7", "#3F51B5", "#2196F3", "#03A9F4", "#00BCD4",
 				"#009688", "#4CAF50", "#8BC34A", "#CDDC39", "#FFEB3B", "#FFC107", "#FF9800", "#FF5722", "#795548", "#607D8B"];
-			InvalidFileNamechars = Path.GetInvalidFileNameChars().Union(['\\', ':', '*', '?', '"', '<', '>', '|']).ToArray();
+			InvalidFileNameChars = Path.GetInvalidFileNameChars().Union(['\\', ':', '*', '?', '"', '<', '>', '|']).ToArray();
 			DisplayDensity = Application.Context.Resources.DisplayMetrics.Density;
 		}
 
@@ -113,7 +113,7 @@ namespace MeltaRo
 
 		public const bool IsDebug = false;
 
-		static readonly char[] InvalidFileNamechars;
+		static readonly char[] InvalidFileNameChars;
 
 		public static void LogEvent(string log, Dictionary<string, object> properties = null, bool lowPriority = false)
 		{
@@ -183,7 +183,7 @@ namespace MeltaRo
 		/// <summary>
 		/// Each invalid file-name character becomes an underscore.
 		/// </summary>
-		public static string CleanFileName(this string fileName) => InvalidFileNamechars.Aggregate(fileName, (current, c) => current.Replace(c, '_'));
+		public static string CleanFileName(this string fileName) => InvalidFileNameChars.Aggregate(fileName, (current, c) => current.Replace(c, '_'));
 
 		public static string TrimStart(this string input, string prefixToRemove)
 		{

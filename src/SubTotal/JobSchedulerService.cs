@@ -41,8 +41,8 @@ namespace SubTotal
 				.SetRequiredNetworkType(NetworkType.Any)
 				.SetPersisted(true)
 				.Build();
-			var jobSheduler = (JobScheduler)Application.Context.GetSystemService(Context.JobSchedulerService)!;
-			jobSheduler.Schedule(jobInfo);
+			var jobScheduler = (JobScheduler)Application.Context.GetSystemService(Context.JobSchedulerService)!;
+			jobScheduler.Schedule(jobInfo);
 		}
 	}
 }
