@@ -284,8 +284,8 @@ static class DatabaseHelper
             
             using var newDb = new SQLiteConnection("file::memory:", SQLiteOpenFlags.ReadWrite | SQLiteOpenFlags.Uri | SQLiteOpenFlags.SharedCache, true);
             // FREEONCLOSE and RESIZEABLE let SQLite take ownership of the sqlite3_malloc64 buffer and
-            // resize it, since the buffer from sqlite3_malloc64 above is never freed here. Size and buffer size
-            // are both the decompressed length.
+            // resize it, since that buffer is never freed here. Size and buffer size are both the
+            // decompressed length.
             var deserializeResult = (SQLite3.Result)raw.sqlite3_deserialize(newDb.Handle, "main", ptr, length, length, raw.SQLITE_DESERIALIZE_FREEONCLOSE | raw.SQLITE_DESERIALIZE_RESIZEABLE);
             if (deserializeResult != SQLite3.Result.OK)
             {
